@@ -1,0 +1,2 @@
+using UnityEngine;
+namespace Hearthkeeper { internal static class FuelChestLogic { internal static bool IsFuelChest(Container container)=>container!=null&&ContainerRegistry.GetSettings(container).FuelChest; internal static void EnforceFuelChestRules(ContainerSettings settings) { if(settings==null||!settings.FuelChest)return; settings.CraftingSupply=false; settings.LivestockFeed=false; settings.AutoGroundPickup=true; } }}

@@ -1,0 +1,2 @@
+using System;
+namespace Hearthkeeper { internal sealed class RestockSchedule { internal float Next { get; private set; } internal bool PendingAfterUi { get; private set; } internal void Reset() { Next = 0f; PendingAfterUi = false; } internal bool TryStart(float now,float interval,bool uiOpen,bool unsafePlayer,out bool afterUi) { afterUi=false;if(now<Next && !PendingAfterUi)return false;if(uiOpen){PendingAfterUi=true;return false;}if(unsafePlayer)return false;afterUi=PendingAfterUi;PendingAfterUi=false;Next=now+Math.Max(10f,interval);return true; } }}
