@@ -23,7 +23,7 @@ Container chest = World.SpawnChest(new Vector3(2f, 0f, 0f));
 chest.GetInventory().AddItem(World.NewItem("Wood", 10));
 World.SpawnDrop("Wood", 20, new Vector3(1f, 0f, 0f));
 Engine.Step(300);
-Console.WriteLine($"Chest holds {chest.GetInventory().CountItems("$item_wood")} Wood after ground storage.");
+System.Console.WriteLine($"Chest holds {chest.GetInventory().CountItems("$item_wood")} Wood after ground storage.");
 
 Gui.OpenInventory(chest);
 Engine.Step(10);
@@ -32,6 +32,6 @@ Engine.Step(10);
 
 UnityEngine.Object.Destroy(plugin.gameObject);
 Engine.Step();
-Console.WriteLine($"Config file: {Path.Combine(config, "ZaldeDor365.Hearthkeeper.cfg")}");
-Console.WriteLine($"{PluginHost.Log.Count} log lines; errors: {PluginHost.Log.Count(l => l.StartsWith("[Error"))}");
+System.Console.WriteLine($"Config file: {Path.Combine(config, "ZaldeDor365.Hearthkeeper.cfg")}");
+System.Console.WriteLine($"{PluginHost.Log.Count} log lines; errors: {PluginHost.Log.Count(l => l.StartsWith("[Error"))}");
 return PluginHost.Log.Any(l => l.StartsWith("[Error")) ? 1 : 0;

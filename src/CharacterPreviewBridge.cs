@@ -24,7 +24,7 @@ internal static class CharacterPreviewBridge
         if (preview == null || preview.m_customData == null) return;
         // The stored equipment is a Base64 string under the dedicated character data key; a
         // missing or empty value leaves the preview unchanged.
-        if (!preview.m_customData.TryGetValue(DedicatedSlots.CharacterDataKey, out string encoded) || string.IsNullOrEmpty(encoded)) return;
+        if (!preview.m_customData.TryGetValue(DedicatedSlotPersistence.SaveKey, out string encoded) || string.IsNullOrEmpty(encoded)) return;
 
         try
         {
@@ -33,7 +33,7 @@ internal static class CharacterPreviewBridge
             byte[] payload = Convert.FromBase64String(encoded);
             // The temporary inventory has the dedicated layout, so cell coordinates match the real
             // dedicated slots.
-            Inventory inventory = new("Hearthkeeper Character Preview", null, DedicatedSlots.Columns, DedicatedSlots.Rows);
+            Inventory inventory = new("Hearthkeeper Character Preview", null, DedicatedSlots.Width, DedicatedSlots.Height);
             inventory.Load(new ZPackage(payload));
             VisEquipment visEquipment = preview.GetComponent<VisEquipment>();
             if (visEquipment == null)

@@ -1,9 +1,4 @@
 using System;
-using BepInEx.Configuration;
-using GuiFramework;
-using UnityEngine;
-using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace Hearthkeeper;
 

@@ -6,9 +6,9 @@ namespace Hearthkeeper;
 /// </summary>
 internal static class DedicatedSlotRules
 {
-    internal static Vector2i Cell(bool auxiliary, Vector2i display)
+    internal static Vector2i Cell(bool auxiliaryRow, Vector2i display)
     {
-        return auxiliary ? DedicatedSlots.AuxiliaryCell(display.x, display.y) : DedicatedSlots.EquipmentCell(display.x, display.y);
+        return auxiliaryRow ? DedicatedSlots.AuxiliaryCell(display.x, display.y) : DedicatedSlots.EquipmentCell(display.x, display.y);
     }
 
     /// <summary>

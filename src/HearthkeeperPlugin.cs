@@ -1,5 +1,8 @@
 using System;
-using PathOfValheiman;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
@@ -7,6 +10,338 @@ using System.Collections.Generic;
 
 namespace Hearthkeeper
 {
+    /// <summary>
+    /// The plug-in's start: binds the configuration, applies the Harmony patches and drives the
+    /// per-frame services.
+    /// </summary>
+    [BepInPlugin(GUID, PluginName, PluginVersion)]
+    [BepInDependency("randyknapp.mods.epicloot", BepInDependency.DependencyFlags.SoftDependency)]
+    public class HearthkeeperPlugin : BaseUnityPlugin
+    {
+        internal const string GUID = "ZaldeDor365.Hearthkeeper";
+        internal const string PluginName = "Hearthkeeper";
+        internal const string PluginVersion = "1.0.4";
+
+        internal static ManualLogSource Log;
+        internal static HearthkeeperPlugin Instance;
+
+        // Every entry stays null until Awake binds it; several readers check for that.
+        internal static ConfigEntry<bool> Enabled;
+
+        internal static ConfigEntry<bool> GroundStorage;
+        internal static ConfigEntry<float> GroundInterval;
+        internal static ConfigEntry<int> GroundItemsPerCycle;
+        internal static ConfigEntry<float> GroundPickupRange;
+
+        internal static ConfigEntry<bool> ProtectHotbar;
+        internal static ConfigEntry<bool> RestockAutomatic;
+        internal static ConfigEntry<float> RestockInterval;
+        internal static ConfigEntry<float> RestockRange;
+        internal static ConfigEntry<float> RestockBelowPercent;
+        internal static ConfigEntry<int> RestockFoodDrinkTarget;
+
+        internal static ConfigEntry<bool> StackSizesEnabled;
+        internal static ConfigEntry<float> StackMultiplier;
+        internal static ConfigEntry<int> MaximumStackSize;
+        internal static ConfigEntry<string> StackOverrides;
+
+        internal static ConfigEntry<float> AutoRefuelRange;
+
+        internal static ConfigEntry<bool> ChestNameLabelsEnabled;
+        internal static ConfigEntry<float> ChestNameLabelRange;
+        internal static ConfigEntry<float> ChestNameLabelSize;
+
+        internal static ConfigEntry<bool> ReceivingGlowEnabled;
+        internal static ConfigEntry<float> ReceivingGlowDuration;
+        internal static ConfigEntry<float> ReceivingGlowIntensity;
+        internal static ConfigEntry<string> ReceivingGlowColourChoice;
+
+        internal static ConfigEntry<float> WarehouseAnchorRange;
+
+        internal static ConfigEntry<bool> EquipsPlusEnabled;
+        internal static ConfigEntry<int> AuxiliarySlotCount;
+        internal static ConfigEntry<bool> ShowEquipmentAuxiliaryStartupNotice;
+
+        internal static ConfigEntry<string> MainHandKeyChoice;
+        internal static ConfigEntry<string> MainHandModifierChoice;
+        internal static ConfigEntry<string> OffHandKeyChoice;
+        internal static ConfigEntry<string> OffHandModifierChoice;
+        // One entry per Aux hotkey (Aux 1 to Aux 8). The arrays exist before binding because
+        // DedicatedSlotHotkeys reads their Length; the entries in them stay null until then.
+        internal static ConfigEntry<string>[] AuxiliaryKeyChoices = new ConfigEntry<string>[DedicatedSlots.MaximumAuxiliarySlotCount];
+        internal static ConfigEntry<string>[] AuxiliaryModifierChoices = new ConfigEntry<string>[DedicatedSlots.MaximumAuxiliarySlotCount];
+
+        internal static ConfigEntry<bool> DebugLogging;
+        internal static ConfigEntry<bool> HostedMultiplayerTestDiagnostics;
+        internal static ConfigEntry<bool> DiagnosticConsolidation;
+        internal static ConfigEntry<bool> DiagnosticContainers;
+        internal static ConfigEntry<bool> DiagnosticCraftBuildPayments;
+        internal static ConfigEntry<bool> DiagnosticDedicatedSlots;
+        internal static ConfigEntry<bool> DiagnosticFeeding;
+        internal static ConfigEntry<bool> DiagnosticInterface;
+        internal static ConfigEntry<bool> DiagnosticRestock;
+        internal static ConfigEntry<bool> DiagnosticServerAuthority;
+        internal static ConfigEntry<bool> DiagnosticStorageTransfers;
+        internal static ConfigEntry<bool> DiagnosticUpgradeTracing;
+        internal static ConfigEntry<bool> DiagnosticVisualInspector;
+
+        /// <summary>
+        /// The chest open in this client's inventory screen, or null.
+        /// </summary>
+        internal static Container OpenContainer;
+
+        /// <summary>
+        /// Equips+ (the dedicated Equipment and Extra slots) runs only while both Hearthkeeper and
+        /// its own switch are on; that switch is off by default.
+        /// </summary>
+        internal static bool DedicatedSlotsActive =>
+            Enabled != null && Enabled.Value && EquipsPlusEnabled != null && EquipsPlusEnabled.Value;
+
+        /// <summary>
+        /// The chest prefabs Hearthkeeper works with, the same set ChestLabelProfiles describes.
+        /// </summary>
+        private static readonly HashSet<string> AllowedPrefabs = new HashSet<string>(StringComparer.Ordinal)
+        {
+            "piece_chest_wood",
+            "piece_chest",
+            "piece_chest_blackmetal",
+            "piece_chest_private",
+            "piece_chest_treasure",
+            "piece_chest_ashwood",
+        };
+
+        internal static bool IsAllowedPrefab(string prefabName)
+        {
+            return !string.IsNullOrEmpty(prefabName) && AllowedPrefabs.Contains(prefabName);
+        }
+
+        private Harmony _harmony;
+
+        private void Awake()
+        {
+            Instance = this;
+            Log = Logger;
+
+            // The legacy file is merged before anything is bound, so the merged values are the
+            // ones the entries read. Retired chest label keys are then dropped from the file.
+            LegacyConfigMigration.Migrate(Config, Logger);
+            ChestLabelProfiles.RemoveLegacyConfiguration(Config);
+            BindConfiguration();
+
+            DedicatedSlotHotkeys.ValidateHotkeyConflicts();
+
+            _harmony = new Harmony(GUID);
+            try
+            {
+                _harmony.PatchAll(typeof(HearthkeeperPlugin).Assembly);
+            }
+            catch (Exception ex)
+            {
+                Log.LogError("Hearthkeeper could not apply all of its patches: " + ex.Message);
+            }
+            EpicLootEquipmentBridge.Initialize(_harmony);
+            Log.LogInfo(PluginName + " " + PluginVersion + " loaded.");
+        }
+
+        private void BindConfiguration()
+        {
+            const string general = "01 General";
+            Enabled = Bind(general, "Enabled", true, "Turns every Hearthkeeper feature on or off.");
+
+            const string ground = "02 Ground Storage";
+            GroundStorage = Bind(ground, "Enabled", true,
+                "Items on the ground go into a nearby chest that already holds the same item.");
+            GroundInterval = Bind(ground, "Interval Seconds", 1f,
+                "Seconds between ground storage passes. 0 runs every frame.",
+                new AcceptableValueRange<float>(0f, 60f));
+            GroundItemsPerCycle = Bind(ground, "Items Per Pass", 10,
+                "Most ground items examined in one pass.",
+                new AcceptableValueRange<int>(1, 500));
+            GroundPickupRange = Bind(ground, "Range", 5f,
+                "Metres from a ground item within which a chest can take it.",
+                new AcceptableValueRange<float>(0.5f, 50f));
+
+            const string restock = "03 Lock and Restock";
+            ProtectHotbar = Bind(restock, "Protect Hotbar", true,
+                "Items in the hotbar row are kept out of storage, like Locked slots.");
+            RestockAutomatic = Bind(restock, "Automatic Restock", true,
+                "Restock-marked slots refill from nearby chests on a timer. The Restock button works either way.");
+            RestockInterval = Bind(restock, "Interval Seconds", 30f,
+                "Seconds between automatic Restock runs. Values below 10 count as 10.",
+                new AcceptableValueRange<float>(0f, 3600f));
+            RestockRange = Bind(restock, "Range", 10f,
+                "Metres from the player within which chests supply Restock.",
+                new AcceptableValueRange<float>(1f, 50f));
+            RestockBelowPercent = Bind(restock, "Refill Below Percent", 50f,
+                "An automatic run refills a slot only at or below this percent of its target. The button ignores it.",
+                new AcceptableValueRange<float>(0f, 100f));
+            RestockFoodDrinkTarget = Bind(restock, "Food And Drink Target", 0,
+                "Most units Restock keeps in a food, drink or mead slot. 0 fills to a full stack.",
+                new AcceptableValueRange<int>(0, 1000));
+
+            const string stacks = "04 Stack Sizes";
+            StackSizesEnabled = Bind(stacks, "Enabled", false,
+                "Changes the stack sizes of stackable items. Off restores the game's own sizes.");
+            StackMultiplier = Bind(stacks, "Multiplier", 2f,
+                "Each stackable item's own stack size is multiplied by this.",
+                new AcceptableValueRange<float>(0.1f, 100f));
+            MaximumStackSize = Bind(stacks, "Maximum Stack Size", 9999,
+                "No stack size goes above this, overrides included.",
+                new AcceptableValueRange<int>(1, 1000000));
+            StackOverrides = Bind(stacks, "Overrides", "",
+                "Stack sizes for single items as Name=Count (prefab or item name), separated by commas, semicolons or new lines.");
+
+            // Section 05 is Consolidation ("05 Consolidation", formerly "05 Sorting"); none of its
+            // entries is read by the code built here, so none is bound.
+
+            const string refuel = "06 Auto Refuel";
+            AutoRefuelRange = Bind(refuel, "Range", 10f,
+                "Metres from a refuelled device within which chests are searched for fuel.",
+                new AcceptableValueRange<float>(1f, 50f));
+
+            const string labels = "07 Chest Labels";
+            ChestNameLabelsEnabled = Bind(labels, "Enabled", true,
+                "Named chests show their name on their front and lid.");
+            ChestNameLabelRange = Bind(labels, "Range", 10f,
+                "Metres from the camera within which chest names are shown. At least 1.",
+                new AcceptableValueRange<float>(1f, 100f));
+            ChestNameLabelSize = Bind(labels, "Size", 1f,
+                "Scale of the chest name text.",
+                new AcceptableValueRange<float>(0.1f, 5f));
+
+            const string glow = "08 Receiving Glow";
+            ReceivingGlowEnabled = Bind(glow, "Enabled", true,
+                "A chest's name glows briefly when it receives items.");
+            ReceivingGlowDuration = Bind(glow, "Duration Seconds", 1.5f,
+                "How long the glow lasts. At least 0.1.",
+                new AcceptableValueRange<float>(0.1f, 10f));
+            ReceivingGlowIntensity = Bind(glow, "Intensity", 1f,
+                "Strength of the glow.",
+                new AcceptableValueRange<float>(0f, 5f));
+            ReceivingGlowColourChoice = Bind(glow, "Colour", ColourPaletteOptions.DefaultChoice,
+                "Colour of the glow.", ColourPaletteOptions.Choices);
+
+            const string warehouse = "09 Warehouse";
+            WarehouseAnchorRange = Bind(warehouse, "Anchor Range", 100f,
+                "Metres around the eldest workbench within which it governs the chests.",
+                new AcceptableValueRange<float>(1f, 500f));
+
+            const string equips = "10 Equips+";
+            EquipsPlusEnabled = Bind(equips, "Enabled", false,
+                "Dedicated Equipment and Extra slots beside the inventory. Empty the Equipment and Extra panels before turning this off; items left there stay saved but hidden.");
+            AuxiliarySlotCount = Bind(equips, "Extra Slot Count", DedicatedSlots.DefaultAuxiliarySlotCount,
+                "Number of Extra (Aux) slots.",
+                new AcceptableValueRange<int>(1, DedicatedSlots.MaximumAuxiliarySlotCount));
+            ShowEquipmentAuxiliaryStartupNotice = Bind(equips, "Show Startup Notice", true,
+                "Shows the Equips+ compatibility notice on the main menu once per launch.");
+
+            const string hotkeys = "11 Equips+ Hotkeys";
+            MainHandKeyChoice = Bind(hotkeys, "Main Hand Key", "9",
+                "Key that equips or unequips the Main Hand item.", HotkeyConfigOptions.Keys);
+            MainHandModifierChoice = Bind(hotkeys, "Main Hand Modifier", "Left Alt",
+                "Modifier held with the Main Hand key.", HotkeyConfigOptions.Modifiers);
+            OffHandKeyChoice = Bind(hotkeys, "Off Hand Key", "0",
+                "Key that equips or unequips the Off Hand item.", HotkeyConfigOptions.Keys);
+            OffHandModifierChoice = Bind(hotkeys, "Off Hand Modifier", "Left Alt",
+                "Modifier held with the Off Hand key.", HotkeyConfigOptions.Modifiers);
+            for (int i = 0; i < AuxiliaryKeyChoices.Length; i++)
+            {
+                string slot = "Aux " + (i + 1);
+                AuxiliaryKeyChoices[i] = Bind(hotkeys, slot + " Key", (i + 1).ToString(),
+                    "Key that uses, selects or equips the item in " + slot + ".", HotkeyConfigOptions.Keys);
+                AuxiliaryModifierChoices[i] = Bind(hotkeys, slot + " Modifier", "Left Alt",
+                    "Modifier held with the " + slot + " key.", HotkeyConfigOptions.Modifiers);
+            }
+
+            const string diagnostics = "12 Diagnostics";
+            DebugLogging = Bind(diagnostics, "Debug Logging", false,
+                "Master switch for diagnostic logging; each category below also needs its own switch.");
+            HostedMultiplayerTestDiagnostics = Bind(diagnostics, "Hosted Multiplayer Test", false,
+                "Logs the Containers and Craft And Build Payments categories even with Debug Logging off.");
+            DiagnosticConsolidation = Bind(diagnostics, "Consolidation", false, "Logs consolidation and automatic warehouse cycles.");
+            DiagnosticContainers = Bind(diagnostics, "Containers", false, "Logs chest compatibility, ownership and the chest panel.");
+            DiagnosticCraftBuildPayments = Bind(diagnostics, "Craft And Build Payments", false, "Logs crafting and building material payments.");
+            DiagnosticDedicatedSlots = Bind(diagnostics, "Dedicated Slots", false, "Logs Equips+ slots, character preview and death handling.");
+            DiagnosticFeeding = Bind(diagnostics, "Feeding", false, "Logs livestock feeding from chests.");
+            DiagnosticInterface = Bind(diagnostics, "Interface", false, "Logs hotkeys, compact stack counts and panel styling.");
+            DiagnosticRestock = Bind(diagnostics, "Restock", false, "Logs Restock runs and the slots they skip.");
+            DiagnosticServerAuthority = Bind(diagnostics, "Server Authority", false, "Logs warehouse anchors, chest residency and server authority.");
+            DiagnosticStorageTransfers = Bind(diagnostics, "Storage Transfers", false, "Logs item transfers, ground storage and refuelling.");
+            DiagnosticUpgradeTracing = Bind(diagnostics, "Upgrade Tracing", false, "Logs items added to and removed from the player and dedicated inventories.");
+            DiagnosticVisualInspector = Bind(diagnostics, "Visual Inspector", false, "Ctrl+F11 logs the hovered object's visuals; U starts the chest colour audition.");
+
+            // Stack sizes are recomputed at once when any of their entries changes.
+            StackSizesEnabled.SettingChanged += (sender, args) => StackSizeService.Apply();
+            StackMultiplier.SettingChanged += (sender, args) => StackSizeService.Apply();
+            MaximumStackSize.SettingChanged += (sender, args) => StackSizeService.Apply();
+            StackOverrides.SettingChanged += (sender, args) => StackSizeService.Apply();
+
+            // Hotkey conflicts are checked again whenever a binding or the number of Aux slots
+            // changes.
+            EventHandler revalidate = (sender, args) => DedicatedSlotHotkeys.ValidateHotkeyConflicts();
+            MainHandKeyChoice.SettingChanged += revalidate;
+            MainHandModifierChoice.SettingChanged += revalidate;
+            OffHandKeyChoice.SettingChanged += revalidate;
+            OffHandModifierChoice.SettingChanged += revalidate;
+            for (int i = 0; i < AuxiliaryKeyChoices.Length; i++)
+            {
+                AuxiliaryKeyChoices[i].SettingChanged += revalidate;
+                AuxiliaryModifierChoices[i].SettingChanged += revalidate;
+            }
+            AuxiliarySlotCount.SettingChanged += revalidate;
+        }
+
+        private ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description,
+            AcceptableValueBase acceptableValues = null)
+        {
+            return Config.Bind(section, key, defaultValue, new ConfigDescription(description, acceptableValues));
+        }
+
+        private void Update()
+        {
+            // While the rename dialog is open it owns the keyboard, so the services that read keys
+            // skip this frame. Everything else keeps running.
+            bool dialogOwnsInput = ContainerNameService.HandleDialogUpdate();
+            Player player = Player.m_localPlayer;
+
+            GroundStorageService.Update();
+            PlayerRestockService.Update();
+            ChestLabelService.Update();
+            ChestGlowService.Update();
+            ChestViewportService.Update(InventoryGui.instance);
+            HandHotbarPreview.Update();
+            AuxiliaryHudPreview.Update();
+            WarehouseAnchorService.UpdateLegacyEstablishment();
+            Squirrel.UpdateUpgradeDiagnostics(player);
+            Squirrel.UpdateCompatibilityDiagnostics(player);
+
+            if (dialogOwnsInput) return;
+            DedicatedSlotHotkeys.Update(player);
+            Squirrel.UpdateDeveloperTools();
+            Squirrel.TryRunColourAudition();
+        }
+
+        private void OnDestroy()
+        {
+            _harmony?.UnpatchAll(_harmony.Id);
+            EpicLootEquipmentBridge.Shutdown();
+
+            HandHotbarPreview.Clear();
+            AuxiliaryHudPreview.Clear();
+            ChestLabelService.Clear();
+            ChestGlowService.Clear();
+            ChestViewportService.Clear();
+
+            // Items left in the Trash or Recycle slot go back to the player before the slots go.
+            if (!TrashServices.ReturnAllToPlayer())
+                Log?.LogWarning("Some items in the Trash could not be returned to the player.");
+            TrashServices.Clear();
+            if (!RecyclingServices.ReturnAllToPlayer())
+                Log?.LogWarning("An item in the Recycle slot could not be returned to the player.");
+            RecyclingServices.Clear();
+        }
+    }
+
     internal static class GroundStorageService
     {
         static float NextRun;

@@ -1,3 +1,4 @@
+using System;
 using BepInEx.Bootstrap;
 
 namespace Hearthkeeper;

@@ -1,3 +1,5 @@
+using System;
+using UnityEngine;
 using UnityEngine.UI;
 
 namespace Hearthkeeper;

@@ -1,3 +1,7 @@
+using System;
+using HarmonyLib;
+using UnityEngine;
+
 namespace Hearthkeeper;
 
 /// <summary>
@@ -63,6 +67,7 @@ internal static class PlayerInventoryPatches
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem),
         typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int), typeof(bool))]
     [HarmonyPrefix]
+    [HarmonyAfter("randyknapp.mods.equipmentandquickslots")]
     [HarmonyPriority(Priority.Last)]
     private static bool PlaceAmount(
         Inventory __instance, ItemDrop.ItemData item, int x, int y,
@@ -81,6 +86,7 @@ internal static class PlayerInventoryPatches
         typeof(Inventory), nameof(Inventory.AddItem),
         typeof(ItemDrop.ItemData), typeof(Vector2i))]
     [HarmonyPrefix]
+    [HarmonyAfter("randyknapp.mods.equipmentandquickslots")]
     [HarmonyPriority(Priority.Last)]
     private static bool PlaceAt(
         Inventory __instance, ItemDrop.ItemData item, Vector2i pos, ref bool __result)
@@ -96,6 +102,7 @@ internal static class PlayerInventoryPatches
 
     [HarmonyPatch(typeof(Inventory), nameof(Inventory.FindEmptySlot))]
     [HarmonyPostfix]
+    [HarmonyAfter("randyknapp.mods.equipmentandquickslots")]
     [HarmonyPriority(Priority.Last)]
     private static void FindUnreservedEmpty(Inventory __instance, bool topFirst,
         ref Vector2i __result)

@@ -1,4 +1,3 @@
-using PathOfValheiman;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -72,7 +71,7 @@ namespace Hearthkeeper {
             return a.IsSameType(b);
         }
         private static bool HasMarkIdentity(ItemDrop.ItemData item) => item?.m_customData != null && (item.m_customData.ContainsKey(IdentityKey) || item.m_customData.ContainsKey(PreviousGuidIdentityKey));
-        private static void RemoveMarkIdentity(ItemDrop.ItemData item) {
+        internal static void RemoveMarkIdentity(ItemDrop.ItemData item) {
             item?.m_customData?.Remove(IdentityKey);
             item?.m_customData?.Remove(PreviousGuidIdentityKey);
         }

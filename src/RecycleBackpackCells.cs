@@ -1,4 +1,3 @@
-using PathOfValheiman;
 using BepInEx;
 using BepInEx.Configuration;
 using UnityEngine;

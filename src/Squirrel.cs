@@ -1174,6 +1174,7 @@ private static List<UpgradeItemSnapshot> _craftBefore = new List<UpgradeItemSnap
             HearthkeeperPlugin.Log?.LogInfo("🐿 Path of Valheiman: " + DescribeLoadedPlugin("treextr.pathofvalheiman"));
             HearthkeeperPlugin.Log?.LogInfo("🐿 Adventure Backpacks: " + DescribeLoadedPlugin("vapok.mods.adventurebackpacks"));
             HearthkeeperPlugin.Log?.LogInfo("🐿 Keep Inventory On Death: " + DescribeLoadedPlugin("toxo.keepinventoryondeath"));
+            HearthkeeperPlugin.Log?.LogInfo("🐿 Equipment and Quick Slots: " + DescribeLoadedPlugin("randyknapp.mods.equipmentandquickslots"));
             if (vanilla != null) HearthkeeperPlugin.Log?.LogInfo("🐿 Player inventory: "
                 + vanilla.GetWidth() + "x" + vanilla.GetHeight() + ", stacks=" + vanilla.NrOfItems()
                 + ", vanilla-visible-row baseline=" + VanillaVisiblePlayerRows);

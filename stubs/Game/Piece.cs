@@ -1,0 +1,69 @@
+// Stand-in for the game's Piece (a building piece) and its Requirement (one crafting/building material).
+using System;
+using UnityEngine;
+
+public class Piece : MonoBehaviour
+{
+    private const string CreatorKey = "creator";
+
+    public string m_name = "";
+    public Sprite m_icon;
+    public Requirement[] m_resources = new Requirement[0];
+
+    private ZNetView m_nview;
+    private long m_creator;
+
+    public void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    public void OnDestroy()
+    {
+        m_nview = null;
+    }
+
+    /// <summary>Records who placed the piece (kept in its ZDO when it has one): the moment a player places it.</summary>
+    public void SetCreator(long uid)
+    {
+        m_creator = uid;
+        ZDO zdo = Zdo();
+        if (zdo != null)
+            zdo.Set(CreatorKey, uid);
+    }
+
+    public long GetCreator()
+    {
+        ZDO zdo = Zdo();
+        return zdo != null ? zdo.GetLong(CreatorKey, m_creator) : m_creator;
+    }
+
+    public bool IsPlacedByPlayer()
+    {
+        return GetCreator() != 0L;
+    }
+
+    private ZDO Zdo()
+    {
+        if (m_nview == null)
+            m_nview = GetComponent<ZNetView>();
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
+    }
+
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+        /// <summary>Used only by an upgrading station, not by crafting.</summary>
+        public bool m_upgraderResource;
+
+        /// <summary>Crafting (quality 1 or less) takes m_amount; reaching quality q by upgrade takes m_amountPerLevel × (q − 1).</summary>
+        public int GetAmount(int qualityLevel)
+        {
+            return qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+        }
+    }
+}

@@ -1,0 +1,113 @@
+// Stand-in for UnityEngine's Time, Input, KeyCode and Debug: values driven by StandIn.Engine, log lines to the console.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public static float time { get; internal set; }
+        public static double timeAsDouble => time;
+        public static float unscaledTime { get; internal set; }
+        public static float realtimeSinceStartup { get; internal set; }
+        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
+        public static float timeSinceLevelLoad => time;
+        public static float deltaTime { get; internal set; }
+        public static float unscaledDeltaTime { get; internal set; }
+        public static float smoothDeltaTime => deltaTime;
+        public static float fixedTime => time;
+        public static float fixedUnscaledTime => unscaledTime;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
+        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; internal set; }
+        public static bool inFixedTimeStep => false;
+    }
+
+    public static class Input
+    {
+        internal static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
+
+        public static bool GetKey(KeyCode key) => s_held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
+        public static bool GetKey(string name) => TryKey(name, out KeyCode k) && GetKey(k);
+        public static bool GetKeyDown(string name) => TryKey(name, out KeyCode k) && GetKeyDown(k);
+        public static bool GetKeyUp(string name) => TryKey(name, out KeyCode k) && GetKeyUp(k);
+        private static bool TryKey(string name, out KeyCode key) => Enum.TryParse(name?.Replace(" ", ""), true, out key);
+
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static Vector3 mousePosition => StandIn.Engine.MousePosition;
+        public static Vector2 mouseScrollDelta => StandIn.Engine.MouseScrollDelta;
+        public static bool mousePresent => true;
+        public static bool anyKey => s_held.Count > 0;
+        public static bool anyKeyDown => s_down.Count > 0;
+        public static string inputString => "";
+        public static float GetAxis(string axisName) => StandIn.Engine.Axes.TryGetValue(axisName, out float v) ? v : 0f;
+        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+        public static bool GetButton(string buttonName) => false;
+        public static bool GetButtonDown(string buttonName) => false;
+        public static bool GetButtonUp(string buttonName) => false;
+        public static void ResetInputAxes() { s_held.Clear(); s_down.Clear(); s_up.Clear(); }
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19, Escape = 27, Space = 32,
+        Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36, Percent = 37, Ampersand = 38, Quote = 39,
+        LeftParen = 40, RightParen = 41, Asterisk = 42, Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47,
+        Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
+        Colon = 58, Semicolon = 59, Less = 60, Equals = 61, Greater = 62, Question = 63, At = 64,
+        LeftBracket = 91, Backslash = 92, RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96,
+        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109,
+        N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127,
+        Keypad0 = 256, Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261, Keypad6 = 262, Keypad7 = 263, Keypad8 = 264, Keypad9 = 265,
+        KeypadPeriod = 266, KeypadDivide = 267, KeypadMultiply = 268, KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271, KeypadEquals = 272,
+        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
+        F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291, F11 = 292, F12 = 293, F13 = 294, F14 = 295, F15 = 296,
+        Numlock = 300, CapsLock = 301, ScrollLock = 302, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306,
+        RightAlt = 307, LeftAlt = 308, RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310, LeftWindows = 311, RightWindows = 312,
+        AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
+        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
+        JoystickButton0 = 330, JoystickButton1 = 331, JoystickButton2 = 332, JoystickButton3 = 333, JoystickButton4 = 334,
+        JoystickButton5 = 335, JoystickButton6 = 336, JoystickButton7 = 337, JoystickButton8 = 338, JoystickButton9 = 339,
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Debug
+    {
+        private static void Write(string level, object message, Object context)
+        {
+            string line = $"[{level}:Unity] {message}";
+            StandIn.Engine.Log.Add(line);
+            System.Console.WriteLine(line);
+        }
+        public static void Log(object message) => Write("Info", message, null);
+        public static void Log(object message, Object context) => Write("Info", message, context);
+        public static void LogFormat(string format, params object[] args) => Write("Info", string.Format(format, args), null);
+        public static void LogWarning(object message) => Write("Warning", message, null);
+        public static void LogWarning(object message, Object context) => Write("Warning", message, context);
+        public static void LogWarningFormat(string format, params object[] args) => Write("Warning", string.Format(format, args), null);
+        public static void LogError(object message) => Write("Error", message, null);
+        public static void LogError(object message, Object context) => Write("Error", message, context);
+        public static void LogErrorFormat(string format, params object[] args) => Write("Error", string.Format(format, args), null);
+        public static void LogException(Exception exception) => Write("Error", exception, null);
+        public static void LogException(Exception exception, Object context) => Write("Error", exception, context);
+        public static void Assert(bool condition) { if (!condition) Write("Error", "Assertion failed", null); }
+        public static void Assert(bool condition, object message) { if (!condition) Write("Error", message, null); }
+        public static void DrawLine(Vector3 start, Vector3 end) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
+        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
+        public static void DrawRay(Vector3 start, Vector3 dir) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
+        public static bool isDebugBuild => true;
+    }
+}
