@@ -131,14 +131,7 @@ namespace Hearthkeeper
             DedicatedSlotHotkeys.ValidateHotkeyConflicts();
 
             _harmony = new Harmony(GUID);
-            try
-            {
-                _harmony.PatchAll(typeof(HearthkeeperPlugin).Assembly);
-            }
-            catch (Exception ex)
-            {
-                Log.LogError("Hearthkeeper could not apply all of its patches: " + ex.Message);
-            }
+            _harmony.PatchAll(typeof(HearthkeeperPlugin).Assembly);
             EpicLootEquipmentBridge.Initialize(_harmony);
             Log.LogInfo(PluginName + " " + PluginVersion + " loaded.");
         }

@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's plug-in surface: BaseUnityPlugin, the plug-in attributes, PluginInfo, Paths and Chainloader.PluginInfos.
+// Stand-in for BepInEx's plug-in surface: BaseUnityPlugin, BepInPlugin, BepInDependency, PluginInfo, Paths and Chainloader.PluginInfos.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -43,18 +43,6 @@ namespace BepInEx
 
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; }
-    }
-
-    /// <summary>A game executable the plug-in is meant for (recorded only; the stand-in host loads it anyway).</summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute
-    {
-        public BepInProcess(string ProcessName)
-        {
-            this.ProcessName = ProcessName;
-        }
-
-        public string ProcessName { get; }
     }
 
     /// <summary>What the chainloader knows about a loaded plug-in.</summary>
