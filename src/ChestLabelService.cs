@@ -77,9 +77,10 @@ namespace Hearthkeeper
                 if (!Labels.TryGetValue(chest, out LabelPair label))
                 {
                     bool pulsing = PulseEnds.TryGetValue(chest, out float end) && end > Time.unscaledTime;
-                    // A label is only created for a chest in range or pulsing that is not in use
-                    // and whose closed model is showing, so it is not built against an open lid.
-                    if ((!nearby && !pulsing) || chest.IsInUse() || (chest.m_closed != null && !chest.m_closed.activeInHierarchy)) continue;
+                    // A label is only created for a chest the keep rule above would keep: a named
+                    // chest in range, or a pulsing one. The chest must also not be in use and its
+                    // closed model must be showing, so the label is not built against an open lid.
+                    if ((!(named && nearby) && !pulsing) || chest.IsInUse() || (chest.m_closed != null && !chest.m_closed.activeInHierarchy)) continue;
                     label = Create(chest, font);
                     Labels[chest] = label;
                 }

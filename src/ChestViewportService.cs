@@ -453,3 +453,34 @@ internal static class ChestViewportService
         }
     }
 }
+
+/// <summary>
+/// Keeps HearthkeeperPlugin.OpenContainer on the chest the inventory screen shows, and lets the
+/// chest viewport scroll a selected chest cell into view instead of the grid's own centring.
+/// </summary>
+[HarmonyPatch]
+internal static class ChestViewportPatches
+{
+    // The screen refreshes its chest panel each frame while it is open, and drops the chest when it
+    // goes out of reach; closing the screen ends it too.
+    [HarmonyPatch(typeof(InventoryGui), "UpdateContainer")]
+    [HarmonyPostfix]
+    private static void Shown(Container ___m_currentContainer)
+    {
+        HearthkeeperPlugin.OpenContainer = ___m_currentContainer;
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), "Hide")]
+    [HarmonyPostfix]
+    private static void Closed()
+    {
+        HearthkeeperPlugin.OpenContainer = null;
+    }
+
+    [HarmonyPatch(typeof(ScrollRectEnsureVisible), "CenterOnItem")]
+    [HarmonyPrefix]
+    private static bool CenterOnItem(ScrollRectEnsureVisible __instance, RectTransform item)
+    {
+        return !ChestViewportService.EnsureVisible(__instance, item);
+    }
+}

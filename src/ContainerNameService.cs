@@ -164,4 +164,50 @@ namespace Hearthkeeper
             public void SetText(string text) { ContainerNameService.SetCustomName(_container, text); }
         }
     }
+
+    /// <summary>
+    /// Shows a chest's custom name where the game shows its name, and opens the rename dialog on
+    /// Left Alt + Use.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class ContainerNamePatches
+    {
+        [HarmonyPatch(typeof(Container), nameof(Container.GetHoverName))]
+        [HarmonyPostfix]
+        private static void HoverName(Container __instance, ref string __result)
+        {
+            ContainerNameService.ApplyHoverName(__instance, ref __result);
+        }
+
+        [HarmonyPatch(typeof(Container), nameof(Container.GetHoverText))]
+        [HarmonyPostfix]
+        private static void HoverText(Container __instance, ref string __result)
+        {
+            ContainerNameService.ApplyHoverText(__instance, ref __result);
+        }
+
+        // The game writes the open chest's name into the panel title each frame; the custom name
+        // replaces it.
+        [HarmonyPatch(typeof(InventoryGui), "UpdateContainer")]
+        [HarmonyPostfix]
+        private static void OpenTitle(Container ___m_currentContainer)
+        {
+            if (___m_currentContainer != null) ContainerNameService.ApplyOpenContainerTitle(___m_currentContainer);
+        }
+
+        // Left Alt held while the local player uses one of Hearthkeeper's chests opens the rename
+        // dialog instead of the chest. Chests the player may not open keep the game's refusal.
+        [HarmonyPatch(typeof(Container), nameof(Container.Interact))]
+        [HarmonyPrefix]
+        private static bool Rename(Container __instance, Humanoid character, bool hold, ref bool __result)
+        {
+            Player player = Player.m_localPlayer;
+            if (!HearthkeeperPlugin.Enabled.Value || !Input.GetKey(KeyCode.LeftAlt) || hold || player == null || character != player
+                || !HearthkeeperPlugin.IsAllowedPrefab(ContainerRegistry.PrefabName(__instance))
+                || !__instance.CheckAccess(player.GetPlayerID())) return true;
+            ContainerNameService.RequestRename(__instance);
+            __result = true;
+            return false;
+        }
+    }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Hearthkeeper
@@ -188,6 +190,191 @@ namespace Hearthkeeper
         {
             // The proxy object is parented under the display grid and destroyed explicitly here.
             if (_proxyGrid != null) UnityEngine.Object.Destroy(_proxyGrid.gameObject);
+        }
+    }
+
+    /// <summary>
+    /// Starts the Equipment and Extra panels. While Equips+ is active the inventory screen shows
+    /// two 4-wide display grids beside the player panel: Equipment shows dedicated row 0 and Extra
+    /// shows row 1, each cell mapped through DedicatedSlotRules.Cell. The grids show copies of the
+    /// dedicated items, refreshed whenever the dedicated inventory changes; their clicks go through
+    /// EquipmentSlotInteraction and AuxiliarySlotInteraction to the dedicated inventory itself.
+    /// Both are disposed when the screen closes or Equips+ is switched off.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class DedicatedSlotPanels
+    {
+        internal const string EquipmentGridName = "Hearthkeeper_EquipmentLayoutGrid";
+        internal const string AuxiliaryGridName = "Hearthkeeper_AuxiliaryLayoutGrid";
+        private const int DisplayWidth = 4;
+        private const float PanelGap = 10f;
+
+        private static readonly FieldInfo ElementsField = AccessTools.Field(typeof(InventoryGrid), "m_elements");
+
+        private sealed class Panel
+        {
+            internal bool AuxiliaryRow;
+            internal InventoryGrid Grid;
+            internal Inventory Display;
+            internal IDisposable Interaction;
+        }
+
+        private static Panel _equipment;
+        private static Panel _auxiliary;
+        private static Inventory _dedicated;
+        // A build that failed is not retried every frame, only on the next Show.
+        private static bool _buildFailed;
+
+        [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Show))]
+        [HarmonyPostfix]
+        private static void AfterShow(InventoryGui __instance)
+        {
+            _buildFailed = false;
+            if (HearthkeeperPlugin.DedicatedSlotsActive && InventoryGui.IsVisible()) Build(__instance);
+        }
+
+        [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Hide))]
+        [HarmonyPostfix]
+        private static void AfterHide()
+        {
+            Teardown();
+        }
+
+        /// <summary>
+        /// Follows Equips+ being switched while the screen is open, and keeps the equipped marks
+        /// current, since equipping changes no inventory.
+        /// </summary>
+        [HarmonyPatch(typeof(InventoryGui), "Update")]
+        [HarmonyPostfix]
+        private static void AfterUpdate(InventoryGui __instance)
+        {
+            bool wanted = HearthkeeperPlugin.DedicatedSlotsActive && InventoryGui.IsVisible();
+            if (wanted && _equipment == null && !_buildFailed) Build(__instance);
+            else if (!wanted && _equipment != null) Teardown();
+            else if (_equipment != null && Player.m_localPlayer != null)
+            {
+                ShowEquipped(_equipment, Player.m_localPlayer);
+                ShowEquipped(_auxiliary, Player.m_localPlayer);
+            }
+        }
+
+        private static void Build(InventoryGui gui)
+        {
+            Teardown();
+            try
+            {
+                float space = gui.m_playerGrid.m_elementSpace;
+                // Both panels stand to the right of the player panel, Extra below Equipment.
+                float x = gui.m_player.sizeDelta.x + PanelGap;
+                _equipment = CreatePanel(gui, EquipmentGridName, false, new Vector2(x, 0f));
+                _auxiliary = CreatePanel(gui, AuxiliaryGridName, true,
+                    new Vector2(x, -(DisplayRows(false) * space + PanelGap)));
+                _dedicated = DedicatedSlots.Inventory;
+                _dedicated.m_onChanged += Refresh;
+                Refresh();
+            }
+            catch (Exception ex)
+            {
+                _buildFailed = true;
+                HearthkeeperPlugin.Log?.LogError("Could not build the Equips+ Equipment and Extra panels: " + ex);
+                Teardown();
+            }
+        }
+
+        private static Panel CreatePanel(InventoryGui gui, string name, bool auxiliaryRow, Vector2 position)
+        {
+            float space = gui.m_playerGrid.m_elementSpace;
+            var panel = new Panel { AuxiliaryRow = auxiliaryRow };
+            panel.Grid = StandaloneInventoryGrid.Create(gui, gui.m_player, name, position,
+                new Vector2(DisplayWidth * space, DisplayRows(auxiliaryRow) * space));
+            try
+            {
+                // The interaction replaces the grid's click handlers with the dedicated ones.
+                panel.Interaction = auxiliaryRow
+                    ? new AuxiliarySlotInteraction(gui, panel.Grid)
+                    : new EquipmentSlotInteraction(gui, panel.Grid);
+            }
+            catch
+            {
+                UnityEngine.Object.Destroy(panel.Grid.gameObject);
+                throw;
+            }
+            return panel;
+        }
+
+        /// <summary>Eight equipment cells take two rows; the Extra rows follow AuxiliarySlotCount.</summary>
+        private static int DisplayRows(bool auxiliaryRow)
+        {
+            int cells = auxiliaryRow ? DedicatedSlots.AuxiliarySlotCount : DedicatedSlots.EquipmentSlotCount;
+            return (cells + DisplayWidth - 1) / DisplayWidth;
+        }
+
+        private static void Refresh()
+        {
+            Player player = Player.m_localPlayer;
+            if (_equipment == null || _dedicated == null || player == null) return;
+            Fill(_equipment, player);
+            Fill(_auxiliary, player);
+        }
+
+        /// <summary>
+        /// Copies are shown because placing the dedicated item itself would move its cell. The
+        /// interactions read the dedicated cell, never the copy.
+        /// </summary>
+        private static void Fill(Panel panel, Player player)
+        {
+            int rows = DisplayRows(panel.AuxiliaryRow);
+            if (panel.Display == null || panel.Display.GetHeight() != rows)
+                panel.Display = new Inventory(panel.Grid.name, null, DisplayWidth, rows);
+            panel.Display.RemoveAll();
+            for (int y = 0; y < rows; y++)
+            {
+                for (int x = 0; x < DisplayWidth; x++)
+                {
+                    var display = new Vector2i(x, y);
+                    Vector2i cell = DedicatedSlotRules.Cell(panel.AuxiliaryRow, display);
+                    if (!DedicatedSlots.IsUsableCell(cell.x, cell.y)) continue;
+                    ItemDrop.ItemData item = _dedicated.GetItemAt(cell.x, cell.y);
+                    if (item != null) panel.Display.AddItem(item.Clone(), display);
+                }
+            }
+            panel.Grid.UpdateInventory(panel.Display, player, null);
+            ShowEquipped(panel, player);
+        }
+
+        /// <summary>The copies are never equipped, so each mark follows the dedicated item.</summary>
+        private static void ShowEquipped(Panel panel, Player player)
+        {
+            if (panel == null || _dedicated == null ||
+                ElementsField?.GetValue(panel.Grid) is not List<InventoryElement> elements) return;
+            foreach (InventoryElement element in elements)
+            {
+                if (element == null || element.m_equiped == null) continue;
+                Vector2i cell = DedicatedSlotRules.Cell(panel.AuxiliaryRow, element.m_pos);
+                ItemDrop.ItemData item = DedicatedSlots.IsUsableCell(cell.x, cell.y)
+                    ? _dedicated.GetItemAt(cell.x, cell.y) : null;
+                element.m_equiped.SetActive(item != null && player.IsItemEquiped(item));
+            }
+        }
+
+        private static void Teardown()
+        {
+            if (_dedicated != null) _dedicated.m_onChanged -= Refresh;
+            _dedicated = null;
+            Dispose(_equipment);
+            Dispose(_auxiliary);
+            _equipment = null;
+            _auxiliary = null;
+        }
+
+        private static void Dispose(Panel panel)
+        {
+            if (panel == null) return;
+            panel.Interaction?.Dispose();
+            if (panel.Grid == null) return;
+            // Hidden at once; Unity destroys it at the end of the frame.
+            panel.Grid.gameObject.SetActive(false);
+            UnityEngine.Object.Destroy(panel.Grid.gameObject);
         }
     }
 }

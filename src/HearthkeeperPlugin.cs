@@ -44,6 +44,11 @@ namespace Hearthkeeper
         internal static ConfigEntry<float> StackMultiplier;
         internal static ConfigEntry<int> MaximumStackSize;
         internal static ConfigEntry<string> StackOverrides;
+        internal static ConfigEntry<bool> ConsumableStackSizesEnabled;
+        internal static ConfigEntry<float> ConsumableStackMultiplier;
+        internal static ConfigEntry<int> ConsumableMaximumStackSize;
+        internal static ConfigEntry<string> ConsumableStackOverrides;
+        internal static ConfigEntry<bool> LegacyStackMode;
 
         internal static ConfigEntry<float> AutoRefuelRange;
 
@@ -183,6 +188,18 @@ namespace Hearthkeeper
                 new AcceptableValueRange<int>(1, 1000000));
             StackOverrides = Bind(stacks, "Overrides", "",
                 "Stack sizes for single items as Name=Count (prefab or item name), separated by commas, semicolons or new lines.");
+            ConsumableStackSizesEnabled = Bind(stacks, "Consumables Enabled", false,
+                "Changes the stack sizes of food, drinks and meads by the Consumable entries below. Off keeps their game sizes.");
+            ConsumableStackMultiplier = Bind(stacks, "Consumable Multiplier", 2f,
+                "Each consumable's own stack size is multiplied by this.",
+                new AcceptableValueRange<float>(0.1f, 100f));
+            ConsumableMaximumStackSize = Bind(stacks, "Consumable Maximum Stack Size", 9999,
+                "No consumable stack size goes above this, overrides included.",
+                new AcceptableValueRange<int>(1, 1000000));
+            ConsumableStackOverrides = Bind(stacks, "Consumable Overrides", "",
+                "Stack sizes for single consumables as Name=Count (prefab or item name), separated by commas, semicolons or new lines.");
+            LegacyStackMode = Bind(stacks, "Legacy Mode", false,
+                "Consumables follow the general entries above instead of the Consumable entries.");
 
             // Section 05 is Consolidation ("05 Consolidation", formerly "05 Sorting"); none of its
             // entries is read by the code built here, so none is bound.
@@ -268,6 +285,11 @@ namespace Hearthkeeper
             StackMultiplier.SettingChanged += (sender, args) => StackSizeService.Apply();
             MaximumStackSize.SettingChanged += (sender, args) => StackSizeService.Apply();
             StackOverrides.SettingChanged += (sender, args) => StackSizeService.Apply();
+            ConsumableStackSizesEnabled.SettingChanged += (sender, args) => StackSizeService.Apply();
+            ConsumableStackMultiplier.SettingChanged += (sender, args) => StackSizeService.Apply();
+            ConsumableMaximumStackSize.SettingChanged += (sender, args) => StackSizeService.Apply();
+            ConsumableStackOverrides.SettingChanged += (sender, args) => StackSizeService.Apply();
+            LegacyStackMode.SettingChanged += (sender, args) => StackSizeService.Apply();
 
             // Hotkey conflicts are checked again whenever a binding or the number of Aux slots
             // changes.
@@ -614,6 +636,28 @@ namespace Hearthkeeper
             {
                 if (GroundItems[i] == null) GroundItems.RemoveAt(i);
             }
+        }
+    }
+
+    /// <summary>
+    /// Keeps Ground Storage's list in step with the world: a drop joins it when it wakes and
+    /// leaves it when it is destroyed.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class GroundStoragePatches
+    {
+        [HarmonyPatch(typeof(ItemDrop), "Awake")]
+        [HarmonyPostfix]
+        private static void Loaded(ItemDrop __instance)
+        {
+            GroundStorageService.Register(__instance);
+        }
+
+        [HarmonyPatch(typeof(ItemDrop), "OnDestroy")]
+        [HarmonyPrefix]
+        private static void Unloaded(ItemDrop __instance)
+        {
+            GroundStorageService.Unregister(__instance);
         }
     }
 }

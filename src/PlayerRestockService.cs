@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Hearthkeeper;
 
@@ -309,5 +311,42 @@ internal static class PlayerRestockService
         internal int Available;
         internal readonly List<ItemDrop.ItemData> Matching =
             new List<ItemDrop.ItemData>();
+    }
+}
+
+/// <summary>
+/// Starts the manual Restock: a Restock button at the top right of the player panel, made the first
+/// time the inventory screen is shown.
+/// </summary>
+[HarmonyPatch]
+internal static class PlayerRestockButton
+{
+    internal const string Name = "Restock";
+
+    [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Show))]
+    [HarmonyPostfix]
+    private static void Shown(InventoryGui __instance)
+    {
+        if (__instance == null || __instance.m_player == null ||
+            __instance.m_player.Find("Hearthkeeper_" + Name) != null)
+        {
+            return;
+        }
+        try
+        {
+            Button button = PlayerActionVisuals.Create(__instance, __instance.m_player, Name,
+                ActionIcon.Restock, () => PlayerRestockService.Run(true));
+            RectTransform rect = (RectTransform)button.transform;
+            rect.anchorMin = rect.anchorMax = rect.pivot = Vector2.one;
+            rect.sizeDelta = new Vector2(CompactActionButtons.Size, CompactActionButtons.Size);
+            rect.anchoredPosition = new Vector2(
+                -CompactActionButtons.RightMargin, -CompactActionButtons.GridGap);
+            CompactActionButtons.Tooltip(button, "Restock",
+                "Fills the Restock-marked slots from nearby chests.");
+        }
+        catch (Exception ex)
+        {
+            HearthkeeperPlugin.Log.LogWarning("Restock button unavailable: " + ex.Message);
+        }
     }
 }

@@ -157,3 +157,32 @@ internal static class PlayerSlotInterface
     }
     private static readonly System.Reflection.FieldInfo Elements = AccessTools.Field(typeof(InventoryGrid), "m_elements");
 }
+
+/// <summary>
+/// Starts PlayerSlotInterface: each grid refresh redraws the marks, and Left Alt with a left click
+/// (Lock) or a right click (Restock) on a cell toggles its mark instead of the native click.
+/// </summary>
+[HarmonyPatch]
+internal static class PlayerSlotInterfacePatches
+{
+    [HarmonyPatch(typeof(InventoryGrid), nameof(InventoryGrid.UpdateInventory))]
+    [HarmonyPostfix]
+    private static void Refreshed(InventoryGrid __instance, Inventory inventory, Player player)
+    {
+        PlayerSlotInterface.UpdateGrid(__instance, inventory, player);
+    }
+
+    [HarmonyPatch(typeof(InventoryGrid), nameof(InventoryGrid.OnLeftClick))]
+    [HarmonyPrefix]
+    private static bool LeftClick(InventoryGrid __instance, UIInputHandler clickHandler)
+    {
+        return !PlayerSlotInterface.Click(__instance, clickHandler, false);
+    }
+
+    [HarmonyPatch(typeof(InventoryGrid), nameof(InventoryGrid.OnRightClick))]
+    [HarmonyPrefix]
+    private static bool RightClick(InventoryGrid __instance, UIInputHandler element)
+    {
+        return !PlayerSlotInterface.Click(__instance, element, true);
+    }
+}

@@ -13,8 +13,14 @@ namespace Hearthkeeper;
 internal static class StackSizeLoadSafety
 {
     /// <summary>
+    /// Harmony asks this first: when the game has no such AddItem overload the class is skipped,
+    /// because a null TargetMethod would make Harmony throw and stop every later patch.
+    /// </summary>
+    private static bool Prepare() => TargetMethod() != null;
+
+    /// <summary>
     /// Picks out the one AddItem overload with exactly these fourteen parameter types, so no other
-    /// AddItem overload on Inventory is patched.
+    /// AddItem overload on Inventory is patched. Null when there is none; Prepare then skips the patch.
     /// </summary>
     private static MethodBase TargetMethod() => AccessTools.GetDeclaredMethods(typeof(Inventory)).FirstOrDefault(method =>
         method.Name == "AddItem" &&

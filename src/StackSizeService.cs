@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Hearthkeeper;
@@ -20,6 +21,7 @@ internal static class StackSizeService
             return;
 
         Dictionary<string, int> overrides = ParseOverrides(HearthkeeperPlugin.StackOverrides.Value);
+        Dictionary<string, int> consumableOverrides = ParseOverrides(HearthkeeperPlugin.ConsumableStackOverrides.Value);
         for (int i = 0; i < objectDb.m_items.Count; i++)
         {
             GameObject prefab = objectDb.m_items[i];
@@ -46,6 +48,21 @@ internal static class StackSizeService
                 // Equipment is forced to 1 even if its native limit was higher. Other items that
                 // can't be customized keep their original limit.
                 shared.m_maxStackSize = IsEquipmentType(shared) ? 1 : original;
+                continue;
+            }
+
+            // Consumables that pass the rules above follow their own entries. Ammunition is
+            // excluded from the consumable rules so it follows the general stack settings. Legacy
+            // mode sends every item through the general rules.
+            if (shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable &&
+                !IsAmmunition(shared) && !HearthkeeperPlugin.LegacyStackMode.Value)
+            {
+                shared.m_maxStackSize = HearthkeeperPlugin.ConsumableStackSizesEnabled.Value
+                    ? CalculateMaximum(prefab, shared, original,
+                        HearthkeeperPlugin.ConsumableStackMultiplier.Value,
+                        HearthkeeperPlugin.ConsumableMaximumStackSize.Value,
+                        consumableOverrides)
+                    : original;
                 continue;
             }
 
@@ -116,6 +133,18 @@ internal static class StackSizeService
         return shared.m_secondaryAttack != null && shared.m_secondaryAttack.m_attackProjectile != null;
     }
 
+    private static bool IsAmmunition(ItemDrop.ItemData.SharedData shared)
+    {
+        if (shared == null)
+            return false;
+        if (shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo ||
+            shared.m_itemType == ItemDrop.ItemData.ItemType.AmmoNonEquipable)
+            return true;
+        // Items with an ammo type set are counted as ammunition even when their item type is not
+        // Ammo.
+        return !string.IsNullOrEmpty(shared.m_ammoType);
+    }
+
     private static bool IsEquipmentType(ItemDrop.ItemData.SharedData shared)
     {
         if (shared == null)
@@ -170,4 +199,15 @@ internal static class StackSizeService
         }
         return values;
     }
+}
+
+/// <summary>
+/// The object database is ready once its item registers are rebuilt; the stack sizes are applied
+/// then, so every item prefab starts with the configured limit.
+/// </summary>
+[HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.UpdateRegisters))]
+internal static class StackSizeServiceStarter
+{
+    [HarmonyPostfix]
+    private static void Postfix() => StackSizeService.Apply();
 }

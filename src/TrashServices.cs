@@ -1,4 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Text;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.UI;
 
 namespace Hearthkeeper;
 
@@ -47,4 +53,145 @@ internal static class TrashServices
     internal static void SetInventory(Inventory inventory) => _trashInventory = inventory;
     internal static bool IsTrashInventory(Inventory inventory) => inventory != null && inventory == _trashInventory;
     internal static void Clear() => _trashInventory = null;
+}
+
+/// <summary>
+/// Starts Recycle and Trash on the inventory screen: a 1×1 Recycle slot with its Recycle button
+/// (the tooltip previews the refund) and a 2×2 Trash bin with its Trash button, in a column just
+/// outside the player panel's top-right corner. When the screen closes, whatever is left in either
+/// goes back to the player.
+/// </summary>
+[HarmonyPatch]
+internal static class RecycleTrashPanel
+{
+    internal const string Name = "Hearthkeeper_RecycleTrash";
+
+    private static readonly FieldInfo DragItemField = AccessTools.Field(typeof(InventoryGui), "m_dragItem");
+    private static GameObject _panel;
+    private static InventoryGrid _recycleGrid;
+    private static InventoryGrid _trashGrid;
+    private static Button _recycleButton;
+
+    [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Show))]
+    [HarmonyPostfix]
+    private static void Shown(InventoryGui __instance)
+    {
+        Build(__instance);
+        Refresh(__instance);
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), "Update")]
+    [HarmonyPostfix]
+    private static void Updated(InventoryGui __instance)
+    {
+        if (InventoryGui.IsVisible()) Refresh(__instance);
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Hide))]
+    [HarmonyPrefix]
+    private static void Hiding(out bool __state)
+    {
+        __state = InventoryGui.IsVisible();
+    }
+
+    [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Hide))]
+    [HarmonyPostfix]
+    private static void Hidden(bool __state)
+    {
+        // Only a screen that was open returns the items; the native Hide has ended any drag, so
+        // each item lies in its slot.
+        if (!__state) return;
+        if (!RecyclingServices.ReturnAllToPlayer())
+            HearthkeeperPlugin.Log?.LogWarning("An item in the Recycle slot could not be returned to the player.");
+        if (!TrashServices.ReturnAllToPlayer())
+            HearthkeeperPlugin.Log?.LogWarning("Some items in the Trash could not be returned to the player.");
+    }
+
+    /// <summary>
+    /// Built once per inventory screen. A screen without the native templates gets no panel and a
+    /// warning; the rest of the screen keeps working.
+    /// </summary>
+    private static void Build(InventoryGui gui)
+    {
+        if (gui == null || gui.m_player == null || gui.m_player.Find(Name) != null) return;
+        RecyclingServices.CreateInventory();
+        TrashServices.CreateInventory();
+        GameObject panel = new GameObject(Name, typeof(RectTransform));
+        try
+        {
+            float space = gui.m_playerGrid.m_elementSpace;
+            float size = CompactActionButtons.Size, gap = CompactActionButtons.Gap;
+            panel.transform.SetParent(gui.m_player, false);
+            RectTransform rect = (RectTransform)panel.transform;
+            // Anchored at the panel's top-right corner and growing outward, so nothing inside the
+            // player panel is covered.
+            rect.anchorMin = rect.anchorMax = Vector2.one;
+            rect.pivot = new Vector2(0f, 1f);
+            rect.anchoredPosition = new Vector2(CompactActionButtons.GridGap, 0f);
+            rect.sizeDelta = new Vector2(2 * space + gap + size, 3 * space + CompactActionButtons.GridGap);
+
+            InventoryGrid recycle = StandaloneInventoryGrid.Create(gui, rect, "Hearthkeeper_RecycleGrid",
+                Vector2.zero, new Vector2(space, space));
+            Button recycleButton = PlayerActionVisuals.Create(gui, rect, "Recycle", ActionIcon.Recycle, Recycle);
+            Place(recycleButton, new Vector2(space + gap, 0f));
+
+            float trashTop = -(space + CompactActionButtons.GridGap);
+            InventoryGrid trash = StandaloneInventoryGrid.Create(gui, rect, "Hearthkeeper_TrashGrid",
+                new Vector2(0f, trashTop), new Vector2(2 * space, 2 * space));
+            Button trashButton = PlayerActionVisuals.Create(gui, rect, "Trash", ActionIcon.Trash, () => TrashServices.DestroyAll());
+            Place(trashButton, new Vector2(2 * space + gap, trashTop));
+            CompactActionButtons.Tooltip(trashButton, "Trash", "Destroys everything in the Trash.");
+
+            _panel = panel;
+            _recycleGrid = recycle;
+            _trashGrid = trash;
+            _recycleButton = recycleButton;
+        }
+        catch (Exception ex)
+        {
+            UnityEngine.Object.Destroy(panel);
+            HearthkeeperPlugin.Log?.LogWarning("Recycle and Trash unavailable: " + ex.Message);
+        }
+    }
+
+    private static void Place(Button button, Vector2 position)
+    {
+        RectTransform rect = (RectTransform)button.transform;
+        rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
+        rect.sizeDelta = new Vector2(CompactActionButtons.Size, CompactActionButtons.Size);
+        rect.anchoredPosition = position;
+    }
+
+    /// <summary>
+    /// Shows both inventories and the Recycle preview, while the panel belongs to this screen.
+    /// </summary>
+    private static void Refresh(InventoryGui gui)
+    {
+        if (_panel == null || gui == null || _panel.transform.parent != gui.m_player) return;
+        ItemDrop.ItemData dragItem = DragItemField?.GetValue(gui) as ItemDrop.ItemData;
+        _recycleGrid.UpdateInventory(RecyclingServices.RecycleInventory, null, dragItem);
+        _trashGrid.UpdateInventory(TrashServices.TrashInventory, null, dragItem);
+        CompactActionButtons.Tooltip(_recycleButton, "Recycle", Describe(RecyclingServices.BuildPreview()));
+    }
+
+    /// <summary>
+    /// The preview's status, then one line per material, e.g. "Ready to recycle.\n8 Bronze\n2 Wood".
+    /// </summary>
+    private static string Describe(RecyclePreview preview)
+    {
+        StringBuilder text = new StringBuilder(preview.Status);
+        foreach (RecycleMaterial material in preview.Materials)
+        {
+            string name = material.Item.m_itemData.m_shared.m_name;
+            if (Localization.instance != null) name = Localization.instance.Localize(name);
+            text.Append('\n').Append(material.Amount).Append(' ').Append(name);
+        }
+        return text.ToString();
+    }
+
+    private static void Recycle()
+    {
+        RecyclingServices.RecycleCurrent(out string status);
+        Player.m_localPlayer?.Message(MessageHud.MessageType.Center, status);
+    }
 }

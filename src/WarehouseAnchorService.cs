@@ -385,3 +385,21 @@ internal static class WarehouseAnchorService
             : name;
     }
 }
+
+// Workbenches join the anchor list when they load and leave it when they go; one the local player
+// has just built is stamped as established now.
+[HarmonyPatch]
+internal static class WarehouseAnchorPatches
+{
+    [HarmonyPatch(typeof(Piece), "Awake")]
+    [HarmonyPostfix]
+    private static void Loaded(Piece __instance) => WarehouseAnchorService.RegisterWorkbench(__instance);
+
+    [HarmonyPatch(typeof(Piece), "OnDestroy")]
+    [HarmonyPrefix]
+    private static void Unloaded(Piece __instance) => WarehouseAnchorService.UnregisterWorkbench(__instance);
+
+    [HarmonyPatch(typeof(Player), "PlacePiece")]
+    [HarmonyPostfix]
+    private static void Placed(Piece piece) => WarehouseAnchorService.OnWorkbenchPlaced(piece);
+}

@@ -170,6 +170,7 @@ namespace StandIn
             gui.m_containerName = Label("container_name", gui.m_container, "", 400f, 30f, 10f, -10f);
             gui.m_containerGrid = ScrolledGrid("ContainerGrid", gui.m_container, element, 10f, -50f, 8, 4);
             gui.m_stackAllButton = MakeButton("StackAll", gui.m_container, "Place stacks", 10f, -60f - 4 * ElementSpace, out _);
+            ((Image)gui.m_stackAllButton.targetGraphic).sprite = new Sprite { name = "button_bkg" };
 
             RectTransform crafting = Node("Crafting", root, 500f, 600f, 700f, -40f);
             gui.m_craftButton = MakeButton("CraftButton", crafting, "Craft", 20f, -540f, out _);

@@ -166,6 +166,9 @@ public class Localization
         { "msg_added", "Added" },
         { "msg_noroom", "No room" },
         { "msg_outof", "Out of" },
+        { "item_wood", "Wood" },
+        { "item_stone", "Stone" },
+        { "item_bronze", "Bronze" },
     };
 
     public string Localize(string text)
@@ -259,7 +262,7 @@ public class Container : MonoBehaviour
 
     public string GetHoverText()
     {
-        string text = GetHoverName();
+        string text = m_name;
         if (m_inventory != null && m_inventory.NrOfItems() == 0) text += " ( $piece_container_empty )";
         text += "\n[E] $piece_container_open";
         return Localization.instance != null ? Localization.instance.Localize(text) : text;
@@ -385,6 +388,12 @@ namespace StandIn
             player.m_name = "Human";
             player.m_tombstone = scene.GetPrefab("Player_tombstone");
             Player.m_localPlayer = player;
+
+            // The game's camera (Camera.main), behind and above the player.
+            GameObject cameraObject = new GameObject("Main Camera");
+            cameraObject.tag = "MainCamera";
+            cameraObject.transform.position = new Vector3(0f, 2f, -4f);
+            cameraObject.AddComponent<Camera>();
 
             Gui.Boot();
         }
