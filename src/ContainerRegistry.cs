@@ -28,6 +28,8 @@ namespace Hearthkeeper
             if (!HearthkeeperPlugin.IsAllowedPrefab(PrefabName(container))) return;
             Chests.Add(container);
             if (!Settings.ContainsKey(container)) Settings[container] = new ContainerSettings();
+            // Legacy workbench values count the chests around them, so they wait for chests too.
+            WarehouseAnchorService.NoteWorldObjectRegistration();
             Squirrel.LogChestResidency(container, "Register");
             Squirrel.LogContainerCompatibility(container, UsabilityReason(container, true));
         }
@@ -37,7 +39,9 @@ namespace Hearthkeeper
             // Looked up by reference, so a chest Unity already reports as destroyed is still found.
             bool removed = Chests.Remove(container);
             Settings.Remove(container);
-            if (removed) Squirrel.LogChestResidency(container, "Unregister");
+            if (!removed) return;
+            WarehouseAnchorService.NoteWorldObjectRegistration();
+            Squirrel.LogChestResidency(container, "Unregister");
         }
 
         /// <summary>

@@ -2000,16 +2000,14 @@ private static List<UpgradeItemSnapshot> _craftBefore = new List<UpgradeItemSnap
             catch { return "<unavailable>"; }
         }
         /// <summary>
-        /// Tries GetUID and then GetSessionID, each as a parameterless instance method on
-        /// ZNet.instance. "&lt;unknown&gt;" means neither was found or either returned null.
+        /// ZNet.GetUID is static, so it is called directly, as the localUid= of the other lines
+        /// is; an instance lookup never found it. "&lt;unknown&gt;" means there is no ZNet.
         /// </summary>
         private static string DescribeLocalPeer()
         {
             try
             {
-                object peer = InvokeNoArg(ZNet.instance, "GetUID");
-                if (peer == null) peer = InvokeNoArg(ZNet.instance, "GetSessionID");
-                return peer != null ? peer.ToString() : "<unknown>";
+                return ZNet.instance != null ? ZNet.GetUID().ToString() : "<unknown>";
             }
             catch { return "<unavailable>"; }
         }
@@ -2308,13 +2306,13 @@ private static List<UpgradeItemSnapshot> _craftBefore = new List<UpgradeItemSnap
             Container chest = FindHoveredContainer(player);
             if (chest == null)
             {
-                player.Message(MessageHud.MessageType.Center, "🐿 Look directly at a chest and press F11.", 0, null);
+                player.Message(MessageHud.MessageType.Center, "🐿 Look directly at a chest and press U.", 0, null);
                 return;
             }
             string label = ContainerNameService.GetCustomName(chest);
             if (string.IsNullOrEmpty(label))
             {
-                player.Message(MessageHud.MessageType.Center, "🐿 Name this test chest first, then press F11.", 0, null);
+                player.Message(MessageHud.MessageType.Center, "🐿 Name this test chest first, then press U.", 0, null);
                 return;
             }
             _colourAuditionChest = chest;

@@ -58,8 +58,8 @@ internal static class TrashServices
 /// <summary>
 /// Starts Recycle and Trash on the inventory screen: a 1×1 Recycle slot with its Recycle button
 /// (the tooltip previews the refund) and a 2×2 Trash bin with its Trash button, in a column just
-/// outside the player panel's top-right corner. When the screen closes, whatever is left in either
-/// goes back to the player.
+/// right of the player panel (and of the Equipment and Extra panels while they stand there). When
+/// the screen closes, whatever is left in either goes back to the player.
 /// </summary>
 [HarmonyPatch]
 internal static class RecycleTrashPanel
@@ -123,11 +123,7 @@ internal static class RecycleTrashPanel
             float size = CompactActionButtons.Size, gap = CompactActionButtons.Gap;
             panel.transform.SetParent(gui.m_player, false);
             RectTransform rect = (RectTransform)panel.transform;
-            // Anchored at the panel's top-right corner and growing outward, so nothing inside the
-            // player panel is covered.
-            rect.anchorMin = rect.anchorMax = Vector2.one;
-            rect.pivot = new Vector2(0f, 1f);
-            rect.anchoredPosition = new Vector2(CompactActionButtons.GridGap, 0f);
+            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
             rect.sizeDelta = new Vector2(2 * space + gap + size, 3 * space + CompactActionButtons.GridGap);
 
             InventoryGrid recycle = StandaloneInventoryGrid.Create(gui, rect, "Hearthkeeper_RecycleGrid",
@@ -168,10 +164,27 @@ internal static class RecycleTrashPanel
     private static void Refresh(InventoryGui gui)
     {
         if (_panel == null || gui == null || _panel.transform.parent != gui.m_player) return;
+        Position(gui, (RectTransform)_panel.transform);
         ItemDrop.ItemData dragItem = DragItemField?.GetValue(gui) as ItemDrop.ItemData;
         _recycleGrid.UpdateInventory(RecyclingServices.RecycleInventory, null, dragItem);
         _trashGrid.UpdateInventory(TrashServices.TrashInventory, null, dragItem);
         CompactActionButtons.Tooltip(_recycleButton, "Recycle", Describe(RecyclingServices.BuildPreview()));
+    }
+
+    /// <summary>
+    /// Outside the player panel, so nothing in it is covered: just right of it, or right of the
+    /// Equipment and Extra panels (top-left anchored like this one) while they are shown there.
+    /// </summary>
+    private static void Position(InventoryGui gui, RectTransform panel)
+    {
+        float x = gui.m_player.sizeDelta.x;
+        foreach (string name in new[] { "Hearthkeeper_EquipmentLayoutGrid", "Hearthkeeper_AuxiliaryLayoutGrid" })
+        {
+            RectTransform beside = gui.m_player.Find(name) as RectTransform;
+            if (beside != null && beside.gameObject.activeSelf)
+                x = Mathf.Max(x, beside.anchoredPosition.x + beside.sizeDelta.x);
+        }
+        panel.anchoredPosition = new Vector2(x + CompactActionButtons.GridGap, 0f);
     }
 
     /// <summary>

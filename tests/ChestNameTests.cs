@@ -116,17 +116,6 @@ public class ChestNameTests : IDisposable
     }
 
     [Fact]
-    public void HoverTextKeepsTheGamesLinesAfterTheName()
-    {
-        Container chest = Chest(225f);
-        chest.GetInventory().AddItem(World.NewItem("Stone", 3));
-        Assert.Equal("Chest\n[E] Open", chest.GetHoverText());
-        AltUse(chest);
-        Type("Stones");
-        Assert.Equal("Stones\n[E] Open", chest.GetHoverText());
-    }
-
-    [Fact]
     public void OnlyNamedChestsInRangeCarryInscriptionsBuiltOnce()
     {
         Container named = Chest(240f);

@@ -109,6 +109,10 @@ public class DedicatedSlotTests : IDisposable
         Assert.Contains(helmet, Me.GetInventory().GetAllItems());
         Assert.False(Me.IsItemEquiped(helmet));
         Assert.Null(equipment.GetInventory().GetItemAt(0, 0));
+
+        Gui.CloseInventory();
+        Assert.Null(Panel(DedicatedSlotPanels.EquipmentGridName));
+        Assert.Null(Panel(DedicatedSlotPanels.AuxiliaryGridName));
     }
 
     [Fact]

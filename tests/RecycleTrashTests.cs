@@ -121,7 +121,8 @@ public class RecycleTrashTests : IDisposable
         }
         int bagItems = Bag.NrOfItems();
 
-        Assert.Equal(expected, RecycleTooltip());
+        // The tooltip's first line is the status; a full bag still lists what the refund would be.
+        Assert.Equal(expected, RecycleTooltip().Split('\n')[0]);
         RecycleButton.onClick.Invoke();
 
         Assert.Same(item, RecyclingServices.RecycleInventory.GetItemAt(0, 0));
