@@ -68,22 +68,24 @@ namespace Hearthkeeper
             bool keepUnequipped = ZoneSystem.instance.GetGlobalKey(GlobalKeys.KeepUnequipped);
             bool keepHotbar = ZoneSystem.instance.GetGlobalKey(GlobalKeys.KeepHotbar);
 
-            // The order mirrors the world keys: unequip, drop unequipped items, then unequip
-            // again, so hotbar-kept items lose only their equipped state.
+            // The order mirrors the world keys: unequip, then keep or bury the unequipped items, so
+            // hotbar-kept items lose only their equipped state.
             try
             {
-                // With neither key set everything is unequipped, so nothing stays out of the grave
-                // as equipped.
-                if (!keepEquipped && !keepHotbar)
+                // Without KeepEquipment nothing stays equipped: with no key set the items go to the
+                // grave, and KeepHotbar keeps items but not their equipped state.
+                if (!keepEquipped)
                     UnequipDedicatedItems(__instance, inventory);
 
-                // Either key means unequipped items are kept rather than sent to the grave.
+                // Either key means unequipped items are kept rather than sent to the grave. They
+                // stay in their cells: the grave takes only unequipped items, so none needs one.
+                // (Inventory.RemoveUnequipped would delete them.)
                 if (keepUnequipped || keepHotbar)
-                    inventory.RemoveUnequipped();
-
-                // KeepHotbar without KeepEquipment keeps items but not their equipped state.
-                if (keepHotbar && !keepEquipped)
-                    UnequipDedicatedItems(__instance, inventory);
+                {
+                    HearthkeeperPlugin.Log?.LogInfo(
+                        "Dedicated death handling: world rules keep unequipped items.");
+                    return;
+                }
 
                 // Counted before spawning so an empty grave is never created.
                 int graveItems = CountGraveItems(inventory);

@@ -386,8 +386,9 @@ public class Player : Humanoid
     }
 
     /// <summary>At death: what the player carries goes into a tombstone at the player's position, following the
-    /// world keys (KeepInventory keeps everything; KeepEquipment keeps equipped items on the player;
-    /// KeepUnequipped or KeepHotbar remove the unequipped items instead of burying them).</summary>
+    /// world keys (KeepInventory keeps everything; without KeepEquipment everything is unequipped first, with it the
+    /// equipped items stay on the player; KeepUnequipped or KeepHotbar keep the unequipped items on the player
+    /// instead of burying them).</summary>
     public void CreateTombStone()
     {
         ZoneSystem zones = ZoneSystem.instance;
@@ -396,9 +397,8 @@ public class Player : Humanoid
         bool keepUnequipped = zones != null && zones.GetGlobalKey(GlobalKeys.KeepUnequipped);
         bool keepHotbar = zones != null && zones.GetGlobalKey(GlobalKeys.KeepHotbar);
 
-        if (!keepEquipped && !keepHotbar) UnequipAllItems();
-        if (keepUnequipped || keepHotbar) m_inventory.RemoveUnequipped();
-        if (keepHotbar && !keepEquipped) UnequipAllItems();
+        if (!keepEquipped) UnequipAllItems();
+        if (keepUnequipped || keepHotbar) return;
 
         bool anyForGrave = false;
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())

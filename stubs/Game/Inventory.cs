@@ -394,12 +394,6 @@ public class Inventory
         Changed();
     }
 
-    public void RemoveUnequipped()
-    {
-        m_inventory.RemoveAll(item => !item.m_equipped);
-        Changed();
-    }
-
     // ---- Moving -----------------------------------------------------------------------------
 
     /// <summary>
