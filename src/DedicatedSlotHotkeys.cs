@@ -237,12 +237,13 @@ namespace Hearthkeeper
                 return false;
 
             // Suppress native hotbar handling while an active dedicated
-            // binding on the same key is held.
+            // binding on the same key is held. A binding disabled as a duplicate is not active.
             for (int number = 1; number <= ActiveHotkeyNumberCount; number++)
             {
                 // Matches on main key alone, so a held modifier binding on 1 to 8 still blocks
                 // that hotbar slot.
-                if (TryGetHotkeyForNumber(number, out var shortcut) &&
+                if (!_hotkeyConflicts[number] &&
+                    TryGetHotkeyForNumber(number, out var shortcut) &&
                     shortcut.MainKey == key && shortcut.IsDown())
                 {
                     return true;

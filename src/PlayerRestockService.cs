@@ -332,21 +332,14 @@ internal static class PlayerRestockButton
         {
             return;
         }
-        try
-        {
-            Button button = PlayerActionVisuals.Create(__instance, __instance.m_player, Name,
-                ActionIcon.Restock, () => PlayerRestockService.Run(true));
-            RectTransform rect = (RectTransform)button.transform;
-            rect.anchorMin = rect.anchorMax = rect.pivot = Vector2.one;
-            rect.sizeDelta = new Vector2(CompactActionButtons.Size, CompactActionButtons.Size);
-            rect.anchoredPosition = new Vector2(
-                -CompactActionButtons.RightMargin, -CompactActionButtons.GridGap);
-            CompactActionButtons.Tooltip(button, "Restock",
-                "Fills the Restock-marked slots from nearby chests.");
-        }
-        catch (Exception ex)
-        {
-            HearthkeeperPlugin.Log.LogWarning("Restock button unavailable: " + ex.Message);
-        }
+        Button button = PlayerActionVisuals.Create(__instance, __instance.m_player, Name,
+            ActionIcon.Restock, () => PlayerRestockService.Run(true));
+        RectTransform rect = (RectTransform)button.transform;
+        rect.anchorMin = rect.anchorMax = rect.pivot = Vector2.one;
+        rect.sizeDelta = new Vector2(CompactActionButtons.Size, CompactActionButtons.Size);
+        rect.anchoredPosition = new Vector2(
+            -CompactActionButtons.RightMargin, -CompactActionButtons.GridGap);
+        CompactActionButtons.Tooltip(button, "Restock",
+            "Fills the Restock-marked slots from nearby chests.");
     }
 }

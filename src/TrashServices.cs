@@ -108,8 +108,7 @@ internal static class RecycleTrashPanel
     }
 
     /// <summary>
-    /// Built once per inventory screen. A screen without the native templates gets no panel and a
-    /// warning; the rest of the screen keeps working.
+    /// Built once per inventory screen.
     /// </summary>
     private static void Build(InventoryGui gui)
     {
@@ -117,37 +116,29 @@ internal static class RecycleTrashPanel
         RecyclingServices.CreateInventory();
         TrashServices.CreateInventory();
         GameObject panel = new GameObject(Name, typeof(RectTransform));
-        try
-        {
-            float space = gui.m_playerGrid.m_elementSpace;
-            float size = CompactActionButtons.Size, gap = CompactActionButtons.Gap;
-            panel.transform.SetParent(gui.m_player, false);
-            RectTransform rect = (RectTransform)panel.transform;
-            rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
-            rect.sizeDelta = new Vector2(2 * space + gap + size, 3 * space + CompactActionButtons.GridGap);
+        float space = gui.m_playerGrid.m_elementSpace;
+        float size = CompactActionButtons.Size, gap = CompactActionButtons.Gap;
+        panel.transform.SetParent(gui.m_player, false);
+        RectTransform rect = (RectTransform)panel.transform;
+        rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
+        rect.sizeDelta = new Vector2(2 * space + gap + size, 3 * space + CompactActionButtons.GridGap);
 
-            InventoryGrid recycle = StandaloneInventoryGrid.Create(gui, rect, "Hearthkeeper_RecycleGrid",
-                Vector2.zero, new Vector2(space, space));
-            Button recycleButton = PlayerActionVisuals.Create(gui, rect, "Recycle", ActionIcon.Recycle, Recycle);
-            Place(recycleButton, new Vector2(space + gap, 0f));
+        InventoryGrid recycle = StandaloneInventoryGrid.Create(gui, rect, "Hearthkeeper_RecycleGrid",
+            Vector2.zero, new Vector2(space, space));
+        Button recycleButton = PlayerActionVisuals.Create(gui, rect, "Recycle", ActionIcon.Recycle, Recycle);
+        Place(recycleButton, new Vector2(space + gap, 0f));
 
-            float trashTop = -(space + CompactActionButtons.GridGap);
-            InventoryGrid trash = StandaloneInventoryGrid.Create(gui, rect, "Hearthkeeper_TrashGrid",
-                new Vector2(0f, trashTop), new Vector2(2 * space, 2 * space));
-            Button trashButton = PlayerActionVisuals.Create(gui, rect, "Trash", ActionIcon.Trash, () => TrashServices.DestroyAll());
-            Place(trashButton, new Vector2(2 * space + gap, trashTop));
-            CompactActionButtons.Tooltip(trashButton, "Trash", "Destroys everything in the Trash.");
+        float trashTop = -(space + CompactActionButtons.GridGap);
+        InventoryGrid trash = StandaloneInventoryGrid.Create(gui, rect, "Hearthkeeper_TrashGrid",
+            new Vector2(0f, trashTop), new Vector2(2 * space, 2 * space));
+        Button trashButton = PlayerActionVisuals.Create(gui, rect, "Trash", ActionIcon.Trash, () => TrashServices.DestroyAll());
+        Place(trashButton, new Vector2(2 * space + gap, trashTop));
+        CompactActionButtons.Tooltip(trashButton, "Trash", "Destroys everything in the Trash.");
 
-            _panel = panel;
-            _recycleGrid = recycle;
-            _trashGrid = trash;
-            _recycleButton = recycleButton;
-        }
-        catch (Exception ex)
-        {
-            UnityEngine.Object.Destroy(panel);
-            HearthkeeperPlugin.Log?.LogWarning("Recycle and Trash unavailable: " + ex.Message);
-        }
+        _panel = panel;
+        _recycleGrid = recycle;
+        _trashGrid = trash;
+        _recycleButton = recycleButton;
     }
 
     private static void Place(Button button, Vector2 position)

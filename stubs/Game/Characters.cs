@@ -369,6 +369,14 @@ public class Player : Humanoid
         if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, text, amount, icon);
     }
 
+    /// <summary>The number keys 1-8 use the local player's hotbar slot of that number.</summary>
+    private void Update()
+    {
+        if (this != m_localPlayer || IsDead()) return;
+        for (int index = 1; index <= HotkeyBar.SlotCount; index++)
+            if (Input.GetKeyDown(KeyCode.Alpha1 + (index - 1))) UseHotbarItem(index);
+    }
+
     /// <summary>Uses the item in hotbar slot <paramref name="index"/> (1-8: row 0 of the inventory).</summary>
     public void UseHotbarItem(int index)
     {
