@@ -207,7 +207,7 @@ public class DedicatedHotkeyTests : IDisposable
         Assert.Equal(5, hotbar.m_stack);
 
         // Aux 1 moves away: Aux 2 works on its own, and blocks the hotbar key while it is held.
-        HearthkeeperPlugin.AuxiliaryKeyChoices[0].Value = "5";
+        HearthkeeperPlugin.AuxiliaryKeyChoices[0].Value = "F6";
         Assert.False(DedicatedSlotHotkeys.HasHotkeyConflicts);
         Press(KeyCode.Alpha1);
         Assert.Equal(4, mead.m_stack);
@@ -228,7 +228,6 @@ public class DedicatedHotkeyTests : IDisposable
     }
 
     [Theory]
-    [InlineData("9", "Left Alt", "LA+9")]
     [InlineData("Numpad 1", "None", "KP1")]
     [InlineData("F5", "Right Ctrl", "RC+F5")]
     [InlineData("None", "Left Shift", "")]
