@@ -222,14 +222,11 @@ namespace Hearthkeeper
         private static Panel _equipment;
         private static Panel _auxiliary;
         private static Inventory _dedicated;
-        // A build that failed is not retried every frame, only on the next Show.
-        private static bool _buildFailed;
 
         [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.Show))]
         [HarmonyPostfix]
         private static void AfterShow(InventoryGui __instance)
         {
-            _buildFailed = false;
             if (HearthkeeperPlugin.DedicatedSlotsActive && InventoryGui.IsVisible()) Build(__instance);
         }
 
@@ -249,7 +246,7 @@ namespace Hearthkeeper
         private static void AfterUpdate(InventoryGui __instance)
         {
             bool wanted = HearthkeeperPlugin.DedicatedSlotsActive && InventoryGui.IsVisible();
-            if (wanted && _equipment == null && !_buildFailed) Build(__instance);
+            if (wanted && _equipment == null) Build(__instance);
             else if (!wanted && _equipment != null) Teardown();
             else if (_equipment != null && Player.m_localPlayer != null)
             {
@@ -261,24 +258,15 @@ namespace Hearthkeeper
         private static void Build(InventoryGui gui)
         {
             Teardown();
-            try
-            {
-                float space = gui.m_playerGrid.m_elementSpace;
-                // Both panels stand to the right of the player panel, Extra below Equipment.
-                float x = gui.m_player.sizeDelta.x + PanelGap;
-                _equipment = CreatePanel(gui, EquipmentGridName, false, new Vector2(x, 0f));
-                _auxiliary = CreatePanel(gui, AuxiliaryGridName, true,
-                    new Vector2(x, -(DisplayRows(false) * space + PanelGap)));
-                _dedicated = DedicatedSlots.Inventory;
-                _dedicated.m_onChanged += Refresh;
-                Refresh();
-            }
-            catch (Exception ex)
-            {
-                _buildFailed = true;
-                HearthkeeperPlugin.Log?.LogError("Could not build the Equips+ Equipment and Extra panels: " + ex);
-                Teardown();
-            }
+            float space = gui.m_playerGrid.m_elementSpace;
+            // Both panels stand to the right of the player panel, Extra below Equipment.
+            float x = gui.m_player.sizeDelta.x + PanelGap;
+            _equipment = CreatePanel(gui, EquipmentGridName, false, new Vector2(x, 0f));
+            _auxiliary = CreatePanel(gui, AuxiliaryGridName, true,
+                new Vector2(x, -(DisplayRows(false) * space + PanelGap)));
+            _dedicated = DedicatedSlots.Inventory;
+            _dedicated.m_onChanged += Refresh;
+            Refresh();
         }
 
         private static Panel CreatePanel(InventoryGui gui, string name, bool auxiliaryRow, Vector2 position)
@@ -287,18 +275,10 @@ namespace Hearthkeeper
             var panel = new Panel { AuxiliaryRow = auxiliaryRow };
             panel.Grid = StandaloneInventoryGrid.Create(gui, gui.m_player, name, position,
                 new Vector2(DisplayWidth * space, DisplayRows(auxiliaryRow) * space));
-            try
-            {
-                // The interaction replaces the grid's click handlers with the dedicated ones.
-                panel.Interaction = auxiliaryRow
-                    ? new AuxiliarySlotInteraction(gui, panel.Grid)
-                    : new EquipmentSlotInteraction(gui, panel.Grid);
-            }
-            catch
-            {
-                UnityEngine.Object.Destroy(panel.Grid.gameObject);
-                throw;
-            }
+            // The interaction replaces the grid's click handlers with the dedicated ones.
+            panel.Interaction = auxiliaryRow
+                ? new AuxiliarySlotInteraction(gui, panel.Grid)
+                : new EquipmentSlotInteraction(gui, panel.Grid);
             return panel;
         }
 
