@@ -48,7 +48,8 @@ public class GroundStorageTests : IDisposable
         ItemDrop wood = Drop("Wood", 20, ChestX + 1f);
         ItemDrop stone = Drop("Stone", 5, ChestX + 1f);
 
-        Engine.Run(HearthkeeperPlugin.GroundInterval.Value + 0.6f);
+        // Step until the pass that stores the drop has run (at most one interval); the glow starts with it.
+        for (int frame = 0; frame < 100 && wood != null; frame++) Engine.Step();
 
         Assert.Equal(30, woodChest.GetInventory().CountItems("$item_wood"));
         Assert.True(wood == null);
@@ -57,7 +58,7 @@ public class GroundStorageTests : IDisposable
         Assert.Equal(0, emptyChest.GetInventory().NrOfItems());
 
         // The receiving glow: the chest's pulse light rises while the pulse runs.
-        Engine.Run(0.5f);
+        Engine.Run(0.3f);
         Transform glow = woodChest.transform.Find("Hearthkeeper_FrontPulseLight");
         Assert.NotNull(glow);
         Assert.True(glow.GetComponent<Light>().intensity > 0f);
