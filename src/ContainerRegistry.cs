@@ -160,7 +160,7 @@ namespace Hearthkeeper
             if (container == null || !Chests.Contains(container) || !WarehouseAuthority.HasServerAuthority) return false;
             ZNetView view = GetView(container);
             if (view == null || !view.IsValid() || SafeInventory(container) == null) return false;
-            return includeInUse || !InUse(container);
+            return includeInUse || !container.IsInUse();
         }
 
         /// <summary>
@@ -176,15 +176,9 @@ namespace Hearthkeeper
             if (view == null || !view.IsValid()) return "no valid network view";
             if (SafeInventory(container) == null) return "no inventory";
             bool locallyOpen = container == HearthkeeperPlugin.OpenContainer && InventoryGui.IsVisible();
-            if (InUse(container) && !(locallyOpen && allowLocallyOpen)) return InUseReason;
+            if (container.IsInUse() && !(locallyOpen && allowLocallyOpen)) return InUseReason;
             if (!view.IsOwner()) return "owned by another peer";
             return Usable;
-        }
-
-        private static bool InUse(Container container)
-        {
-            try { return container.IsInUse(); }
-            catch (Exception) { return false; }
         }
 
         private static bool MayOpen(Container container)
