@@ -50,9 +50,8 @@ public class DedicatedBridgeTests : IDisposable
 
     public void Dispose()
     {
-        foreach (TombStone tomb in Object.FindObjectsOfType<TombStone>())
-            if (!_tombsBefore.Contains(tomb)) Object.DestroyImmediate(tomb.gameObject);
-        if (_bench != null) Object.DestroyImmediate(_bench.gameObject);
+        foreach (TombStone tomb in NewTombs()) Despawn(tomb);
+        if (_bench != null) Despawn(_bench);
         Me.transform.position = _position;
         Me.m_currentStation = _station;
         foreach (KeyValuePair<GlobalKeys, bool> key in _keys)
@@ -103,6 +102,13 @@ public class DedicatedBridgeTests : IDisposable
         _bench = World.SpawnWorkbench(BenchPosition, placedNow: false);
         Me.transform.position = BenchPosition + new Vector3(1f, 0f, 0f);
         Me.m_currentStation = _bench.GetComponent<CraftingStation>();
+    }
+
+    private static void Despawn(Component spawned)
+    {
+        ZNetView view = spawned.GetComponent<ZNetView>();
+        if (view != null && view.IsValid()) view.Destroy();
+        Object.DestroyImmediate(spawned.gameObject);
     }
 
     private List<TombStone> NewTombs() =>
