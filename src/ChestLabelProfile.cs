@@ -47,6 +47,8 @@ internal static class ChestLabelProfiles
     internal static ChestLabelProfile Get(string prefab)
         => Profiles.TryGetValue(prefab, out ChestLabelProfile profile) ? profile : Default;
 
+    internal static bool Has(string prefab) => Profiles.ContainsKey(prefab);
+
     private static readonly ChestLabelProfile Default = new(0.430f, 0.60f, 0.12f);
 
     /// <summary>

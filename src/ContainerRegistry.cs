@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
@@ -27,7 +26,6 @@ namespace Hearthkeeper
             if (container == null || Chests.Contains(container)) return;
             if (!HearthkeeperPlugin.IsAllowedPrefab(PrefabName(container))) return;
             Chests.Add(container);
-            if (!Settings.ContainsKey(container)) Settings[container] = new ContainerSettings();
             // Legacy workbench values count the chests around them, so they wait for chests too.
             WarehouseAnchorService.NoteWorldObjectRegistration();
             Squirrel.LogChestResidency(container, "Register");
@@ -54,7 +52,7 @@ namespace Hearthkeeper
         }
 
         /// <summary>
-        /// Never null: a chest without settings (not registered) gets fresh defaults, kept for as
+        /// Never null: a chest gets fresh defaults the first time it is asked about, kept for as
         /// long as the chest is.
         /// </summary>
         internal static ContainerSettings GetSettings(Container container)
@@ -77,9 +75,7 @@ namespace Hearthkeeper
 
         internal static Inventory SafeInventory(Container container)
         {
-            if (container == null) return null;
-            try { return container.GetInventory(); }
-            catch (Exception) { return null; }
+            return container != null ? container.GetInventory() : null;
         }
 
         /// <summary>
@@ -88,11 +84,7 @@ namespace Hearthkeeper
         /// </summary>
         internal static string PrefabName(Container container)
         {
-            if (container == null || container.gameObject == null) return string.Empty;
-            string name = container.gameObject.name ?? string.Empty;
-            int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
-            if (clone >= 0) name = name.Substring(0, clone);
-            return name.Trim();
+            return container != null ? WarehouseAnchorService.PrefabName(container.gameObject) : string.Empty;
         }
 
         /// <summary>
@@ -136,9 +128,7 @@ namespace Hearthkeeper
 
         internal static List<Container> NearbyForOwnedGroundStorage(Vector3 point, float range)
         {
-            List<Container> chests = Nearby(point, range);
-            chests.RemoveAll(chest => !IsEligibleForOwnedGroundStorage(chest));
-            return chests;
+            return Nearby(point, range, mutableOnly: true);
         }
 
         /// <summary>

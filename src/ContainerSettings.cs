@@ -20,16 +20,9 @@ namespace Hearthkeeper
         internal string ColourKey = ColourPaletteOptions.DefaultKey;
 
         /// <summary>
-        /// Whether ground items may be collected into this chest. AutoGroundPickup is the same
-        /// value under the name the fuel chest rules use.
+        /// Whether ground items may be collected into this chest.
         /// </summary>
         internal bool CanCollectGround = true;
-
-        internal bool AutoGroundPickup
-        {
-            get => CanCollectGround;
-            set => CanCollectGround = value;
-        }
 
         /// <summary>
         /// Units of this item the chest keeps back from withdrawals: none, one item, one full

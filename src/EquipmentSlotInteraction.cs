@@ -325,8 +325,7 @@ namespace Hearthkeeper
         /// <summary>The copies are never equipped, so each mark follows the dedicated item.</summary>
         private static void ShowEquipped(Panel panel, Player player)
         {
-            if (panel == null || _dedicated == null ||
-                ElementsField?.GetValue(panel.Grid) is not List<InventoryElement> elements) return;
+            if (ElementsField?.GetValue(panel.Grid) is not List<InventoryElement> elements) return;
             foreach (InventoryElement element in elements)
             {
                 if (element == null || element.m_equiped == null) continue;
@@ -350,8 +349,7 @@ namespace Hearthkeeper
         private static void Dispose(Panel panel)
         {
             if (panel == null) return;
-            panel.Interaction?.Dispose();
-            if (panel.Grid == null) return;
+            panel.Interaction.Dispose();
             // Hidden at once; Unity destroys it at the end of the frame.
             panel.Grid.gameObject.SetActive(false);
             UnityEngine.Object.Destroy(panel.Grid.gameObject);

@@ -20,7 +20,7 @@ namespace Hearthkeeper
 
             settings.CraftingSupply = false;
             settings.LivestockFeed = false;
-            settings.AutoGroundPickup = true;
+            settings.CanCollectGround = true;
         }
     }
 }

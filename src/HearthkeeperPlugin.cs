@@ -103,21 +103,11 @@ namespace Hearthkeeper
             Enabled != null && Enabled.Value && EquipsPlusEnabled != null && EquipsPlusEnabled.Value;
 
         /// <summary>
-        /// The chest prefabs Hearthkeeper works with, the same set ChestLabelProfiles describes.
+        /// The chest prefabs Hearthkeeper works with: the ones ChestLabelProfiles has a profile for.
         /// </summary>
-        private static readonly HashSet<string> AllowedPrefabs = new HashSet<string>(StringComparer.Ordinal)
-        {
-            "piece_chest_wood",
-            "piece_chest",
-            "piece_chest_blackmetal",
-            "piece_chest_private",
-            "piece_chest_treasure",
-            "piece_chest_ashwood",
-        };
-
         internal static bool IsAllowedPrefab(string prefabName)
         {
-            return !string.IsNullOrEmpty(prefabName) && AllowedPrefabs.Contains(prefabName);
+            return !string.IsNullOrEmpty(prefabName) && ChestLabelProfiles.Has(prefabName);
         }
 
         private Harmony _harmony;
@@ -348,11 +338,8 @@ namespace Hearthkeeper
             ChestViewportService.Clear();
 
             // Items left in the Trash or Recycle slot go back to the player before the slots go.
-            if (!TrashServices.ReturnAllToPlayer())
-                Log?.LogWarning("Some items in the Trash could not be returned to the player.");
+            RecycleTrashPanel.ReturnAllToPlayer();
             TrashServices.Clear();
-            if (!RecyclingServices.ReturnAllToPlayer())
-                Log?.LogWarning("An item in the Recycle slot could not be returned to the player.");
             RecyclingServices.Clear();
         }
     }

@@ -80,10 +80,7 @@ namespace Hearthkeeper
         /// </summary>
         internal static bool HasType(Inventory inventory, ItemDrop.ItemData item)
         {
-            if (inventory == null || item == null || item.m_shared == null) return false;
-            foreach (ItemDrop.ItemData held in inventory.GetAllItems())
-                if (held != null && held.m_shared != null && held.m_shared.m_name == item.m_shared.m_name) return true;
-            return false;
+            return item != null && item.m_shared != null && CountType(inventory, item.m_shared.m_name) > 0;
         }
 
         /// <summary>
@@ -177,14 +174,9 @@ namespace Hearthkeeper
         }
 
         /// <summary>
-        /// Units of the named item in the inventory, of any quality and world level.
+        /// Units of the named item in the inventory; by default of any quality and world level.
         /// </summary>
-        internal static int CountType(Inventory inventory, string sharedName)
-        {
-            return CountType(inventory, sharedName, -1, false);
-        }
-
-        internal static int CountType(Inventory inventory, string sharedName, int quality, bool matchWorldLevel)
+        internal static int CountType(Inventory inventory, string sharedName, int quality = -1, bool matchWorldLevel = false)
         {
             if (inventory == null || string.IsNullOrEmpty(sharedName)) return 0;
             int total = 0;

@@ -100,7 +100,15 @@ internal static class RecycleTrashPanel
     {
         // Only a screen that was open returns the items; the native Hide has ended any drag, so
         // each item lies in its slot.
-        if (!__state) return;
+        if (__state) ReturnAllToPlayer();
+    }
+
+    /// <summary>
+    /// Whatever is left in the Recycle slot and the Trash goes back to the player: when the screen
+    /// closes, and when the plug-in unloads.
+    /// </summary>
+    internal static void ReturnAllToPlayer()
+    {
         if (!RecyclingServices.ReturnAllToPlayer())
             HearthkeeperPlugin.Log?.LogWarning("An item in the Recycle slot could not be returned to the player.");
         if (!TrashServices.ReturnAllToPlayer())
@@ -169,7 +177,7 @@ internal static class RecycleTrashPanel
     private static void Position(InventoryGui gui, RectTransform panel)
     {
         float x = gui.m_player.sizeDelta.x;
-        foreach (string name in new[] { "Hearthkeeper_EquipmentLayoutGrid", "Hearthkeeper_AuxiliaryLayoutGrid" })
+        foreach (string name in new[] { DedicatedSlotPanels.EquipmentGridName, DedicatedSlotPanels.AuxiliaryGridName })
         {
             RectTransform beside = gui.m_player.Find(name) as RectTransform;
             if (beside != null && beside.gameObject.activeSelf)

@@ -373,7 +373,7 @@ internal static class WarehouseAnchorService
         return comparison != 0 ? comparison : a.y.CompareTo(b.y);
     }
 
-    private static string PrefabName(GameObject gameObject)
+    internal static string PrefabName(GameObject gameObject)
     {
         if (gameObject == null) return string.Empty;
         var name = gameObject.name ?? string.Empty;
