@@ -43,19 +43,17 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    /// <summary>A setting's description text, optional acceptable values and free-form tags.</summary>
+    /// <summary>A setting's description text and optional acceptable values.</summary>
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
             Description = description ?? throw new ArgumentNullException(nameof(description));
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
 
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }

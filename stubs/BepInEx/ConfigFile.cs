@@ -52,45 +52,6 @@ namespace BepInEx.Configuration
         /// <summary>Raised after Reload has read the file.</summary>
         public event EventHandler ConfigReloaded;
 
-        public ICollection<ConfigDefinition> Keys
-        {
-            get { lock (_ioLock) return Entries.Keys.ToArray(); }
-        }
-
-        public int Count
-        {
-            get { lock (_ioLock) return Entries.Count; }
-        }
-
-        public bool ContainsKey(ConfigDefinition key)
-        {
-            lock (_ioLock) return Entries.ContainsKey(key);
-        }
-
-        public ConfigEntryBase this[ConfigDefinition key]
-        {
-            get { lock (_ioLock) return Entries[key]; }
-        }
-
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (_ioLock)
-            {
-                if (Entries.TryGetValue(configDefinition, out ConfigEntryBase found))
-                {
-                    entry = (ConfigEntry<T>)found;
-                    return true;
-                }
-                entry = null;
-                return false;
-            }
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-            => TryGetEntry(new ConfigDefinition(section, key), out entry);
-
         /// <summary>
         /// Creates the entry, or returns the one already bound under this definition (a different T
         /// throws InvalidCastException). A value for it in the file replaces the default.

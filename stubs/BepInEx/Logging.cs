@@ -8,13 +8,9 @@ namespace BepInEx.Logging
     public enum LogLevel
     {
         None = 0,
-        Fatal = 1,
         Error = 2,
         Warning = 4,
-        Message = 8,
         Info = 16,
-        Debug = 32,
-        All = Fatal | Error | Warning | Message | Info | Debug,
     }
 
     /// <summary>A named log source; each line is written as "[Level:Source] text".</summary>
@@ -32,12 +28,9 @@ namespace BepInEx.Logging
             StandIn.PluginHost.Write("[" + level + ":" + SourceName + "] " + Convert.ToString(data));
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     /// <summary>Makes log sources, as BepInEx.Logging.Logger does.</summary>

@@ -8,20 +8,9 @@ public class Character : MonoBehaviour
 {
     public string m_name = "Character";
     public float m_health = 100f;
-    public ZNetView m_nview;
-
     protected virtual void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
     }
-
-    public virtual bool IsPlayer() => false;
-
-    public float GetHealth() => m_health;
-
-    public virtual float GetMaxHealth() => 100f;
-
-    public void SetHealth(float health) => m_health = Mathf.Clamp(health, 0f, GetMaxHealth());
 
     public bool IsDead() => m_health <= 0f;
 
@@ -47,7 +36,7 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_trinketItem;
     public ItemDrop.ItemData m_ammoItem;
 
-    // Hand items put away by HideHandItems; ShowHandItems equips them again.
+    // Hand items put away (as when swimming); ShowHandItems equips them again.
     private ItemDrop.ItemData m_hiddenLeftItem;
     private ItemDrop.ItemData m_hiddenRightItem;
 
@@ -216,18 +205,6 @@ public class Humanoid : Character
         return EquipItem(item, true);
     }
 
-    /// <summary>Puts the hand items away (as when swimming); ShowHandItems brings them back.</summary>
-    public void HideHandItems()
-    {
-        if (m_leftItem == null && m_rightItem == null) return;
-        ItemDrop.ItemData left = m_leftItem;
-        ItemDrop.ItemData right = m_rightItem;
-        Unequip(left, false);
-        Unequip(right, false);
-        m_hiddenLeftItem = left;
-        m_hiddenRightItem = right;
-    }
-
     public void ShowHandItems()
     {
         ItemDrop.ItemData left = m_hiddenLeftItem;
@@ -334,17 +311,13 @@ public class Player : Humanoid
 
     public string m_playerName = "Tester";
     public long m_playerID = 424242L;
-    public float m_maxCarryWeight = 300f;
     public bool m_teleporting;
     public bool m_inCutscene;
     public GameObject m_hovering;
     public CraftingStation m_currentStation;
-    public Piece m_lastPlacedPiece;
 
     /// <summary>Messages shown to this player, newest last ("Type: text").</summary>
     public readonly List<string> m_messages = new List<string>();
-
-    public override bool IsPlayer() => true;
 
     public override bool IsTeleporting() => m_teleporting;
 
@@ -357,10 +330,6 @@ public class Player : Humanoid
     public GameObject GetHoverObject() => m_hovering;
 
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
-
-    public float GetMaxCarryWeight() => m_maxCarryWeight;
-
-    public bool IsEncumbered() => m_inventory.GetTotalWeight() > GetMaxCarryWeight();
 
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
@@ -389,7 +358,6 @@ public class Player : Humanoid
     public void PlacePiece(Piece piece)
     {
         if (piece == null) return;
-        m_lastPlacedPiece = piece;
         piece.SetCreator(GetPlayerID());
     }
 

@@ -12,7 +12,6 @@ public class InventoryGui : MonoBehaviour
     {
         public Recipe m_recipe;
         public ItemDrop.ItemData m_item;
-        public bool m_canCraft;
     }
 
     public static InventoryGui instance;
@@ -207,7 +206,7 @@ public class InventoryGui : MonoBehaviour
 
     /// <summary>
     /// Lists each recipe once for a new item and once for every item of its kind in the player's
-    /// inventory that can still be upgraded; m_canCraft says whether the materials are there.
+    /// inventory that can still be upgraded.
     /// </summary>
     public void UpdateRecipeList(List<Recipe> recipes)
     {
@@ -225,13 +224,10 @@ public class InventoryGui : MonoBehaviour
                 foreach (ItemDrop.ItemData item in m_tempItemList)
                 {
                     if (item.m_quality >= shared.m_maxQuality) continue;
-                    m_availableRecipes.Add(new RecipeDataPair
-                    {
-                        m_recipe = recipe, m_item = item, m_canCraft = HaveRequirements(inventory, recipe, item.m_quality + 1)
-                    });
+                    m_availableRecipes.Add(new RecipeDataPair { m_recipe = recipe, m_item = item });
                 }
             }
-            m_availableRecipes.Add(new RecipeDataPair { m_recipe = recipe, m_canCraft = HaveRequirements(inventory, recipe, 1) });
+            m_availableRecipes.Add(new RecipeDataPair { m_recipe = recipe });
         }
     }
 

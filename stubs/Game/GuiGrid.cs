@@ -14,9 +14,7 @@ public class InventoryElement : MonoBehaviour
     public TMP_Text m_amount;
     public TMP_Text m_quality;
     public GameObject m_equiped;
-    public GameObject m_queued;
     public GameObject m_durability;
-    public GameObject m_noteleport;
     public GameObject m_selected;
     public UITooltip m_tooltip;
     public bool m_used;
@@ -37,8 +35,6 @@ public class UITooltip : MonoBehaviour
 {
     public GameObject m_tooltipPrefab;
     public GameObject m_gamepadFocusObject;
-    public RectTransform m_anchor;
-    public Vector2 m_fixedPosition;
     public string m_topic = "";
     public string m_text = "";
 
@@ -46,8 +42,6 @@ public class UITooltip : MonoBehaviour
     {
         m_topic = topic ?? "";
         m_text = text ?? "";
-        if (anchor != null) m_anchor = anchor;
-        m_fixedPosition = fixedPosition;
     }
 }
 
@@ -77,7 +71,7 @@ public class ScrollRectEnsureVisible : MonoBehaviour
 /// </summary>
 public class InventoryGrid : MonoBehaviour
 {
-    public enum Modifier { Select, Split, Move, Drop }
+    public enum Modifier { Select, Split, Move }
 
     public GameObject m_elementPrefab;
     public RectTransform m_gridRoot;

@@ -15,9 +15,6 @@ namespace StandIn
         private static GameObject s_canvas;
         private static TMP_FontAsset s_font;
 
-        /// <summary>The font every built text uses.</summary>
-        public static TMP_FontAsset Font => s_font;
-
         /// <summary>
         /// Builds (once; again only for a part that was destroyed) the InventoryGui, the Hud with its
         /// HotkeyBar, TextInput, MessageHud and UnifiedPopup under one "GUI" canvas.
@@ -229,9 +226,8 @@ namespace StandIn
             element.m_amount = Label("amount", rect, "", 64f, 20f, 0f, -44f);
             element.m_quality = Label("quality", rect, "", 20f, 20f, 44f, 0f);
             element.m_equiped = Marker("equiped", rect);
-            element.m_queued = Marker("queued", rect);
+            Marker("queued", rect);
             element.m_durability = Marker("durability", rect);
-            element.m_noteleport = Marker("noteleport", rect);
             element.m_selected = Marker("selected", rect);
             return rect.gameObject;
         }

@@ -12,7 +12,6 @@ public class Inventory
     public Action m_onChanged;
 
     private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly int m_width;
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -20,13 +19,10 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name ?? "";
-        m_bkg = bkg;
         m_width = Math.Max(0, w);
         m_height = Math.Max(0, h);
     }
 
-    public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public int NrOfItems() => m_inventory.Count;
@@ -530,21 +526,6 @@ public class Inventory
                 count += item.m_stack;
         }
         return count;
-    }
-
-    public bool HaveItem(string name)
-    {
-        return GetItem(name) != null;
-    }
-
-    public ItemDrop.ItemData GetItem(string name)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            if (item.m_shared != null && item.m_shared.m_name == name)
-                return item;
-        }
-        return null;
     }
 
     /// <summary>

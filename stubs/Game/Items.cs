@@ -216,49 +216,6 @@ public class ItemDrop : MonoBehaviour
             return m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
         }
 
-        public bool IsEquipable()
-        {
-            switch (m_shared?.m_itemType ?? ItemType.None)
-            {
-                case ItemType.OneHandedWeapon:
-                case ItemType.TwoHandedWeapon:
-                case ItemType.TwoHandedWeaponLeft:
-                case ItemType.Bow:
-                case ItemType.Shield:
-                case ItemType.Torch:
-                case ItemType.Tool:
-                case ItemType.Attach_Atgeir:
-                case ItemType.Helmet:
-                case ItemType.Chest:
-                case ItemType.Legs:
-                case ItemType.Hands:
-                case ItemType.Shoulder:
-                case ItemType.Utility:
-                case ItemType.Trinket:
-                case ItemType.Customization:
-                case ItemType.Ammo:
-                    return true;
-                default:
-                    return false;
-            }
-        }
-
-        public bool IsWeapon()
-        {
-            switch (m_shared?.m_itemType ?? ItemType.None)
-            {
-                case ItemType.OneHandedWeapon:
-                case ItemType.TwoHandedWeapon:
-                case ItemType.TwoHandedWeaponLeft:
-                case ItemType.Bow:
-                case ItemType.Torch:
-                case ItemType.Attach_Atgeir:
-                    return true;
-                default:
-                    return false;
-            }
-        }
-
         public override string ToString()
         {
             return (m_shared != null ? m_shared.m_name : "<no shared data>") + " x" + m_stack + " q" + m_quality + " at " + m_gridPos;
@@ -277,7 +234,6 @@ public class ItemDrop : MonoBehaviour
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public bool m_canBeReparied = true;
             public bool m_questItem;
             public string m_setName = "";
             public string m_ammoType = "";
@@ -286,7 +242,6 @@ public class ItemDrop : MonoBehaviour
             public float m_foodEitr;
             public StatusEffect m_consumeStatusEffect;
             public StatusEffect m_equipStatusEffect;
-            public Attack m_attack;
             public Attack m_secondaryAttack;
         }
     }

@@ -125,14 +125,13 @@ namespace StandIn
         {
             ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
             shared.m_useDurability = true;
-            shared.m_canBeReparied = true;
             shared.m_maxDurability = maxDurability;
             drop.m_itemData.m_durability = maxDurability;
         }
 
         private static Piece.Requirement Need(ItemDrop item, int amount, int amountPerLevel)
         {
-            return new Piece.Requirement { m_resItem = item, m_amount = amount, m_amountPerLevel = amountPerLevel, m_recover = true };
+            return new Piece.Requirement { m_resItem = item, m_amount = amount, m_amountPerLevel = amountPerLevel };
         }
 
         private static void AddRecipe(ObjectDB db, string name, ItemDrop item, int amount, params Piece.Requirement[] resources)

@@ -3,8 +3,6 @@ using System;
 
 public struct Vector2i : IEquatable<Vector2i>
 {
-    public static readonly Vector2i zero = new Vector2i(0, 0);
-
     public int x;
     public int y;
 
@@ -17,16 +15,12 @@ public struct Vector2i : IEquatable<Vector2i>
     public bool Equals(Vector2i other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2i other && Equals(other);
     public override int GetHashCode() => unchecked(x * 397 ^ y);
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
 /// <summary>A zone/sector coordinate stored in shorts.</summary>
 public struct Vector2s : IEquatable<Vector2s>
 {
-    public static readonly Vector2s zero = new Vector2s(0, 0);
-
     public short x;
     public short y;
 
@@ -39,8 +33,6 @@ public struct Vector2s : IEquatable<Vector2s>
     public bool Equals(Vector2s other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2s other && Equals(other);
     public override int GetHashCode() => (x << 16) ^ (y & 0xFFFF);
-    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
-    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 

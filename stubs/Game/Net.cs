@@ -18,11 +18,6 @@ public struct ZDOID : IEquatable<ZDOID>
         m_id = id;
     }
 
-    public long UserID => m_userID;
-    public uint ID => m_id;
-
-    public bool IsNone() => m_userID == 0L && m_id == 0u;
-
     public bool Equals(ZDOID other) => m_userID == other.m_userID && m_id == other.m_id;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => m_userID.GetHashCode() ^ ((int)m_id * 397);
@@ -53,9 +48,7 @@ public class ZDO
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
-    private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
-    private readonly Dictionary<int, Vector3> m_vectors = new Dictionary<int, Vector3>();
 
     public ZDO(ZDOID id, Vector3 position)
     {
@@ -76,7 +69,6 @@ public class ZDO
     // Ownership
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZNet.GetUID();
 
     public void SetOwner(long uid)
@@ -115,36 +107,20 @@ public class ZDO
     public void Set(int hash, string value) => Store(m_strings, hash, value);
     public void Set(int hash, int value) => Store(m_ints, hash, value);
     public void Set(int hash, long value) => Store(m_longs, hash, value);
-    public void Set(int hash, float value) => Store(m_floats, hash, value);
-    public void Set(int hash, bool value) => Store(m_ints, hash, value ? 1 : 0);
     public void Set(int hash, byte[] value) => Store(m_byteArrays, hash, value);
-    public void Set(int hash, Vector3 value) => Store(m_vectors, hash, value);
 
     public string GetString(int hash, string defaultValue = "") => Read(m_strings, hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Read(m_ints, hash, defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => Read(m_longs, hash, defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0f) => Read(m_floats, hash, defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => Read(m_ints, hash, defaultValue ? 1 : 0) != 0;
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Read(m_byteArrays, hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Read(m_vectors, hash, defaultValue);
 
     // The same values under string keys, hashed the way the game hashes them.
 
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
 
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
 
     private void Store<T>(Dictionary<int, T> values, int hash, T value)
     {
@@ -184,12 +160,6 @@ public class ZDOMan
         m_objectsByID[zdo.m_uid] = zdo;
         AddToSector(zdo, SectorKey(zdo));
         return zdo;
-    }
-
-    public ZDO GetZDO(ZDOID id)
-    {
-        if (id == ZDOID.None) return null;
-        return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     }
 
     public void DestroyZDO(ZDO zdo)
@@ -257,14 +227,11 @@ public struct SimulationDistance
 {
     public int m_area;
     public int m_distantArea;
-    /// <summary>Kept as given; the stand-in holds every object in memory, so it changes nothing.</summary>
-    public bool m_includeUnloaded;
 
     public SimulationDistance(int area, int distantArea, bool includeUnloaded)
     {
         m_area = area;
         m_distantArea = distantArea;
-        m_includeUnloaded = includeUnloaded;
     }
 }
 
@@ -285,7 +252,6 @@ public class ZNet : MonoBehaviour
     public static readonly DateTime s_startTime = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
 
     public bool m_isServer = true;
-    public bool m_isDedicated;
 
     protected virtual void Awake()
     {
@@ -294,12 +260,7 @@ public class ZNet : MonoBehaviour
 
     public static long GetUID() => s_uid;
 
-    /// <summary>This session's peer id (the same as GetUID).</summary>
-    public long GetSessionID() => s_uid;
-
     public bool IsServer() => m_isServer;
-
-    public bool IsDedicated() => m_isDedicated;
 
     /// <summary>The world time: the start time advanced by the frames' Time.time.</summary>
     public DateTime GetTime() => s_startTime.AddSeconds(Time.time);
@@ -340,8 +301,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
 
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
 
     public void ClaimOwnership()
     {

@@ -63,20 +63,6 @@ public class ObjectDB : MonoBehaviour
         }
         return null;
     }
-
-    /// <summary>The first enabled recipe that makes this item (matched by the item's shared name).</summary>
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        if (item == null || item.m_shared == null)
-            return null;
-        foreach (Recipe recipe in m_recipes)
-        {
-            if (recipe != null && recipe.m_enabled && recipe.m_item != null &&
-                recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name)
-                return recipe;
-        }
-        return null;
-    }
 }
 
 /// <summary>What it takes to craft m_amount of m_item.</summary>
@@ -85,9 +71,6 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
-    public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public bool m_noCraftOnlyUpgrade;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];

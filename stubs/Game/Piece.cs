@@ -11,7 +11,6 @@ public class Piece : MonoBehaviour
     public Requirement[] m_resources = new Requirement[0];
 
     private ZNetView m_nview;
-    private long m_creator;
 
     public void Awake()
     {
@@ -26,21 +25,9 @@ public class Piece : MonoBehaviour
     /// <summary>Records who placed the piece (kept in its ZDO when it has one): the moment a player places it.</summary>
     public void SetCreator(long uid)
     {
-        m_creator = uid;
         ZDO zdo = Zdo();
         if (zdo != null)
             zdo.Set(CreatorKey, uid);
-    }
-
-    public long GetCreator()
-    {
-        ZDO zdo = Zdo();
-        return zdo != null ? zdo.GetLong(CreatorKey, m_creator) : m_creator;
-    }
-
-    public bool IsPlacedByPlayer()
-    {
-        return GetCreator() != 0L;
     }
 
     private ZDO Zdo()
@@ -56,7 +43,6 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
         /// <summary>Used only by an upgrading station, not by crafting.</summary>
         public bool m_upgraderResource;
 

@@ -34,14 +34,9 @@ public class ZoneSystem : MonoBehaviour
         return new Vector2i(x, y);
     }
 
-    public static Vector3 GetZonePos(Vector2i zone) => new Vector3(zone.x * c_ZoneSize, 0f, zone.y * c_ZoneSize);
-
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key.ToString());
-    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key.ToString());
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name);
     public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key.ToString());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
 }
 
 /// <summary>A character save: the name, the id and the saved character data.</summary>
@@ -96,12 +91,6 @@ public class Game : MonoBehaviour
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
-
-    /// <summary>Saves the local player into the profile.</summary>
-    public void SavePlayerProfile()
-    {
-        if (Player.m_localPlayer != null) m_playerProfile.SavePlayerData(Player.m_localPlayer);
-    }
 }
 
 /// <summary>One weather environment and its colours.</summary>
@@ -205,7 +194,6 @@ public class Container : MonoBehaviour
     public GameObject m_open;
     public GameObject m_closed;
     public ZNetView m_nview;
-    public Piece m_piece;
     public Inventory m_inventory;
 
     private bool m_inUse;
@@ -217,7 +205,6 @@ public class Container : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null) m_nview = GetComponentInParent<ZNetView>();
-        m_piece = GetComponent<Piece>();
         CreateInventory();
     }
 
@@ -243,17 +230,6 @@ public class Container : MonoBehaviour
     protected virtual void OnDestroy()
     {
         if (m_inventory != null) m_inventory.m_onChanged -= OnContainerChanged;
-    }
-
-    /// <summary>When the piece is destroyed in the world (not merely unloaded): what it holds falls to the ground.</summary>
-    public void OnDestroyed()
-    {
-        if (m_nview == null || !m_nview.IsOwner()) return;
-        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
-        {
-            StandIn.World.SpawnDrop(item, transform.position + Vector3.up);
-            m_inventory.RemoveItem(item);
-        }
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -338,12 +314,10 @@ public class Container : MonoBehaviour
 public class TombStone : MonoBehaviour
 {
     public string m_ownerName = string.Empty;
-    public long m_ownerID;
 
     public void Setup(string ownerName, long ownerUID)
     {
         m_ownerName = ownerName;
-        m_ownerID = ownerUID;
         ZNetView view = GetComponent<ZNetView>();
         if (view == null || !view.IsOwner()) return;
         view.GetZDO().Set(ZDOVars.s_ownerName, ownerName ?? string.Empty);

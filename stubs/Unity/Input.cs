@@ -7,53 +7,20 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static double timeAsDouble => time;
         public static float unscaledTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static float timeSinceLevelLoad => time;
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
-        public static float fixedTime => time;
-        public static float fixedUnscaledTime => unscaledTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static bool inFixedTimeStep => false;
     }
 
     public static class Input
     {
         internal static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         internal static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
-        internal static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetKey(string name) => TryKey(name, out KeyCode k) && GetKey(k);
-        public static bool GetKeyDown(string name) => TryKey(name, out KeyCode k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => TryKey(name, out KeyCode k) && GetKeyUp(k);
-        private static bool TryKey(string name, out KeyCode key) => Enum.TryParse(name?.Replace(" ", ""), true, out key);
-
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static Vector3 mousePosition => StandIn.Engine.MousePosition;
-        public static Vector2 mouseScrollDelta => StandIn.Engine.MouseScrollDelta;
-        public static bool mousePresent => true;
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
-        public static string inputString => "";
-        public static float GetAxis(string axisName) => StandIn.Engine.Axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
-        public static void ResetInputAxes() { s_held.Clear(); s_down.Clear(); s_up.Clear(); }
     }
 
     public enum KeyCode
@@ -79,8 +46,6 @@ namespace UnityEngine
         JoystickButton5 = 335, JoystickButton6 = 336, JoystickButton7 = 337, JoystickButton8 = 338, JoystickButton9 = 339,
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
-
     public static class Debug
     {
         private static void Write(string level, object message, Object context)
@@ -89,25 +54,6 @@ namespace UnityEngine
             StandIn.Engine.Log.Add(line);
             System.Console.WriteLine(line);
         }
-        public static void Log(object message) => Write("Info", message, null);
-        public static void Log(object message, Object context) => Write("Info", message, context);
-        public static void LogFormat(string format, params object[] args) => Write("Info", string.Format(format, args), null);
-        public static void LogWarning(object message) => Write("Warning", message, null);
-        public static void LogWarning(object message, Object context) => Write("Warning", message, context);
-        public static void LogWarningFormat(string format, params object[] args) => Write("Warning", string.Format(format, args), null);
         public static void LogError(object message) => Write("Error", message, null);
-        public static void LogError(object message, Object context) => Write("Error", message, context);
-        public static void LogErrorFormat(string format, params object[] args) => Write("Error", string.Format(format, args), null);
-        public static void LogException(Exception exception) => Write("Error", exception, null);
-        public static void LogException(Exception exception, Object context) => Write("Error", exception, context);
-        public static void Assert(bool condition) { if (!condition) Write("Error", "Assertion failed", null); }
-        public static void Assert(bool condition, object message) { if (!condition) Write("Error", message, null); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-        public static bool isDebugBuild => true;
     }
 }

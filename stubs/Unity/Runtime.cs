@@ -13,10 +13,7 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         private static readonly List<KeyValuePair<Object, float>> s_pendingDestroy = new List<KeyValuePair<Object, float>>();
-        private static readonly List<InvokeEntry> s_invokes = new List<InvokeEntry>();
         private static readonly Dictionary<string, MethodInfo> s_methodCache = new Dictionary<string, MethodInfo>();
-
-        private sealed class InvokeEntry { public MonoBehaviour Owner; public string Method; public float At, Repeat; public bool Done; }
 
         private sealed class RefComparer : IEqualityComparer<Object>
         {
@@ -84,15 +81,6 @@ namespace UnityEngine
             if (m == null) return null;
             try { return m.Invoke(b, null); }
             catch (Exception e) { Report(e, $"{b.GetType().Name}.{message}"); return null; }
-        }
-        internal static void SendMessage(MonoBehaviour b, string message, object value)
-        {
-            MethodInfo m = value == null ? FindMethod(b.GetType(), message, 0) : null;
-            object[] args = null;
-            if (m == null) { m = FindMethod(b.GetType(), message, 1); args = new[] { value }; }
-            if (m == null) return;
-            try { m.Invoke(b, args); }
-            catch (Exception e) { Report(e, $"{b.GetType().Name}.{message}"); }
         }
 
         // A started coroutine-returning message (e.g. IEnumerator Start) runs as a coroutine.
@@ -308,17 +296,17 @@ namespace UnityEngine
                 Debug.LogError($"Coroutine couldn't be started because the the game object '{owner.name}' is inactive!");
                 return null;
             }
-            var co = new Coroutine { m_owner = owner, m_routine = routine };
+            var co = new Coroutine { m_owner = owner };
             co.m_stack.Push(routine);
             s_coroutines.Add(co);
             Advance(co);
             return co;
         }
 
-        // Runs the coroutine until it yields something that makes it wait, or ends.
+        // Runs the coroutine until it yields (it then waits for the next frame), or ends; a yielded
+        // IEnumerator runs nested first.
         private static void Advance(Coroutine co)
         {
-            co.m_wait = null; co.m_endOfFrame = false;
             while (!co.m_done)
             {
                 IEnumerator top = co.m_stack.Peek();
@@ -332,80 +320,27 @@ namespace UnityEngine
                     continue;
                 }
                 object y = top.Current;
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { co.m_stack.Push(nested); continue; }
-                // Like Unity, a custom yield instruction is polled at once; if it need not wait, the routine goes on.
-                if (y is CustomYieldInstruction now)
-                {
-                    bool wait;
-                    try { wait = now.keepWaiting; }
-                    catch (Exception e) { Report(e, "CustomYieldInstruction.keepWaiting"); co.m_done = true; return; }
-                    if (!wait) continue;
-                }
-                co.m_wait = y;
+                if (y is IEnumerator nested) { co.m_stack.Push(nested); continue; }
                 co.m_yieldFrame = Time.frameCount;
-                if (y is WaitForSeconds w) co.m_resumeAt = Time.time + w.m_Seconds;
-                if (y is WaitForEndOfFrame) co.m_endOfFrame = true;
                 return;
             }
         }
 
-        private static bool Ready(Coroutine co)
-        {
-            switch (co.m_wait)
-            {
-                case WaitForSeconds _: return Time.time >= co.m_resumeAt - 1e-5f; // tolerate float drift of summed frame times
-                case WaitForEndOfFrame _: return false;
-                case Coroutine other: return other.m_done;
-                case CustomYieldInstruction custom:
-                    try { return !custom.keepWaiting; }
-                    catch (Exception e) { Report(e, "CustomYieldInstruction.keepWaiting"); co.m_done = true; return false; }
-                default: return co.m_yieldFrame < Time.frameCount;
-            }
-        }
-
-        internal static void RunCoroutines(bool endOfFrame)
+        internal static void RunCoroutines()
         {
             foreach (Coroutine co in s_coroutines.ToArray())
             {
                 if (co.m_done) continue;
                 MonoBehaviour b = co.m_owner;
                 if (b.m_destroyed || !b.m_gameObject.activeInHierarchy) { co.m_done = true; continue; }
-                if (endOfFrame ? co.m_endOfFrame : Ready(co)) Advance(co);
+                if (co.m_yieldFrame < Time.frameCount) Advance(co);
             }
             s_coroutines.RemoveAll(c => c.m_done);
         }
 
-        internal static void StopCoroutine(MonoBehaviour owner, Coroutine handle, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_coroutines)
-                if (ReferenceEquals(co.m_owner, owner) && (ReferenceEquals(co, handle) || (routine != null && ReferenceEquals(co.m_routine, routine))))
-                    co.m_done = true;
-        }
         internal static void StopAllCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine co in s_coroutines) if (ReferenceEquals(co.m_owner, owner)) co.m_done = true;
-        }
-
-        // ---- Invoke ----
-        internal static void ScheduleInvoke(MonoBehaviour owner, string method, float delay, float repeat) =>
-            s_invokes.Add(new InvokeEntry { Owner = owner, Method = method, At = Time.time + delay, Repeat = repeat });
-        internal static void CancelInvoke(MonoBehaviour owner, string method)
-        {
-            foreach (InvokeEntry e in s_invokes) if (ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method)) e.Done = true;
-        }
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            s_invokes.Exists(e => !e.Done && ReferenceEquals(e.Owner, owner) && (method == null || e.Method == method));
-        internal static void RunInvokes()
-        {
-            foreach (InvokeEntry e in s_invokes.ToArray())
-            {
-                if (e.Done) continue;
-                if (e.Owner.m_destroyed) { e.Done = true; continue; }
-                if (Time.time < e.At - 1e-5f || !e.Owner.m_gameObject.activeInHierarchy) continue;
-                Send(e.Owner, e.Method);
-                if (e.Repeat > 0f) e.At += e.Repeat; else e.Done = true;
-            }
-            s_invokes.RemoveAll(e => e.Done);
         }
 
         // ---- per-frame passes ----
@@ -417,12 +352,10 @@ namespace UnityEngine
                 if (!b.m_started && b.m_awoken && b.isActiveAndEnabled) { b.m_started = true; SendMaybeCoroutine(b, "Start"); }
             foreach (MonoBehaviour b in frame)
                 if (b.m_started && b.isActiveAndEnabled) Send(b, "Update");
-            RunInvokes();
-            RunCoroutines(false);
+            RunCoroutines();
             foreach (MonoBehaviour b in frame)
                 if (b.m_started && b.isActiveAndEnabled) Send(b, "LateUpdate");
             Canvas.RenderCanvases();
-            RunCoroutines(true);
             FlushDestroys();
         }
     }
