@@ -14,7 +14,7 @@ namespace Hearthkeeper.Tests;
 public class ChestNameTests : IDisposable
 {
     private const string NameKey = "ZallaTra.Hearthkeeper.name";
-    private readonly List<GameObject> _spawned = new List<GameObject>();
+    private readonly List<Container> _spawned = new List<Container>();
     private (Vector3 Position, Quaternion Rotation)? _cameraHome;
 
     public ChestNameTests() => TestHost.Start();
@@ -26,14 +26,14 @@ public class ChestNameTests : IDisposable
         Gui.CloseInventory();
         if (_cameraHome is var (position, rotation))
             Camera.main.transform.SetPositionAndRotation(position, rotation);
-        foreach (GameObject go in _spawned) UnityEngine.Object.Destroy(go);
+        foreach (Container chest in _spawned) TestWorld.Despawn(chest);
         Engine.Step(2);
     }
 
     private Container Chest(float x)
     {
         Container chest = World.SpawnChest(new Vector3(x, 0f, 200f));
-        _spawned.Add(chest.gameObject);
+        _spawned.Add(chest);
         return chest;
     }
 

@@ -4,7 +4,6 @@ using StandIn;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace Hearthkeeper.Tests;
 
@@ -16,19 +15,19 @@ namespace Hearthkeeper.Tests;
 public class ChestViewportTests : IDisposable
 {
     private readonly List<Container> _spawned = new List<Container>();
+    private readonly Action _restoreConfig;
 
-    public ChestViewportTests() => TestHost.Start();
+    public ChestViewportTests()
+    {
+        TestHost.Start();
+        _restoreConfig = TestWorld.Remember(HearthkeeperPlugin.Enabled);
+    }
 
     public void Dispose()
     {
-        HearthkeeperPlugin.Enabled.Value = true;
+        _restoreConfig();
         Gui.CloseInventory();
-        foreach (Container chest in _spawned)
-        {
-            ZNetView view = chest.GetComponent<ZNetView>();
-            if (view != null && view.IsValid()) view.Destroy();
-            else Object.Destroy(chest.gameObject);
-        }
+        foreach (Container chest in _spawned) TestWorld.Despawn(chest);
         Engine.Step();
     }
 

@@ -18,10 +18,8 @@ public class DedicatedBridgeTests : IDisposable
 {
     private static readonly Vector3 BenchPosition = new Vector3(1100f, 0f, 1100f);
 
-    private readonly bool _equipsPlus;
-    private readonly byte[] _playerItems;
-    private readonly byte[] _dedicatedItems;
-    private readonly Dictionary<string, string> _customData;
+    private readonly Action _restoreConfig;
+    private readonly Action _restorePlayer;
     private readonly Vector3 _position;
     private readonly CraftingStation _station;
     private readonly Dictionary<GlobalKeys, bool> _keys = new Dictionary<GlobalKeys, bool>();
@@ -32,10 +30,8 @@ public class DedicatedBridgeTests : IDisposable
     {
         TestHost.Start();
         Gui.CloseInventory();
-        _equipsPlus = HearthkeeperPlugin.EquipsPlusEnabled.Value;
-        _playerItems = Snapshot(Me.GetInventory());
-        _dedicatedItems = Snapshot(Dedicated);
-        _customData = new Dictionary<string, string>(Me.m_customData);
+        _restoreConfig = TestWorld.Remember(HearthkeeperPlugin.EquipsPlusEnabled);
+        _restorePlayer = TestWorld.RememberPlayer();
         _position = Me.transform.position;
         _station = Me.m_currentStation;
         foreach (GlobalKeys key in Enum.GetValues(typeof(GlobalKeys)))
@@ -43,15 +39,13 @@ public class DedicatedBridgeTests : IDisposable
         _tombsBefore = new HashSet<TombStone>(Object.FindObjectsOfType<TombStone>());
 
         HearthkeeperPlugin.EquipsPlusEnabled.Value = true;
-        Me.UnequipAllItems();
-        Me.GetInventory().RemoveAll();
-        Dedicated.RemoveAll();
+        TestWorld.EmptyInventories();
     }
 
     public void Dispose()
     {
-        foreach (TombStone tomb in NewTombs()) Despawn(tomb);
-        if (_bench != null) Despawn(_bench);
+        foreach (TombStone tomb in NewTombs()) TestWorld.Despawn(tomb);
+        TestWorld.Despawn(_bench);
         Me.transform.position = _position;
         Me.m_currentStation = _station;
         foreach (KeyValuePair<GlobalKeys, bool> key in _keys)
@@ -59,19 +53,8 @@ public class DedicatedBridgeTests : IDisposable
             if (key.Value) ZoneSystem.instance.SetGlobalKey(key.Key);
             else ZoneSystem.instance.RemoveGlobalKey(key.Key);
         }
-
-        Me.UnequipAllItems();
-        Me.GetInventory().Load(new ZPackage(_playerItems));
-        Dedicated.Load(new ZPackage(_dedicatedItems));
-        foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems())
-        {
-            if (!item.m_equipped) continue;
-            item.m_equipped = false;
-            Me.EquipItem(item, false);
-        }
-        Me.m_customData.Clear();
-        foreach (KeyValuePair<string, string> entry in _customData) Me.m_customData[entry.Key] = entry.Value;
-        HearthkeeperPlugin.EquipsPlusEnabled.Value = _equipsPlus;
+        _restorePlayer();
+        _restoreConfig();
         Engine.Step();
     }
 
@@ -80,13 +63,6 @@ public class DedicatedBridgeTests : IDisposable
     private static Inventory Bag => Me.GetInventory();
 
     private static Inventory Dedicated => DedicatedSlots.Inventory;
-
-    private static byte[] Snapshot(Inventory inventory)
-    {
-        ZPackage package = new ZPackage();
-        inventory.Save(package);
-        return package.GetArray();
-    }
 
     /// <summary>A fresh catalogue item put straight into a dedicated cell.</summary>
     private static ItemDrop.ItemData Put(string prefabName, int amount, int x, int y)
@@ -102,13 +78,6 @@ public class DedicatedBridgeTests : IDisposable
         _bench = World.SpawnWorkbench(BenchPosition, placedNow: false);
         Me.transform.position = BenchPosition + new Vector3(1f, 0f, 0f);
         Me.m_currentStation = _bench.GetComponent<CraftingStation>();
-    }
-
-    private static void Despawn(Component spawned)
-    {
-        ZNetView view = spawned.GetComponent<ZNetView>();
-        if (view != null && view.IsValid()) view.Destroy();
-        Object.DestroyImmediate(spawned.gameObject);
     }
 
     private List<TombStone> NewTombs() =>

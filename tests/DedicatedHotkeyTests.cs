@@ -17,31 +17,22 @@ namespace Hearthkeeper.Tests;
 /// </summary>
 public class DedicatedHotkeyTests : IDisposable
 {
-    private readonly bool _equipsPlus;
-    private readonly int _auxiliarySlots;
-    private readonly bool _debugLogging;
-    private readonly bool _interfaceLogging;
-    private readonly Dictionary<ConfigEntry<string>, string> _hotkeys = new Dictionary<ConfigEntry<string>, string>();
-    private readonly byte[] _playerItems;
-    private readonly byte[] _dedicatedItems;
+    private readonly Action _restoreHotkeys;
+    private readonly Action _restoreConfig;
+    private readonly Action _restorePlayer;
     private readonly int _torchStack;
 
     public DedicatedHotkeyTests()
     {
         TestHost.Start();
         Gui.CloseInventory();
-        _equipsPlus = HearthkeeperPlugin.EquipsPlusEnabled.Value;
-        _auxiliarySlots = HearthkeeperPlugin.AuxiliarySlotCount.Value;
-        _debugLogging = HearthkeeperPlugin.DebugLogging.Value;
-        _interfaceLogging = HearthkeeperPlugin.DiagnosticInterface.Value;
-        foreach (ConfigEntry<string> entry in HotkeyEntries()) _hotkeys[entry] = entry.Value;
-        _playerItems = Snapshot(Me.GetInventory());
-        _dedicatedItems = Snapshot(Dedicated);
+        _restoreHotkeys = TestWorld.Remember(HotkeyEntries().ToArray());
+        _restoreConfig = TestWorld.Remember(HearthkeeperPlugin.AuxiliarySlotCount, HearthkeeperPlugin.EquipsPlusEnabled,
+            HearthkeeperPlugin.DebugLogging, HearthkeeperPlugin.DiagnosticInterface);
+        _restorePlayer = TestWorld.RememberPlayer();
         _torchStack = World.NewItem("Torch", 1).m_shared.m_maxStackSize;
 
-        Me.UnequipAllItems();
-        Me.GetInventory().RemoveAll();
-        Dedicated.RemoveAll();
+        TestWorld.EmptyInventories();
         HearthkeeperPlugin.EquipsPlusEnabled.Value = true;
         HearthkeeperPlugin.AuxiliarySlotCount.Value = 6;
     }
@@ -51,20 +42,9 @@ public class DedicatedHotkeyTests : IDisposable
         Gui.CloseInventory();
         Engine.KeyUp(KeyCode.LeftAlt);
         World.NewItem("Torch", 1).m_shared.m_maxStackSize = _torchStack;
-        foreach (KeyValuePair<ConfigEntry<string>, string> entry in _hotkeys) entry.Key.Value = entry.Value;
-        HearthkeeperPlugin.AuxiliarySlotCount.Value = _auxiliarySlots;
-        HearthkeeperPlugin.EquipsPlusEnabled.Value = _equipsPlus;
-        HearthkeeperPlugin.DebugLogging.Value = _debugLogging;
-        HearthkeeperPlugin.DiagnosticInterface.Value = _interfaceLogging;
-        Me.UnequipAllItems();
-        Me.GetInventory().Load(new ZPackage(_playerItems));
-        Dedicated.Load(new ZPackage(_dedicatedItems));
-        foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems())
-        {
-            if (!item.m_equipped) continue;
-            item.m_equipped = false;
-            Me.EquipItem(item, false);
-        }
+        _restoreHotkeys();
+        _restoreConfig();
+        _restorePlayer();
         Engine.Step();
     }
 
@@ -72,21 +52,14 @@ public class DedicatedHotkeyTests : IDisposable
 
     private static Inventory Dedicated => DedicatedSlots.Inventory;
 
-    private static IEnumerable<ConfigEntry<string>> HotkeyEntries()
+    private static IEnumerable<ConfigEntryBase> HotkeyEntries()
     {
         yield return HearthkeeperPlugin.MainHandKeyChoice;
         yield return HearthkeeperPlugin.MainHandModifierChoice;
         yield return HearthkeeperPlugin.OffHandKeyChoice;
         yield return HearthkeeperPlugin.OffHandModifierChoice;
-        foreach (ConfigEntry<string> entry in HearthkeeperPlugin.AuxiliaryKeyChoices) yield return entry;
-        foreach (ConfigEntry<string> entry in HearthkeeperPlugin.AuxiliaryModifierChoices) yield return entry;
-    }
-
-    private static byte[] Snapshot(Inventory inventory)
-    {
-        ZPackage package = new ZPackage();
-        inventory.Save(package);
-        return package.GetArray();
+        foreach (ConfigEntryBase entry in HearthkeeperPlugin.AuxiliaryKeyChoices) yield return entry;
+        foreach (ConfigEntryBase entry in HearthkeeperPlugin.AuxiliaryModifierChoices) yield return entry;
     }
 
     /// <summary>A fresh catalogue item put straight into the dedicated inventory at (x, y).</summary>

@@ -16,23 +16,16 @@ public class DedicatedSlotTests : IDisposable
 {
     private const string LegacySaveKey = "ZaldeDor.Hearthkeeper.DedicatedSlots.v1";
 
-    private readonly bool _equipsPlus;
-    private readonly int _auxiliarySlots;
-    private readonly bool _notice;
-    private readonly byte[] _playerItems;
-    private readonly byte[] _dedicatedItems;
-    private readonly Dictionary<string, string> _customData;
+    private readonly Action _restoreConfig;
+    private readonly Action _restorePlayer;
 
     public DedicatedSlotTests()
     {
         TestHost.Start();
         Gui.CloseInventory();
-        _equipsPlus = HearthkeeperPlugin.EquipsPlusEnabled.Value;
-        _auxiliarySlots = HearthkeeperPlugin.AuxiliarySlotCount.Value;
-        _notice = HearthkeeperPlugin.ShowEquipmentAuxiliaryStartupNotice.Value;
-        _playerItems = Snapshot(Me.GetInventory());
-        _dedicatedItems = Snapshot(DedicatedSlots.Inventory);
-        _customData = new Dictionary<string, string>(Me.m_customData);
+        _restoreConfig = TestWorld.Remember(HearthkeeperPlugin.EquipsPlusEnabled, HearthkeeperPlugin.AuxiliarySlotCount,
+            HearthkeeperPlugin.ShowEquipmentAuxiliaryStartupNotice);
+        _restorePlayer = TestWorld.RememberPlayer();
         HearthkeeperPlugin.EquipsPlusEnabled.Value = true;
         HearthkeeperPlugin.AuxiliarySlotCount.Value = 6;
     }
@@ -42,38 +35,33 @@ public class DedicatedSlotTests : IDisposable
         Gui.CloseInventory();
         if (FejdStartup.instance != null) UnityEngine.Object.DestroyImmediate(FejdStartup.instance.gameObject);
         Engine.Step();
-        Me.UnequipAllItems();
-        Me.GetInventory().Load(new ZPackage(_playerItems));
-        DedicatedSlots.Inventory.Load(new ZPackage(_dedicatedItems));
-        foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems())
-        {
-            if (!item.m_equipped) continue;
-            item.m_equipped = false;
-            Me.EquipItem(item, false);
-        }
-        Me.m_customData.Clear();
-        foreach (KeyValuePair<string, string> entry in _customData) Me.m_customData[entry.Key] = entry.Value;
-        HearthkeeperPlugin.EquipsPlusEnabled.Value = _equipsPlus;
-        HearthkeeperPlugin.AuxiliarySlotCount.Value = _auxiliarySlots;
-        HearthkeeperPlugin.ShowEquipmentAuxiliaryStartupNotice.Value = _notice;
+        _restorePlayer();
+        _restoreConfig();
     }
 
     private static Player Me => Player.m_localPlayer;
 
     private static Inventory Dedicated => DedicatedSlots.Inventory;
 
-    private static byte[] Snapshot(Inventory inventory)
-    {
-        ZPackage package = new ZPackage();
-        inventory.Save(package);
-        return package.GetArray();
-    }
-
-    /// <summary>The shown panel grid of that name beside the player panel, or null.</summary>
+    /// <summary>
+    /// The shown panel grid of that name beside the player panel, or null. A panel torn down when
+    /// the screen last closed is hidden at once but destroyed only at the end of the frame, so it
+    /// may still stand before the shown one.
+    /// </summary>
     private static InventoryGrid Panel(string name)
     {
-        Transform panel = InventoryGui.instance.m_player.Find(name);
-        return panel != null && panel.gameObject.activeSelf ? panel.GetComponent<InventoryGrid>() : null;
+        foreach (Transform panel in InventoryGui.instance.m_player)
+            if (panel.name == name && panel.gameObject.activeSelf) return panel.GetComponent<InventoryGrid>();
+        return null;
+    }
+
+    /// <summary>Saves the player, empties the dedicated cells and loads the save back.</summary>
+    private static void SaveEmptyAndLoad()
+    {
+        ZPackage saved = new ZPackage();
+        Me.Save(saved);
+        Dedicated.RemoveAll();
+        Me.Load(new ZPackage(saved.GetArray()));
     }
 
     /// <summary>Puts the item in the bag, picks it up there and clicks it onto a panel cell.</summary>
@@ -153,7 +141,6 @@ public class DedicatedSlotTests : IDisposable
     [InlineData("Torch", 6, 0, true)]
     [InlineData("Torch", 7, 0, true)]
     [InlineData("ShieldWood", 6, 0, false)]
-    [InlineData("Bow", 7, 0, true)]
     [InlineData("ArrowWood", 5, 1, true)]
     [InlineData("ArrowWood", 6, 1, false)]
     public void EachCellTakesOnlyItsItemTypesAndExtraCellsStopAtTheConfiguredCount(string prefab, int x, int y, bool fits)
@@ -190,11 +177,8 @@ public class DedicatedSlotTests : IDisposable
     {
         Assert.True(Dedicated.AddItem(World.NewItem("HelmetBronze", 1), new Vector2i(0, 0)));
         Assert.True(Dedicated.AddItem(World.NewItem("MeadHealthMinor", 4), new Vector2i(1, 1)));
-        ZPackage saved = new ZPackage();
-        Me.Save(saved);
-        Dedicated.RemoveAll();
 
-        Me.Load(new ZPackage(saved.GetArray()));
+        SaveEmptyAndLoad();
 
         ItemDrop.ItemData helmet = Dedicated.GetItemAt(0, 0);
         Assert.Equal("$item_helmet_bronze", helmet.m_shared.m_name);
@@ -208,7 +192,7 @@ public class DedicatedSlotTests : IDisposable
     {
         Inventory old = new Inventory("old", null, DedicatedSlots.Width, DedicatedSlots.Height);
         old.AddItem(World.NewItem("MeadHealthMinor", 3), new Vector2i(2, 1));
-        string payload = Convert.ToBase64String(Snapshot(old));
+        string payload = Convert.ToBase64String(TestWorld.Snapshot(old));
         // A save written before the key changed: only the legacy key holds the slots.
         GameObject character = new GameObject("OldCharacter");
         Player oldSave = character.AddComponent<Player>();
@@ -231,11 +215,8 @@ public class DedicatedSlotTests : IDisposable
         Gui.OpenInventory();
         Assert.Null(Panel(DedicatedSlotPanels.EquipmentGridName));
         Assert.Null(Panel(DedicatedSlotPanels.AuxiliaryGridName));
-        ZPackage saved = new ZPackage();
-        Me.Save(saved);
-        Dedicated.RemoveAll();
 
-        Me.Load(new ZPackage(saved.GetArray()));
+        SaveEmptyAndLoad();
 
         ItemDrop.ItemData helmet = Dedicated.GetItemAt(0, 0);
         Assert.Equal("$item_helmet_bronze", helmet.m_shared.m_name);

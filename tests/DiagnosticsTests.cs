@@ -17,8 +17,8 @@ namespace Hearthkeeper.Tests;
 /// </summary>
 public class DiagnosticsTests : IDisposable
 {
-    private readonly List<GameObject> _spawned = new List<GameObject>();
-    private readonly bool _debugLogging, _hosted, _inspector, _upgradeTracing;
+    private readonly List<Container> _spawned = new List<Container>();
+    private readonly Action _restoreConfig;
     private readonly GameObject _hovering;
     private readonly Vector3 _cameraPosition;
     private readonly Quaternion _cameraRotation;
@@ -26,10 +26,9 @@ public class DiagnosticsTests : IDisposable
     public DiagnosticsTests()
     {
         TestHost.Start();
-        _debugLogging = HearthkeeperPlugin.DebugLogging.Value;
-        _hosted = HearthkeeperPlugin.HostedMultiplayerTestDiagnostics.Value;
-        _inspector = HearthkeeperPlugin.DiagnosticVisualInspector.Value;
-        _upgradeTracing = HearthkeeperPlugin.DiagnosticUpgradeTracing.Value;
+        // The inspector first: turning it off ends an audition still running.
+        _restoreConfig = TestWorld.Remember(HearthkeeperPlugin.DiagnosticVisualInspector, HearthkeeperPlugin.DebugLogging,
+            HearthkeeperPlugin.HostedMultiplayerTestDiagnostics, HearthkeeperPlugin.DiagnosticUpgradeTracing);
         _hovering = Player.m_localPlayer.m_hovering;
         _cameraPosition = Camera.main.transform.position;
         _cameraRotation = Camera.main.transform.rotation;
@@ -37,23 +36,19 @@ public class DiagnosticsTests : IDisposable
 
     public void Dispose()
     {
-        // Turning the inspector off first ends an audition still running.
-        HearthkeeperPlugin.DiagnosticVisualInspector.Value = _inspector;
-        HearthkeeperPlugin.DebugLogging.Value = _debugLogging;
-        HearthkeeperPlugin.HostedMultiplayerTestDiagnostics.Value = _hosted;
-        HearthkeeperPlugin.DiagnosticUpgradeTracing.Value = _upgradeTracing;
+        _restoreConfig();
         Engine.KeyUp(KeyCode.LeftControl);
         Player.m_localPlayer.m_hovering = _hovering;
         Camera.main.transform.SetPositionAndRotation(_cameraPosition, _cameraRotation);
         Engine.Step(2);
-        foreach (GameObject go in _spawned) UnityEngine.Object.Destroy(go);
+        foreach (Container chest in _spawned) TestWorld.Despawn(chest);
         Engine.Step(2);
     }
 
     private Container Chest(float x, string name = null)
     {
         Container chest = World.SpawnChest(new Vector3(x, 0f, 1000f));
-        _spawned.Add(chest.gameObject);
+        _spawned.Add(chest);
         if (name != null) Assert.True(ContainerNameService.SetCustomName(chest, name));
         return chest;
     }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using StandIn;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace Hearthkeeper.Tests;
 
@@ -17,27 +16,18 @@ public class GroundStorageTests : IDisposable
     private const float ChestX = 104f;
 
     private readonly List<Component> _spawned = new List<Component>();
-    private readonly bool _groundStorage;
-    private readonly int _itemsPerCycle;
+    private readonly Action _restoreConfig;
 
     public GroundStorageTests()
     {
         TestHost.Start();
-        _groundStorage = HearthkeeperPlugin.GroundStorage.Value;
-        _itemsPerCycle = HearthkeeperPlugin.GroundItemsPerCycle.Value;
+        _restoreConfig = TestWorld.Remember(HearthkeeperPlugin.GroundStorage, HearthkeeperPlugin.GroundItemsPerCycle);
     }
 
     public void Dispose()
     {
-        HearthkeeperPlugin.GroundStorage.Value = _groundStorage;
-        HearthkeeperPlugin.GroundItemsPerCycle.Value = _itemsPerCycle;
-        foreach (Component spawned in _spawned)
-        {
-            if (spawned == null) continue;
-            ZNetView view = spawned.GetComponent<ZNetView>();
-            if (view != null && view.IsValid()) view.Destroy();
-            Object.DestroyImmediate(spawned.gameObject);
-        }
+        _restoreConfig();
+        foreach (Component spawned in _spawned) TestWorld.Despawn(spawned);
     }
 
     [Fact]

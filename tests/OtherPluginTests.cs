@@ -23,24 +23,18 @@ public class OtherPluginTests : IDisposable
 {
     private const string ProviderId = "ZallaTra.Hearthkeeper.EquipsPlus";
 
-    private readonly bool _equipsPlus;
-    private readonly byte[] _playerItems;
-    private readonly byte[] _dedicatedItems;
-    private readonly Dictionary<string, string> _customData;
+    private readonly Action _restoreConfig;
+    private readonly Action _restorePlayer;
     private readonly List<BaseUnityPlugin> _loaded = new List<BaseUnityPlugin>();
 
     public OtherPluginTests()
     {
         TestHost.Start();
         Gui.CloseInventory();
-        _equipsPlus = HearthkeeperPlugin.EquipsPlusEnabled.Value;
-        _playerItems = Snapshot(Me.GetInventory());
-        _dedicatedItems = Snapshot(DedicatedSlots.Inventory);
-        _customData = new Dictionary<string, string>(Me.m_customData);
+        _restoreConfig = TestWorld.Remember(HearthkeeperPlugin.EquipsPlusEnabled);
+        _restorePlayer = TestWorld.RememberPlayer();
         HearthkeeperPlugin.EquipsPlusEnabled.Value = true;
-        Me.UnequipAllItems();
-        Bag.RemoveAll();
-        Dedicated.RemoveAll();
+        TestWorld.EmptyInventories();
     }
 
     public void Dispose()
@@ -59,18 +53,8 @@ public class OtherPluginTests : IDisposable
             Chainloader.PluginInfos.Remove(plugin.Info.Metadata.GUID);
             UnityEngine.Object.DestroyImmediate(plugin.gameObject);
         }
-        Me.UnequipAllItems();
-        Bag.Load(new ZPackage(_playerItems));
-        Dedicated.Load(new ZPackage(_dedicatedItems));
-        foreach (ItemDrop.ItemData item in Bag.GetAllItems())
-        {
-            if (!item.m_equipped) continue;
-            item.m_equipped = false;
-            Me.EquipItem(item, false);
-        }
-        Me.m_customData.Clear();
-        foreach (KeyValuePair<string, string> entry in _customData) Me.m_customData[entry.Key] = entry.Value;
-        HearthkeeperPlugin.EquipsPlusEnabled.Value = _equipsPlus;
+        _restorePlayer();
+        _restoreConfig();
     }
 
     private static Player Me => Player.m_localPlayer;
@@ -81,13 +65,6 @@ public class OtherPluginTests : IDisposable
     /// <summary>The Harmony instance the plug-in's Awake patched with and handed to the bridge.</summary>
     private static Harmony PluginHarmony =>
         (Harmony)AccessTools.Field(typeof(HearthkeeperPlugin), "_harmony").GetValue(TestHost.Plugin);
-
-    private static byte[] Snapshot(Inventory inventory)
-    {
-        ZPackage package = new ZPackage();
-        inventory.Save(package);
-        return package.GetArray();
-    }
 
     private BaseUnityPlugin Load(Type pluginType)
     {

@@ -15,14 +15,14 @@ namespace Hearthkeeper.Tests;
 /// </summary>
 public class RecycleTrashTests : IDisposable
 {
-    private readonly List<ItemDrop.ItemData> _bagBefore;
+    private readonly Action _restorePlayer;
     private readonly List<Action> _restore = new List<Action>();
     private Container _chest;
 
     public RecycleTrashTests()
     {
         TestHost.Start();
-        _bagBefore = new List<ItemDrop.ItemData>(Bag.GetAllItems());
+        _restorePlayer = TestWorld.RememberPlayer();
         Bag.RemoveAll();
         Gui.OpenInventory();
     }
@@ -33,9 +33,8 @@ public class RecycleTrashTests : IDisposable
         RecyclingServices.RecycleInventory?.RemoveAll();
         TrashServices.TrashInventory?.RemoveAll();
         foreach (Action restore in _restore) restore();
-        if (_chest != null) UnityEngine.Object.Destroy(_chest.gameObject);
-        Bag.RemoveAll();
-        foreach (ItemDrop.ItemData item in _bagBefore) Bag.AddItem(item, item.m_gridPos);
+        TestWorld.Despawn(_chest);
+        _restorePlayer();
         Engine.Step(2);
     }
 

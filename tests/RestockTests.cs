@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace Hearthkeeper.Tests;
 
@@ -16,13 +15,9 @@ public class RestockTests : IDisposable
 
     private readonly Player _player;
     private readonly Inventory _inventory;
-    private readonly List<ItemDrop.ItemData> _itemsBefore;
-    private readonly Dictionary<string, string> _customDataBefore;
+    private readonly Action _restoreBag;
+    private readonly Action _restoreConfig;
     private readonly Vector3 _positionBefore;
-    private readonly bool _automatic;
-    private readonly float _interval;
-    private readonly float _belowPercent;
-    private readonly int _foodTarget;
     private readonly List<Container> _chests = new List<Container>();
 
     public RestockTests()
@@ -30,13 +25,10 @@ public class RestockTests : IDisposable
         TestHost.Start();
         _player = Player.m_localPlayer;
         _inventory = _player.GetInventory();
-        _itemsBefore = new List<ItemDrop.ItemData>(_inventory.GetAllItems());
-        _customDataBefore = new Dictionary<string, string>(_player.m_customData);
+        _restoreBag = TestWorld.RememberBagAndMarks();
+        _restoreConfig = TestWorld.Remember(HearthkeeperPlugin.RestockAutomatic, HearthkeeperPlugin.RestockInterval,
+            HearthkeeperPlugin.RestockBelowPercent, HearthkeeperPlugin.RestockFoodDrinkTarget);
         _positionBefore = _player.transform.position;
-        _automatic = HearthkeeperPlugin.RestockAutomatic.Value;
-        _interval = HearthkeeperPlugin.RestockInterval.Value;
-        _belowPercent = HearthkeeperPlugin.RestockBelowPercent.Value;
-        _foodTarget = HearthkeeperPlugin.RestockFoodDrinkTarget.Value;
         _player.transform.position = Area;
         HearthkeeperPlugin.RestockAutomatic.Value = false;
         HearthkeeperPlugin.RestockBelowPercent.Value = 50f;
@@ -46,17 +38,9 @@ public class RestockTests : IDisposable
     public void Dispose()
     {
         Gui.CloseInventory();
-        foreach (Container chest in _chests) Object.DestroyImmediate(chest.gameObject);
-        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(_inventory.GetAllItems()))
-            if (!_itemsBefore.Contains(item)) _inventory.RemoveItem(item);
-        foreach (PlayerSlotProtection.Slot slot in PlayerSlotProtection.RestockSlots())
-            if (slot.InventoryKey == "player") HearthkeeperInventoryAPI.ToggleRestock(_inventory, slot.X, slot.Y);
-        _player.m_customData.Clear();
-        foreach (KeyValuePair<string, string> entry in _customDataBefore) _player.m_customData[entry.Key] = entry.Value;
-        HearthkeeperPlugin.RestockAutomatic.Value = _automatic;
-        HearthkeeperPlugin.RestockInterval.Value = _interval;
-        HearthkeeperPlugin.RestockBelowPercent.Value = _belowPercent;
-        HearthkeeperPlugin.RestockFoodDrinkTarget.Value = _foodTarget;
+        foreach (Container chest in _chests) TestWorld.Despawn(chest);
+        _restoreBag();
+        _restoreConfig();
         _player.transform.position = _positionBefore;
     }
 

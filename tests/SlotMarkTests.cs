@@ -13,29 +13,21 @@ public class SlotMarkTests : IDisposable
 {
     private readonly Player _player;
     private readonly Inventory _inventory;
-    private readonly List<ItemDrop.ItemData> _itemsBefore;
-    private readonly Dictionary<string, string> _customDataBefore;
+    private readonly Action _restoreBag;
 
     public SlotMarkTests()
     {
         TestHost.Start();
         _player = Player.m_localPlayer;
         _inventory = _player.GetInventory();
-        _itemsBefore = new List<ItemDrop.ItemData>(_inventory.GetAllItems());
-        _customDataBefore = new Dictionary<string, string>(_player.m_customData);
+        _restoreBag = TestWorld.RememberBagAndMarks();
     }
 
     public void Dispose()
     {
         Engine.KeyUp(KeyCode.LeftAlt);
         Gui.CloseInventory();
-        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(_inventory.GetAllItems()))
-            if (!_itemsBefore.Contains(item)) _inventory.RemoveItem(item);
-        // Locked marks leave with their items; a Restock home stays until it is toggled off.
-        foreach (PlayerSlotProtection.Slot slot in PlayerSlotProtection.RestockSlots())
-            if (slot.InventoryKey == "player") HearthkeeperInventoryAPI.ToggleRestock(_inventory, slot.X, slot.Y);
-        _player.m_customData.Clear();
-        foreach (KeyValuePair<string, string> entry in _customDataBefore) _player.m_customData[entry.Key] = entry.Value;
+        _restoreBag();
     }
 
     private static InventoryGrid Grid => InventoryGui.instance.m_playerGrid;

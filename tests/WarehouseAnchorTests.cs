@@ -17,23 +17,18 @@ public class WarehouseAnchorTests : IDisposable
     private const string EstablishedKey = "ZallaTra.Hearthkeeper.warehouse_established_v3";
 
     private readonly List<(GameObject Object, ZDO Zdo)> _spawned = new List<(GameObject, ZDO)>();
-    private readonly bool _debugLogging;
-    private readonly bool _diagnostics;
-    private readonly float _range;
+    private readonly Action _restoreConfig;
 
     public WarehouseAnchorTests()
     {
         TestHost.Start();
-        _debugLogging = HearthkeeperPlugin.DebugLogging.Value;
-        _diagnostics = HearthkeeperPlugin.DiagnosticServerAuthority.Value;
-        _range = HearthkeeperPlugin.WarehouseAnchorRange.Value;
+        _restoreConfig = TestWorld.Remember(HearthkeeperPlugin.DebugLogging, HearthkeeperPlugin.DiagnosticServerAuthority,
+            HearthkeeperPlugin.WarehouseAnchorRange);
     }
 
     public void Dispose()
     {
-        HearthkeeperPlugin.DebugLogging.Value = _debugLogging;
-        HearthkeeperPlugin.DiagnosticServerAuthority.Value = _diagnostics;
-        HearthkeeperPlugin.WarehouseAnchorRange.Value = _range;
+        _restoreConfig();
         // The saved ZDOs go too, so no saved workbench outlives the test.
         foreach ((GameObject go, ZDO zdo) in _spawned)
         {
