@@ -1,5 +1,6 @@
-// The short host example: boots the stand-in game, loads the plug-in the way BepInEx's chainloader
-// does, steps frames through a few of its jobs, shuts it down and prints what it logged.
+// The short host example: loads the plug-in the way BepInEx's chainloader does, before the game
+// builds its world, then boots the stand-in game, steps frames through a few of its jobs, shuts
+// it down and prints what it logged.
 using System;
 using System.IO;
 using System.Linq;
@@ -11,12 +12,12 @@ using UnityEngine;
 string config = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
 Directory.CreateDirectory(config);
 PluginHost.ConfigPath = config;
-World.Boot();
 
 Assembly assembly = Assembly.Load("Hearthkeeper");
 BaseUnityPlugin plugin = null;
 foreach (Type type in assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
     plugin = PluginHost.Load(type);
+World.Boot();
 
 // Ground storage: a drop beside a chest that already holds the same item.
 Container chest = World.SpawnChest(new Vector3(2f, 0f, 0f));

@@ -37,13 +37,15 @@ public class ChestNameTests : IDisposable
         return chest;
     }
 
-    /// <summary>Left Alt + Use on the chest, as the player's Use key does it.</summary>
-    private static bool AltUse(Container chest)
+    /// <summary>The player hovers the chest and taps Use (E), holding Left Alt when asked.</summary>
+    private static void Use(Container chest, bool alt = true)
     {
-        Engine.KeyDown(KeyCode.LeftAlt);
-        bool handled = chest.Interact(Player.m_localPlayer, false, false);
+        Player.m_localPlayer.m_hovering = chest.gameObject;
+        if (alt) Engine.KeyDown(KeyCode.LeftAlt);
+        Engine.Tap(KeyCode.E);
+        Engine.Step();
         Engine.KeyUp(KeyCode.LeftAlt);
-        return handled;
+        Player.m_localPlayer.m_hovering = null;
     }
 
     private static void Type(string text, bool confirm = true)
@@ -60,7 +62,7 @@ public class ChestNameTests : IDisposable
     {
         Container chest = Chest(210f);
 
-        Assert.True(AltUse(chest));
+        Use(chest);
         Assert.True(TextInput.IsVisible());
         Assert.False(InventoryGui.IsVisible());
         Type("Ore <b>box</b>");
@@ -85,13 +87,13 @@ public class ChestNameTests : IDisposable
     {
         Container chest = Chest(215f);
         HearthkeeperPlugin.Enabled.Value = false;
-        try { Assert.True(AltUse(chest)); }
+        try { Use(chest); }
         finally { HearthkeeperPlugin.Enabled.Value = true; }
         Assert.False(TextInput.IsVisible());
         Assert.Same(chest, InventoryGui.instance.m_currentContainer);
         Gui.CloseInventory();
 
-        Assert.True(chest.Interact(Player.m_localPlayer, false, false));
+        Use(chest, alt: false);
         Assert.False(TextInput.IsVisible());
         Assert.Same(chest, InventoryGui.instance.m_currentContainer);
     }
@@ -103,9 +105,9 @@ public class ChestNameTests : IDisposable
     public void BlankRestoresTheDefaultEscapeKeepsTheNameAndControlCharactersGo(string typed, bool escape, string stored, string hoverName)
     {
         Container chest = Chest(220f);
-        AltUse(chest);
+        Use(chest);
         Type("Kept");
-        AltUse(chest);
+        Use(chest);
         Assert.Equal("Kept", TextInput.instance.m_inputField.text);
 
         Type(typed, confirm: !escape);
@@ -121,9 +123,9 @@ public class ChestNameTests : IDisposable
         Container named = Chest(240f);
         Container unnamed = Chest(243f);
         Container far = Chest(259f);
-        AltUse(named);
+        Use(named);
         Type("Tools");
-        AltUse(far);
+        Use(far);
         Type("Far");
         CameraAt(new Vector3(241.5f, 3f, 202.5f));
         Engine.Step(10);

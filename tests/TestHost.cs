@@ -6,8 +6,8 @@ using StandIn;
 namespace Hearthkeeper.Tests;
 
 /// <summary>
-/// Loads the plug-in once per test process, the way the example does: the stand-in world boots,
-/// then the stand-in chainloader loads the plug-in. A current and a legacy config file are laid
+/// Loads the plug-in once per test process, the way the example does: the stand-in chainloader
+/// loads the plug-in, then the stand-in world boots. A current and a legacy config file are laid
 /// beside each other first, so the start also merges them.
 /// </summary>
 internal static class TestHost
@@ -25,8 +25,8 @@ internal static class TestHost
         File.WriteAllText(Path.Combine(ConfigDir, "ZaldeDor.Hearthkeeper.cfg"),
             "[02 Ground Storage]\nRange = 7\n\n[03 Lock and Restock]\nRange = 12\n");
         PluginHost.ConfigPath = ConfigDir;
-        World.Boot();
         Plugin = PluginHost.Load(typeof(HearthkeeperPlugin));
+        World.Boot();
         Engine.Step();
     }
 }

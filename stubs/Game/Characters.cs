@@ -338,10 +338,12 @@ public class Player : Humanoid
         if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, text, amount, icon);
     }
 
-    /// <summary>The number keys 1-8 use the local player's hotbar slot of that number.</summary>
+    /// <summary>The number keys 1-8 use the local player's hotbar slot of that number; Use (E) interacts
+    /// with the hovered object.</summary>
     private void Update()
     {
         if (this != m_localPlayer || IsDead()) return;
+        if (Input.GetKeyDown(KeyCode.E) && m_hovering != null) m_hovering.GetComponentInParent<Interactable>()?.Interact(this, false, false);
         for (int index = 1; index <= HotkeyBar.SlotCount; index++)
             if (Input.GetKeyDown(KeyCode.Alpha1 + (index - 1))) UseHotbarItem(index);
     }

@@ -184,9 +184,15 @@ public class Localization
     }
 }
 
+/// <summary>An object the player uses with the Use key (E) while hovering it.</summary>
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+}
+
 /// <summary>A chest (or any object holding an inventory). Its inventory is saved into its ZDO under
 /// ZDOVars.s_items each time it changes, and read back when another peer changed the ZDO.</summary>
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public string m_name = "Container";
     public int m_width = 3;
