@@ -409,6 +409,13 @@ namespace Hearthkeeper
                 }
             }
 
+            if (Bindings[index] != null)
+            {
+                // The label is reset on each refresh so a changed key binding shows without
+                // rebuilding the cells.
+                Bindings[index].text = HotkeyLabel(index);
+            }
+
             LastItems[index] = item;
             LastIcons[index] = icon;
             LastStacks[index] = item.m_stack;

@@ -247,7 +247,7 @@ public class DedicatedHotkeyTests : IDisposable
     }
 
     [Fact]
-    public void TheExtraHudShowsEachExtraCellUpToTheSlotCount()
+    public void TheExtraHudShowsEachExtraCellUpToTheSlotCountWithItsCurrentKey()
     {
         ItemDrop.ItemData mead = Put("MeadHealthMinor", 3, 0, 1);
         Put("ArrowWood", 50, 2, 1);
@@ -277,6 +277,12 @@ public class DedicatedHotkeyTests : IDisposable
         Assert.False(Shown(eighth, "amount"));
         // Eight slots lay out four to a row.
         Assert.Equal(new Vector2(150f, 0f), ((RectTransform)hud.Find("Hearthkeeper_AuxPreview_4")).anchoredPosition);
+
+        // A changed key and modifier show at the next refresh.
+        HearthkeeperPlugin.AuxiliaryKeyChoices[0].Value = "F6";
+        HearthkeeperPlugin.AuxiliaryModifierChoices[0].Value = "Right Ctrl";
+        Engine.Step();
+        Assert.Equal("RC+F6", Text(first, "binding"));
 
         HearthkeeperPlugin.EquipsPlusEnabled.Value = false;
         Engine.Step();
