@@ -270,6 +270,13 @@ namespace Hearthkeeper
             for (int x = 0; x < DedicatedSlots.AuxiliarySlotCount; x++)
             {
                 ItemDrop.ItemData item = dedicatedInventory.GetItemAt(x, 1);
+                // Flagged ammo is selected again, as the game does with flagged ammo in the bag.
+                if (item != null && item.m_equipped && !player.IsItemEquiped(item)
+                    && DedicatedAmmoBridge.IsSelectableDedicatedAmmo(item))
+                {
+                    DedicatedAmmoBridge.TryToggleSelectedAmmo(player, item);
+                }
+
                 if (item != null && item.m_equipped && CanEquipFromDedicatedSlot(item)
                     && !TryEquip(player, item) && !player.IsItemEquiped(item))
                 {

@@ -244,6 +244,24 @@ public class DedicatedBridgeTests : IDisposable
         Assert.Equal(Game.instance.GetPlayerProfile().GetName(), dedicated.GetOwnerName());
     }
 
+    [Fact]
+    public void Death_ArrowsSelectedFromAnExtraCellBeforeASaveAndLoadGoIntoTheTombstone()
+    {
+        Assert.True(Me.EquipItem(Put("Bow", 1, 7, 0), true));
+        Put("ArrowWood", 20, 0, 1);
+        Assert.True(Me.StartAttack());
+        ZPackage saved = new ZPackage();
+        Me.Save(saved);
+        Me.Load(new ZPackage(saved.GetArray()));
+        ItemDrop.ItemData arrows = Dedicated.GetItemAt(0, 1);
+        Assert.Same(arrows, Me.GetAmmoItem());
+
+        Me.CreateTombStone();
+
+        Assert.Same(arrows, Grave(NewTombs().Single()).GetItemAt(0, 1));
+        Assert.Equal(0, Dedicated.NrOfItems());
+    }
+
     [Theory]
     [InlineData(GlobalKeys.KeepUnequipped, false, false)]
     [InlineData(GlobalKeys.KeepHotbar, false, false)]
