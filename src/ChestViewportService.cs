@@ -455,8 +455,9 @@ internal static class ChestViewportService
 }
 
 /// <summary>
-/// Keeps HearthkeeperPlugin.OpenContainer on the chest the inventory screen shows, and lets the
-/// chest viewport scroll a selected chest cell into view instead of the grid's own centring.
+/// Keeps HearthkeeperPlugin.OpenContainer on the chest the inventory screen shows (and hands the
+/// chest panel's state to the diagnostics), and lets the chest viewport scroll a selected chest
+/// cell into view instead of the grid's own centring.
 /// </summary>
 [HarmonyPatch]
 internal static class ChestViewportPatches
@@ -465,15 +466,18 @@ internal static class ChestViewportPatches
     // goes out of reach; closing the screen ends it too.
     [HarmonyPatch(typeof(InventoryGui), "UpdateContainer")]
     [HarmonyPostfix]
-    private static void Shown(Container ___m_currentContainer)
+    private static void Shown(InventoryGui __instance, Container ___m_currentContainer)
     {
         HearthkeeperPlugin.OpenContainer = ___m_currentContainer;
+        Squirrel.ObserveChestPanel(__instance, "UpdateContainer", ___m_currentContainer);
     }
 
+    // The closing state is logged while OpenContainer still names the chest the screen showed.
     [HarmonyPatch(typeof(InventoryGui), "Hide")]
     [HarmonyPostfix]
-    private static void Closed()
+    private static void Closed(InventoryGui __instance)
     {
+        Squirrel.ObserveChestPanel(__instance, "Hide");
         HearthkeeperPlugin.OpenContainer = null;
     }
 

@@ -28,7 +28,8 @@ public class DiagnosticsTests : IDisposable
         TestHost.Start();
         // The inspector first: turning it off ends an audition still running.
         _restoreConfig = TestWorld.Remember(HearthkeeperPlugin.DiagnosticVisualInspector, HearthkeeperPlugin.DebugLogging,
-            HearthkeeperPlugin.HostedMultiplayerTestDiagnostics, HearthkeeperPlugin.DiagnosticUpgradeTracing);
+            HearthkeeperPlugin.HostedMultiplayerTestDiagnostics, HearthkeeperPlugin.DiagnosticUpgradeTracing,
+            HearthkeeperPlugin.DiagnosticContainers);
         _hovering = Player.m_localPlayer.m_hovering;
         _cameraPosition = Camera.main.transform.position;
         _cameraRotation = Camera.main.transform.rotation;
@@ -111,7 +112,8 @@ public class DiagnosticsTests : IDisposable
     }
 
     /// <summary>A category's lines need DebugLogging and the category both on; upgrade tracing's
-    /// ADDED line for an item put into the player's bag shows it.</summary>
+    /// ADDED line for an item put into the player's bag shows it, and Containers' chest panel
+    /// lines for a chest opened, left open and closed.</summary>
     [Theory]
     [InlineData(true, true, true)]
     [InlineData(true, false, false)]
@@ -120,7 +122,15 @@ public class DiagnosticsTests : IDisposable
     {
         HearthkeeperPlugin.DebugLogging.Value = debugLogging;
         HearthkeeperPlugin.DiagnosticUpgradeTracing.Value = category;
+        HearthkeeperPlugin.DiagnosticContainers.Value = category;
         Engine.Step();
+        Container chest = Chest(1010f);
+        int panelMark = PluginHost.Log.Count;
+        Gui.OpenInventory(chest);
+        Engine.Step(5);
+        Gui.CloseInventory();
+        List<string> panel = LogSince(panelMark).Where(line => line.Contains("CHEST PANEL STATE: event=")).ToList();
+
         Inventory bag = Player.m_localPlayer.GetInventory();
         ItemDrop.ItemData bronze = World.NewItem("Bronze", 2);
 
@@ -131,6 +141,8 @@ public class DiagnosticsTests : IDisposable
         bag.RemoveItem(bronze);
 
         Assert.Equal(logged, added);
+        Assert.Equal(logged ? new[] { "UpdateContainer, panelActive=True, chest=piece_chest_wood", "Hide, panelActive=False, chest=piece_chest_wood" } : new string[0],
+            panel.Select(line => line.Substring(line.IndexOf("event=") + 6).Split(", localOwner")[0]));
     }
 
     [Fact]
@@ -138,20 +150,18 @@ public class DiagnosticsTests : IDisposable
     {
         const string Heading = "SQUIRREL: MULTIPLAYER COMPATIBILITY SNAPSHOT";
         HearthkeeperPlugin.DebugLogging.Value = false;
-        // No other test class turns on Containers, Dedicated Slots or Storage Transfers, so the
-        // session's one snapshot has not been written yet.
-        Engine.Step(3);
-        Assert.DoesNotContain(PluginHost.Log, line => line.Contains(Heading));
-
         int mark = PluginHost.Log.Count;
         HearthkeeperPlugin.HostedMultiplayerTestDiagnostics.Value = true;
+        Gui.OpenInventory(Chest(1020f));
         Engine.Step(5);
-        List<string> lines = LogSince(mark);
+        Gui.CloseInventory();
 
+        Assert.Contains(LogSince(mark), line => line.Contains("CHEST PANEL STATE: event=UpdateContainer"));
+        // Written once a session: here, or already by the category test's Containers.
         Assert.Single(PluginHost.Log, line => line.Contains(Heading));
-        Assert.Contains(lines, line => line.Contains("Equipment and Quick Slots: <not loaded>"));
+        Assert.Contains(PluginHost.Log, line => line.Contains("Equipment and Quick Slots: <not loaded>"));
         // Harmony's real patch info names the plug-in as an owner of the methods it patches.
-        Assert.Contains(lines, line => line.Contains("Harmony owners Inventory.AddItem: ") && line.Contains("ZaldeDor365.Hearthkeeper"));
+        Assert.Contains(PluginHost.Log, line => line.Contains("Harmony owners Inventory.AddItem: ") && line.Contains("ZaldeDor365.Hearthkeeper"));
     }
 
     [Fact]
