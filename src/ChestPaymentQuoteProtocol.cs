@@ -688,6 +688,9 @@ namespace Hearthkeeper
         /// </summary>
         internal static void BlockCurrentSession()
         {
+            _network = ZNet.instance;
+            _worldUid = _network != null ? _network.GetWorldUID() : 0;
+            _epoch = ChestPaymentService.GetCurrentPaymentHostEpoch();
             _inspected = true;
             _admitted = false;
         }

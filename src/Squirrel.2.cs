@@ -1661,7 +1661,7 @@ namespace Hearthkeeper
             {
                 if (_colourAuditionActive)
                 {
-                    StopColourAudition();
+                    if (!ColourAuditionInputBlocked(player)) StopColourAudition();
                 }
                 else
                 {

@@ -2238,7 +2238,7 @@ private static List<UpgradeItemSnapshot> _craftBefore = new List<UpgradeItemSnap
 
         /// <summary>
         /// The audition stops whenever the inspector category is switched off. U toggles it only
-        /// when Ctrl is not held, and Ctrl+U does nothing.
+        /// when Ctrl is not held and no text input has focus, and Ctrl+U does nothing.
         /// </summary>
         internal static void TryRunColourAudition()
         {
@@ -2253,7 +2253,7 @@ private static List<UpgradeItemSnapshot> _craftBefore = new List<UpgradeItemSnap
             bool ctrlHeld = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
             if (!ctrlHeld && Input.GetKeyDown(KeyCode.U))
             {
-                if (_colourAuditionActive) { StopColourAudition(); return; }
+                if (_colourAuditionActive) { if (!ColourAuditionInputBlocked(player)) StopColourAudition(); return; }
                 StartColourAudition(player);
                 return;
             }
