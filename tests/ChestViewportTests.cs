@@ -8,7 +8,7 @@ using Xunit;
 namespace Hearthkeeper.Tests;
 
 /// <summary>
-/// Chest viewport (job 12): a chest grid larger than its panel scrolls inside a masked viewport
+/// Chest viewport: a chest grid larger than its panel scrolls inside a masked viewport
 /// with a horizontal and a vertical bar. The stand-in's chest grid shows 8 x 4 cells of 70 units
 /// (560 x 280). Chests stand at x 500-560, z 500.
 /// </summary>

@@ -9,7 +9,7 @@ using Object = UnityEngine.Object;
 namespace Hearthkeeper.Tests;
 
 /// <summary>
-/// Job 8: the dedicated slots at work, through the patched game methods: equip, ammo, pickup
+/// The dedicated slots at work, through the patched game methods: equip, ammo, pickup
 /// top-up, carry weight, repair, upgrade and death. Equips+ is on for each test and the bag starts
 /// empty; the player's inventories, equipment, custom data, position, station, the world keys and
 /// the config are restored afterwards, and spawned objects are destroyed.

@@ -10,7 +10,7 @@ using Xunit;
 namespace Hearthkeeper.Tests;
 
 /// <summary>
-/// Job 9: the dedicated hotkeys (Main Hand, Off Hand, Aux 1..8), their conflicts and labels, and the
+/// The dedicated hotkeys (Main Hand, Off Hand, Aux 1..8), their conflicts and labels, and the
 /// hand hotbar mirror and Extra HUD previews. Equips+ is on for each test; the player's and the
 /// dedicated inventories start empty. Config entries, both inventories and the equipment are
 /// restored afterwards.

@@ -8,7 +8,7 @@ using Xunit;
 namespace Hearthkeeper.Tests;
 
 /// <summary>
-/// Job 7: the dedicated slots (Equips+), their Equipment and Extra panels, save and load, the
+/// The dedicated slots (Equips+), their Equipment and Extra panels, save and load, the
 /// character-select preview and the startup notice. Equips+ is on for each test; the player's
 /// inventories, custom data and the config entries are restored afterwards.
 /// </summary>

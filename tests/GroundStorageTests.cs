@@ -7,7 +7,7 @@ using Xunit;
 namespace Hearthkeeper.Tests;
 
 /// <summary>
-/// Ground storage (job 2): drops near a chest that already holds the same item go into it, and the
+/// Ground storage: drops near a chest that already holds the same item go into it, and the
 /// chest glows. Everything spawned here lies between x 100 and 160 at z 100.
 /// </summary>
 public class GroundStorageTests : IDisposable

@@ -11,7 +11,7 @@ using Xunit;
 namespace Hearthkeeper.Tests;
 
 /// <summary>
-/// Job 10: other plug-ins. Epic Loot's equipment provider and set pieces, and Path of Valheiman's
+/// Other plug-ins. Epic Loot's equipment provider and set pieces, and Path of Valheiman's
 /// equipment cells and backpack rows. A test loads a stand-in plug-in only when it wants it present
 /// and unloads it afterwards. BepInEx loads Epic Loot before Hearthkeeper (a soft dependency), and
 /// the plug-in's Awake calls EpicLootEquipmentBridge.Initialize with its Harmony: with Epic Loot

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Hearthkeeper.Tests;
 
-/// <summary>Job 5: Restock-marked cells refill from nearby chests, by button and on a timer.</summary>
+/// <summary>Restock-marked cells refill from nearby chests, by button and on a timer.</summary>
 public class RestockTests : IDisposable
 {
     private static readonly Vector3 Area = new Vector3(300f, 0f, 300f);

@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace Hearthkeeper.Tests;
 
-/// <summary>Job 4: Lock and Restock marks on player inventories.</summary>
+/// <summary>Lock and Restock marks on player inventories.</summary>
 public class SlotMarkTests : IDisposable
 {
     private readonly Player _player;

@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 namespace Hearthkeeper.Tests;
 
 /// <summary>
-/// Warehouse anchors (job 13), on the stand-in server: a workbench is stamped with the moment it
+/// Warehouse anchors, on the stand-in server: a workbench is stamped with the moment it
 /// was placed (older ones by the legacy rule), and the eldest workbench within the anchor range
 /// governs a chest. Workbenches and chests stand at x 600-900, z 600.
 /// </summary>
