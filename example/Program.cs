@@ -1,5 +1,5 @@
 // The short host example: loads the plug-in the way BepInEx's chainloader does, before the game
-// builds its world, then boots the stand-in game, steps frames through a few of its jobs, shuts
+// builds its world, then boots the stand-in game, steps frames through a few of its features, shuts
 // it down and prints what it logged.
 using System;
 using System.IO;

@@ -6,7 +6,7 @@ namespace Hearthkeeper
 {
     /// <summary>
     /// The loaded chests Hearthkeeper works with (the allowed chest prefabs), each with its
-    /// settings kept in memory, and the checks that decide which of them a job may use.
+    /// settings kept in memory, and the checks that decide which of them a feature may use.
     /// </summary>
     internal static class ContainerRegistry
     {
