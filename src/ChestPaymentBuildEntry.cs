@@ -127,7 +127,7 @@ namespace Hearthkeeper
             // actor's own inventory.
             if (_pending == null || (!_pending.Ready && !_pending.Executing
                 && !_pending.AwaitingCharge) || !ReferenceEquals(inventory,
-                ((Humanoid)_pending.Actor).GetInventory())) return false;
+                _pending.Actor.GetInventory())) return false;
             for (int i = 0; i < _pending.Costs.Count; i++)
             {
                 ChestPaymentService.CostLine line = _pending.Costs.GetLine(i);

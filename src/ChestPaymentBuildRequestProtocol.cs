@@ -255,7 +255,7 @@ namespace Hearthkeeper {
       // Field order: version, nonce, transaction, epoch, world, outcome. OnGuestBuildRoundResult
       // reads them in this order.
       ZPackage package = new ZPackage();
-      package.Write(1);
+      package.Write(WireVersion);
       package.Write(intent.RequestNonce.ToString("N"));
       package.Write(intent.Identity.TransactionId.ToString("N"));
       package.Write(intent.Identity.HostSessionEpoch.ToString("N"));

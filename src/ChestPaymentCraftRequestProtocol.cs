@@ -1161,8 +1161,7 @@ namespace Hearthkeeper
                     return;
                 }
 
-                int digestLength = package.ReadInt();
-                if (digestLength != 32)
+                if (package.ReadInt() != 32)
                 {
                     return;
                 }
