@@ -48,7 +48,7 @@ internal static class DedicatedSlotRules
     internal static string DisplayName(int x, int y)
     {
         if (DedicatedSlots.IsAuxiliaryCell(x, y)) return "Aux " + (x + 1);
-        if (y != 0) return string.Empty;
+        if (y != DedicatedSlots.EquipmentRow) return string.Empty;
         switch (x)
         {
             case 0: return "Head";
@@ -66,6 +66,6 @@ internal static class DedicatedSlotRules
     /// <summary>
     /// Columns 0 to 5 of the equipment row are wearables, and 6 and 7 are the hands.
     /// </summary>
-    internal static bool IsWearableCell(int x, int y) { return y == 0 && x >= 0 && x <= 5; }
-    internal static bool IsHandCell(int x, int y) { return y == 0 && (x == 6 || x == 7); }
+    internal static bool IsWearableCell(int x, int y) { return y == DedicatedSlots.EquipmentRow && x >= 0 && x <= 5; }
+    internal static bool IsHandCell(int x, int y) { return y == DedicatedSlots.EquipmentRow && (x == 6 || x == 7); }
 }

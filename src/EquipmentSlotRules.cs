@@ -34,7 +34,6 @@ internal sealed class EquipmentSlotRules
         // Anything that is not a real boolean true counts as not fitting.
         if (slot == null || !(_fits.Invoke(slot, new object[] { incoming }) is bool fits) || !fits) return false;
         // For an empty cell, the incoming item itself is checked for belonging.
-        object result = _belongs.Invoke(slot, new object[] { existing ?? incoming });
-        return result is bool belongs && belongs;
+        return _belongs.Invoke(slot, new object[] { existing ?? incoming }) is bool belongs && belongs;
     }
 }
