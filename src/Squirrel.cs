@@ -2021,7 +2021,7 @@ private static List<UpgradeItemSnapshot> _craftBefore = new List<UpgradeItemSnap
             try
             {
                 MethodInfo method = instance.GetType().GetMethod(methodName,
-                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                    InstanceFlags, null, Type.EmptyTypes, null);
                 return method != null ? method.Invoke(instance, null) : null;
             }
             catch { return null; }
@@ -2603,7 +2603,7 @@ private static List<UpgradeItemSnapshot> _craftBefore = new List<UpgradeItemSnap
         private static void DumpColourFields(object environment)
         {
             if (environment == null) return;
-            FieldInfo[] fields = environment.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            FieldInfo[] fields = environment.GetType().GetFields(InstanceFlags);
             List<FieldInfo> colours = new List<FieldInfo>();
             for (int i = 0; i < fields.Length; i++)
             {
@@ -2633,9 +2633,9 @@ private static List<UpgradeItemSnapshot> _craftBefore = new List<UpgradeItemSnap
         {
             if (instance == null || string.IsNullOrEmpty(memberName)) return null;
             Type type = instance.GetType();
-            FieldInfo field = type.GetField(memberName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            FieldInfo field = type.GetField(memberName, InstanceFlags);
             if (field != null) return field.GetValue(instance);
-            PropertyInfo property = type.GetProperty(memberName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            PropertyInfo property = type.GetProperty(memberName, InstanceFlags);
             if (property != null && property.CanRead) return property.GetValue(instance, null);
             return null;
         }
