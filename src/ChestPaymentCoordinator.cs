@@ -196,8 +196,8 @@ namespace Hearthkeeper {
         // Private chests need a nonzero creator equal to the player; otherwise only Public chests
         // qualify.
         if (container.m_privacy == Container.PrivacySetting.Private) {
-          long owner = zdo.GetLong(ZDOVars.s_creator, 0L);
-          if (owner == 0L || owner != playerId) continue;
+          long creator = zdo.GetLong(ZDOVars.s_creator, 0L);
+          if (creator == 0L || creator != playerId) continue;
         } else if (container.m_privacy != Container.PrivacySetting.Public) continue;
         if (!ContainerRegistry.IsCraftingSupplyCandidateZdo(zdo)) continue;
         Vector3 offset = zdo.GetPosition() - actorPosition;
@@ -210,13 +210,13 @@ namespace Hearthkeeper {
 
       // Amounts are summed in a long, so lines near int.MaxValue cannot wrap; any total above
       // int.MaxValue is rejected.
-      long verifiedCostBytes = 0L;
+      long verifiedAmountTotal = 0L;
       for (int i = 0; i < verifiedCosts.Count; i++) {
         ChestPaymentService.CostLine line = verifiedCosts.GetLine(i);
         if (line == null || string.IsNullOrEmpty(line.ItemName) || line.ItemName.Length > 96
             || line.Amount <= 0 || line.ItemQuality < -1) return false;
-        verifiedCostBytes += line.Amount;
-        if (verifiedCostBytes > int.MaxValue) return false;
+        verifiedAmountTotal += line.Amount;
+        if (verifiedAmountTotal > int.MaxValue) return false;
       }
 
       string key = MakeIntentKey(peer.m_uid, requestNonce);

@@ -136,10 +136,9 @@ namespace Hearthkeeper
                     {
                         // The local craft's outcome is recorded here, so no effect receipt is
                         // expected for a local-host round.
-                        ChestPaymentCraftEntry.NativeCraftOutcome result =
+                        pending.ActionOutcome =
                             ChestPaymentCraftEntry.TryContinueFundedNativeCraft(
                                 pending.Intent.RequestNonce);
-                        pending.ActionOutcome = result;
                         pending.ActionOutcomeRecorded = true;
                     }
                 }

@@ -129,20 +129,20 @@ namespace Hearthkeeper
         internal static bool TrySendOwnerQuote(ZRpc ownerConnection,
             ChestPaymentService.ChestPrepareRequest request)
         {
-            ZNetPeer requester;
+            ZNetPeer owner;
             long currentWorld;
             if (request == null || request.Identity == null || request.Allocation == null ||
                 request.Allocation.Count < 1 || request.Allocation.Count > MaximumCostLines ||
                 request.ParticipantIndex < 0 || request.ParticipantIndex >= MaximumParticipants ||
                 !ChestPaymentService.IsPaymentPeerReady(ownerConnection) ||
-                !ChestPaymentService.TryResolveRequestingPeer(ownerConnection, out requester) ||
+                !ChestPaymentService.TryResolveRequestingPeer(ownerConnection, out owner) ||
                 !TryGetCurrentWorldUid(out currentWorld))
                 return false;
             Guid currentEpoch = ChestPaymentService.GetCurrentPaymentHostEpoch();
             if (currentEpoch == Guid.Empty ||
                 request.Identity.HostSessionEpoch != currentEpoch ||
                 request.Identity.WorldUid != currentWorld ||
-                request.ExpectedOwnerUid != requester.m_uid)
+                request.ExpectedOwnerUid != owner.m_uid)
                 return false;
             string key = MakeQuoteKey(request.Identity.TransactionId,
                 request.ParticipantIndex);
@@ -601,8 +601,8 @@ namespace Hearthkeeper
             }
             // Afterwards every cost line must be covered exactly. For example, a cost of 10 split
             // as 6 + 4 passes, while 6 + 3 fails.
-            for (int total = 0; total < grandTotals.Length; total++)
-                if (grandTotals[total] != intent.Costs.GetLine(total).Amount)
+            for (int line = 0; line < grandTotals.Length; line++)
+                if (grandTotals[line] != intent.Costs.GetLine(line).Amount)
                     return false;
             // Chests owned by the host are planned first, before any remote quote is sent, so a
             // local shortfall sends no request to any guest.
