@@ -329,7 +329,7 @@ namespace Hearthkeeper
             // Default box used when no model mesh qualifies. The first corner found replaces it
             // entirely.
             Bounds bounds = new Bounds(new Vector3(0f, .35f, 0f), new Vector3(1f, .7f, .6f));
-            bool any = true;
+            bool first = true;
             foreach (MeshFilter filter in root.GetComponentsInChildren<MeshFilter>(true))
             {
                 if (!ChestLabelGeometry.IsModelMesh(filter)) continue;
@@ -341,10 +341,10 @@ namespace Hearthkeeper
                     // Corners are taken into the root's local space, so the bounds are expressed
                     // in chest coordinates.
                     Vector3 point = root.InverseTransformPoint(filter.transform.TransformPoint(corner));
-                    if (any)
+                    if (first)
                     {
                         bounds = new Bounds(point, Vector3.zero);
-                        any = false;
+                        first = false;
                     }
                     else bounds.Encapsulate(point);
                 }

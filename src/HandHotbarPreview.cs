@@ -83,8 +83,8 @@ namespace Hearthkeeper
 
 			// Only row 0, columns 6 and 7 are read; these must match where DedicatedSlots keeps
 			// the two hand items.
-			ItemDrop.ItemData mainHand = inventory.GetItemAt(MainHandX, 0);
-			ItemDrop.ItemData offHand = inventory.GetItemAt(OffHandX, 0);
+			ItemDrop.ItemData mainHand = inventory.GetItemAt(MainHandX, DedicatedSlots.EquipmentRow);
+			ItemDrop.ItemData offHand = inventory.GetItemAt(OffHandX, DedicatedSlots.EquipmentRow);
 			RefreshCell(0, mainHand, player);
 			RefreshCell(1, offHand, player);
 		}

@@ -55,7 +55,7 @@ namespace Hearthkeeper
             }
             // Row 1 holds auxiliary slots; any other cell outside the wearable and hand cells
             // cannot equip.
-            if (position.y != 1 || position.x < 0 || position.x >= DedicatedSlots.AuxiliarySlotCount)
+            if (position.y != DedicatedSlots.AuxiliaryRow || position.x < 0 || position.x >= DedicatedSlots.AuxiliarySlotCount)
             {
                 return false;
             }
