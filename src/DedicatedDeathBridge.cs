@@ -137,10 +137,10 @@ namespace Hearthkeeper
         private static void UnequipDedicatedItems(Player player, Inventory inventory)
         {
             // Iterates a copy, because UnequipItem can change the inventory's item list.
-            var equipped = new List<ItemDrop.ItemData>(inventory.GetAllItems());
-            for (int i = 0; i < equipped.Count; i++)
+            var items = new List<ItemDrop.ItemData>(inventory.GetAllItems());
+            for (int i = 0; i < items.Count; i++)
             {
-                var item = equipped[i];
+                var item = items[i];
                 if (item != null && item.m_equipped)
                     player.UnequipItem(item, false);
             }

@@ -88,17 +88,17 @@ internal static class StandaloneInventoryGrid
                 if (item.m_shared.m_questItem)
                     return;
 
-                Player from = Player.m_localPlayer;
-                if (from == null)
+                Player player = Player.m_localPlayer;
+                if (player == null)
                     return;
 
-                Inventory fromInventory = from.GetInventory();
-                Inventory toInventory = g.GetInventory();
-                if (fromInventory == null || toInventory == null)
+                Inventory playerInventory = player.GetInventory();
+                Inventory gridInventory = g.GetInventory();
+                if (playerInventory == null || gridInventory == null)
                     return;
                 // Moves the item out of this grid's inventory into the local player's inventory,
                 // the same call that ReturnAllToPlayer uses. Quest items are never moved this way.
-                fromInventory.MoveItemToThis(toInventory, item);
+                playerInventory.MoveItemToThis(gridInventory, item);
                 return;
             }
 
