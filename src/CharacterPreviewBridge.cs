@@ -56,26 +56,26 @@ internal static class CharacterPreviewBridge
     private static int ApplyWearableVisuals(Inventory inventory, VisEquipment visEquipment)
     {
         int count = 0;
-        ItemDrop.ItemData head = inventory.GetItemAt(0, 0);
+        ItemDrop.ItemData head = inventory.GetItemAt(0, DedicatedSlots.EquipmentRow);
         if (head != null) { visEquipment.SetHelmetItem(GetItemHash(head)); count++; }
 
-        ItemDrop.ItemData shoulders = inventory.GetItemAt(1, 0);
+        ItemDrop.ItemData shoulders = inventory.GetItemAt(1, DedicatedSlots.EquipmentRow);
         if (shoulders != null)
         {
             visEquipment.SetShoulderItem(GetItemHash(shoulders), shoulders.m_variant, shoulders.m_quality);
             count++;
         }
 
-        ItemDrop.ItemData chest = inventory.GetItemAt(2, 0);
+        ItemDrop.ItemData chest = inventory.GetItemAt(2, DedicatedSlots.EquipmentRow);
         if (chest != null) { visEquipment.SetChestItem(GetItemHash(chest)); count++; }
 
-        ItemDrop.ItemData legs = inventory.GetItemAt(3, 0);
+        ItemDrop.ItemData legs = inventory.GetItemAt(3, DedicatedSlots.EquipmentRow);
         if (legs != null) { visEquipment.SetLegItem(GetItemHash(legs)); count++; }
 
-        ItemDrop.ItemData utility = inventory.GetItemAt(4, 0);
+        ItemDrop.ItemData utility = inventory.GetItemAt(4, DedicatedSlots.EquipmentRow);
         if (utility != null) { visEquipment.SetUtilityItem(GetItemHash(utility)); count++; }
 
-        ItemDrop.ItemData trinket = inventory.GetItemAt(5, 0);
+        ItemDrop.ItemData trinket = inventory.GetItemAt(5, DedicatedSlots.EquipmentRow);
         // The trinket is set by prefab name rather than hash, so a trinket without a drop prefab
         // is skipped.
         if (trinket != null && trinket.m_dropPrefab != null)
@@ -105,14 +105,14 @@ internal static class CharacterPreviewBridge
         // Row 0 columns 6 and 7 are the dedicated hand cells.
         for (int column = 6; column < 8; column++)
         {
-            ItemDrop.ItemData item = dedicatedInventory.GetItemAt(column, 0);
+            ItemDrop.ItemData item = dedicatedInventory.GetItemAt(column, DedicatedSlots.EquipmentRow);
             if (item == null || !item.m_equipped || item.m_shared == null) continue;
             AssignHandCandidate(item, ref rightItem, ref leftItem, ref torchItem);
         }
         // Auxiliary row items come last and therefore win conflicts; only equipped ones count.
         for (int slot = 0; slot < DedicatedSlots.AuxiliarySlotCount; slot++)
         {
-            ItemDrop.ItemData item = dedicatedInventory.GetItemAt(slot, 1);
+            ItemDrop.ItemData item = dedicatedInventory.GetItemAt(slot, DedicatedSlots.AuxiliaryRow);
             if (item == null || !item.m_equipped || item.m_shared == null) continue;
             AssignHandCandidate(item, ref rightItem, ref leftItem, ref torchItem);
             string role = rightItem == item ? "right" : leftItem == item ? "left" : torchItem == item ? "torch" : "ignored";

@@ -152,7 +152,7 @@ namespace Hearthkeeper
             // wins even if it is full.
             for (int x = 0; x < DedicatedSlots.AuxiliarySlotCount; x++)
             {
-                var item = inventory.GetItemAt(x, 1);
+                var item = inventory.GetItemAt(x, DedicatedSlots.AuxiliaryRow);
                 if (item != null && item.IsSameType(incoming))
                     return item;
             }
@@ -167,12 +167,12 @@ namespace Hearthkeeper
 
             // Passed as Changed's second argument: set when a cheated item arrives and the cheat
             // state is not yet recorded.
-            bool flag = incoming != null && incoming.m_cheated && !Achievements.IsCheatedAtAll();
+            bool cheatedItemAdded = incoming != null && incoming.m_cheated && !Achievements.IsCheatedAtAll();
             try
             {
                 // Repaint only; do not run full removal/render/stat refreshes
                 // from inside native Humanoid.Pickup.
-                InventoryChangedMethod.Invoke(inv, new object[] { true, flag });
+                InventoryChangedMethod.Invoke(inv, new object[] { true, cheatedItemAdded });
             }
             catch (Exception ex)
             {

@@ -131,7 +131,7 @@ internal static class PlayerSlotInterface
     private static bool CanRestockAuxiliaryEmpty(int x, int y, ItemDrop.ItemData item)
     {
         // Auxiliary cells all live on row 1, which matches AuxiliaryCell's mapping.
-        return y == 1 && x >= 0 && x < DedicatedSlots.AuxiliarySlotCount;
+        return y == DedicatedSlots.AuxiliaryRow && x >= 0 && x < DedicatedSlots.AuxiliarySlotCount;
     }
     private static Inventory RegisterAuxiliaryInventory()
     {
@@ -145,7 +145,7 @@ internal static class PlayerSlotInterface
     /// <summary>
     /// Flattens a 4-wide display grid into one row: display (1,2) becomes cell 9 on row 1.
     /// </summary>
-    private static Vector2i AuxiliaryCell(Vector2i display) { return new Vector2i(display.x + display.y * 4, 1); }
+    private static Vector2i AuxiliaryCell(Vector2i display) { return new Vector2i(display.x + display.y * 4, DedicatedSlots.AuxiliaryRow); }
 
     private static string Path(Transform t)
     {
