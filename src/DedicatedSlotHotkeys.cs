@@ -53,7 +53,7 @@ namespace Hearthkeeper
                 }
 
                 // Row 1 is the Aux row; consumables there are used directly instead of equipped.
-                if (cell.y == 1 &&
+                if (cell.y == DedicatedSlots.AuxiliaryRow &&
                     item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
                 {
                     int oldStack = item.m_stack;
@@ -66,7 +66,7 @@ namespace Hearthkeeper
                     return;
                 }
 
-                if (cell.y == 1 && DedicatedAmmoBridge.IsSelectableDedicatedAmmo(item))
+                if (cell.y == DedicatedSlots.AuxiliaryRow && DedicatedAmmoBridge.IsSelectableDedicatedAmmo(item))
                 {
                     bool wasSelected = player.IsItemEquiped(item);
                     bool success = DedicatedAmmoBridge.TryToggleSelectedAmmo(player, item);
@@ -256,11 +256,11 @@ namespace Hearthkeeper
         private static Vector2i CellForNumber(int number)
         {
             if (number == 1)
-                return new Vector2i(6, 0);
+                return new Vector2i(6, DedicatedSlots.EquipmentRow);
             if (number == 2)
-                return new Vector2i(7, 0);
+                return new Vector2i(7, DedicatedSlots.EquipmentRow);
             // Aux numbers map to row 1, column number - 3: Aux 1 (number 3) is cell (0,1).
-            return new Vector2i(number - 3, 1);
+            return new Vector2i(number - 3, DedicatedSlots.AuxiliaryRow);
         }
 
         private static string NameForNumber(int number)
