@@ -63,7 +63,7 @@ namespace Hearthkeeper
             TextInput input = TextInput.instance;
             // Escape held in the same frame overrides confirm. The TextInput fields are cleared by
             // reflection so Hide does not apply a queued sign or defer the hide.
-            if (confirm && !Input.GetKeyDown(KeyCode.Escape)) SetCustomName(_renameContainer, ((TMP_InputField)input.m_inputField).text);
+            if (confirm && !Input.GetKeyDown(KeyCode.Escape)) SetCustomName(_renameContainer, input.m_inputField.text);
             AccessTools.Field(typeof(TextInput), "m_queuedSign")?.SetValue(input, null);
             AccessTools.Field(typeof(TextInput), "m_bShouldHideNextFrame")?.SetValue(input, false);
             input.Hide();

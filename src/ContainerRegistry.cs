@@ -113,14 +113,14 @@ namespace Hearthkeeper
             var distances = new Dictionary<Container, float>();
             foreach (Container chest in Chests)
             {
-                float distance = (chest.transform.position - point).sqrMagnitude;
-                if (distance > rangeSquared) continue;
+                float distanceSquared = (chest.transform.position - point).sqrMagnitude;
+                if (distanceSquared > rangeSquared) continue;
                 ZNetView view = GetView(chest);
                 if (view == null || !view.IsValid()) continue;
                 if (!includePrivate && !MayOpen(chest)) continue;
                 if (mutableOnly && UsabilityReason(chest, true) != Usable) continue;
                 found.Add(chest);
-                distances[chest] = distance;
+                distances[chest] = distanceSquared;
             }
             found.Sort((a, b) => distances[a].CompareTo(distances[b]));
             return found;

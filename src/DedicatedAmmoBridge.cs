@@ -200,9 +200,9 @@ internal static class DedicatedAmmoBridge
         if (_ammoScopeDepth <= 0 || __result != null || string.IsNullOrEmpty(ammoName))
             return;
 
-        Inventory player = PlayerInventory();
+        Inventory playerInventory = PlayerInventory();
         // Container and other inventories keep vanilla lookups.
-        if (player == null || __instance != player)
+        if (playerInventory == null || __instance != playerInventory)
             return;
 
         Inventory ammo = DedicatedSlots.Inventory;
@@ -228,8 +228,8 @@ internal static class DedicatedAmmoBridge
         if (_ammoScopeDepth <= 0 || __result || !IsDedicatedAmmo(item))
             return;
 
-        Inventory player = PlayerInventory();
-        if (player == null || __instance != player)
+        Inventory playerInventory = PlayerInventory();
+        if (playerInventory == null || __instance != playerInventory)
             return;
         __result = true;
     }
@@ -251,8 +251,8 @@ internal static class DedicatedAmmoBridge
         if (_useAmmoScopeDepth <= 0 || !IsDedicatedAmmo(item))
             return true;
 
-        Inventory player = PlayerInventory();
-        if (player == null || __instance != player)
+        Inventory playerInventory = PlayerInventory();
+        if (playerInventory == null || __instance != playerInventory)
             return true;
 
         Inventory ammo = DedicatedSlots.Inventory;
@@ -275,8 +275,8 @@ internal static class DedicatedAmmoBridge
         if (_useAmmoScopeDepth <= 0 || !IsDedicatedAmmo(item))
             return true;
 
-        Inventory player = PlayerInventory();
-        if (player == null || __instance != player)
+        Inventory playerInventory = PlayerInventory();
+        if (playerInventory == null || __instance != playerInventory)
             return true;
 
         Inventory ammo = DedicatedSlots.Inventory;

@@ -132,7 +132,7 @@ internal static class PlayerInventoryPatches
     /// <summary>Gives the visible player inventory panel an extra 50 px of height.</summary>
     [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.SetInventorySize))]
     [HarmonyPostfix]
-    private static void ExpandPlayerPanelTest(InventoryGui __instance)
+    private static void ExpandPlayerPanel(InventoryGui __instance)
     {
         if (__instance == null || __instance.m_player == null || __instance.m_playerGrid == null) return;
         // Grows the panel by 50 px on every call, since the native method resets the size first.

@@ -266,7 +266,7 @@ internal static class PlayerInventoryPatches
 
     [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.SetInventorySize))]
     [HarmonyPostfix]
-    private static void ExpandPlayerPanelTest(InventoryGui __instance)
+    private static void ExpandPlayerPanel(InventoryGui __instance)
     {
         if (__instance == null || __instance.m_player == null ||
             __instance.m_playerGrid == null) return;
