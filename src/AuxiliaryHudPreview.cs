@@ -13,7 +13,7 @@ namespace Hearthkeeper
     /// </summary>
     internal static class AuxiliaryHudPreview
     {
-        private const int MaximumSlotCapacity = 8;
+        private const int MaximumSlotCapacity = DedicatedSlots.MaximumAuxiliarySlotCount;
 
         private const float CellSize = 46f;
         private const float CellSpacing = 4f;
@@ -105,7 +105,7 @@ namespace Hearthkeeper
                 }
 
                 // Aux slot i is read from column i, y = 1, of the dedicated inventory.
-                ItemDrop.ItemData item = inventory.GetItemAt(i, 1);
+                ItemDrop.ItemData item = inventory.GetItemAt(i, DedicatedSlots.AuxiliaryRow);
                 RefreshCell(i, item);
             }
         }
@@ -331,12 +331,12 @@ namespace Hearthkeeper
             RectTransform gp = _hud.m_gpRoot;
             // With the given pivot and width this yields the x of the guardian display's right
             // edge, and guardianBottom its bottom edge, both in its anchored coordinates.
-            float guardianLeft = gp.anchoredPosition.x + (1f - gp.pivot.x) * gp.rect.width;
+            float guardianRight = gp.anchoredPosition.x + (1f - gp.pivot.x) * gp.rect.width;
             float guardianBottom = gp.anchoredPosition.y - gp.pivot.y * gp.rect.height;
             // The root pivot is top-left, so adding the panel height puts the panel's bottom on
             // the guardian bottom. Example: 8 slots give height 96, so the top sits 96 above that
             // edge.
-            _rootRect.anchoredPosition = new Vector2(guardianLeft + GuardianGap, guardianBottom + height);
+            _rootRect.anchoredPosition = new Vector2(guardianRight + GuardianGap, guardianBottom + height);
 
             for (int i = 0; i < MaximumSlotCapacity; i++)
             {
