@@ -383,24 +383,24 @@ namespace Hearthkeeper
             // The scroll view takes the message's sibling index and rect so it fills the same slot
             // in the parent's layout.
             int siblingIndex = messageRect.GetSiblingIndex();
-            GameObject routeObject = new GameObject(
+            GameObject scrollObject = new GameObject(
                 "Hearthkeeper_NoticeScroll", typeof(RectTransform), typeof(ScrollRect));
-            RectTransform route = routeObject.GetComponent<RectTransform>();
-            route.SetParent(layoutParent, false);
-            route.SetSiblingIndex(siblingIndex);
-            route.anchorMin = messageRect.anchorMin;
-            route.anchorMax = messageRect.anchorMax;
-            route.pivot = messageRect.pivot;
-            route.anchoredPosition = messageRect.anchoredPosition;
-            route.sizeDelta = messageRect.sizeDelta;
-            route.localScale = Vector3.one;
+            RectTransform scrollView = scrollObject.GetComponent<RectTransform>();
+            scrollView.SetParent(layoutParent, false);
+            scrollView.SetSiblingIndex(siblingIndex);
+            scrollView.anchorMin = messageRect.anchorMin;
+            scrollView.anchorMax = messageRect.anchorMax;
+            scrollView.pivot = messageRect.pivot;
+            scrollView.anchoredPosition = messageRect.anchoredPosition;
+            scrollView.sizeDelta = messageRect.sizeDelta;
+            scrollView.localScale = Vector3.one;
 
             // Copied so a layout group on the parent sizes the scroll view as it sized the
             // message.
             LayoutElement sourceLayout = message.GetComponent<LayoutElement>();
             if (sourceLayout != null)
             {
-                LayoutElement layout = routeObject.AddComponent<LayoutElement>();
+                LayoutElement layout = scrollObject.AddComponent<LayoutElement>();
                 layout.ignoreLayout = sourceLayout.ignoreLayout;
                 layout.minWidth = sourceLayout.minWidth;
                 layout.minHeight = sourceLayout.minHeight;
@@ -414,7 +414,7 @@ namespace Hearthkeeper
             GameObject viewportObject = new GameObject(
                 "Hearthkeeper_NoticeViewport", typeof(RectTransform), typeof(Image), typeof(RectMask2D));
             RectTransform viewport = viewportObject.GetComponent<RectTransform>();
-            viewport.SetParent(route, false);
+            viewport.SetParent(scrollView, false);
             viewport.anchorMin = Vector2.zero;
             viewport.anchorMax = Vector2.one;
             viewport.offsetMin = Vector2.zero;
@@ -462,7 +462,7 @@ namespace Hearthkeeper
             GameObject scrollbarObject = new GameObject(
                 "Hearthkeeper_NoticeScrollbar", typeof(RectTransform), typeof(Image), typeof(Scrollbar));
             RectTransform scrollbarRect = scrollbarObject.GetComponent<RectTransform>();
-            scrollbarRect.SetParent(route, false);
+            scrollbarRect.SetParent(scrollView, false);
             scrollbarRect.anchorMin = new Vector2(1f, 0f);
             scrollbarRect.anchorMax = new Vector2(1f, 1f);
             scrollbarRect.pivot = new Vector2(1f, 0.5f);
@@ -488,7 +488,7 @@ namespace Hearthkeeper
             scrollbar.direction = Scrollbar.Direction.BottomToTop;
             scrollbar.value = 1f;
 
-            ScrollRect scroll = routeObject.GetComponent<ScrollRect>();
+            ScrollRect scroll = scrollObject.GetComponent<ScrollRect>();
             scroll.content = content;
             scroll.viewport = viewport;
             scroll.horizontal = false;

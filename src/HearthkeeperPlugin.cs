@@ -422,8 +422,8 @@ namespace Hearthkeeper
                 }
                 else
                 {
-                    var drops = drop.GetComponent<ZNetView>();
-                    if (drops == null || !drops.IsOwner())
+                    var dropView = drop.GetComponent<ZNetView>();
+                    if (dropView == null || !dropView.IsOwner())
                     {
                         diagnostics?.Skip("drop_not_owned_by_this_client");
                     }
@@ -434,7 +434,7 @@ namespace Hearthkeeper
                         // legitimately be null on a just-created drop. Load the
                         // vanilla ItemDrop data first and re-check the identity.
                         drop.Load();
-                        if (!ValidGroundItem(drop) || !drops.IsOwner())
+                        if (!ValidGroundItem(drop) || !dropView.IsOwner())
                         {
                             diagnostics?.Skip("drop_changed_after_load");
                         }
@@ -476,16 +476,16 @@ namespace Hearthkeeper
                                     continue;
                                 }
 
-                                var dropsZ = drop.GetComponent<ZNetView>();
+                                var dropNetView = drop.GetComponent<ZNetView>();
                                 // These checks concern the drop itself, so they end the chest
                                 // loop. Chest-specific failures use continue and try the next
                                 // chest.
-                                if (dropsZ == null || !dropsZ.IsValid())
+                                if (dropNetView == null || !dropNetView.IsValid())
                                 {
                                     diagnostics?.Skip("invalid_ground_view");
                                     break;
                                 }
-                                if (!dropsZ.IsOwner())
+                                if (!dropNetView.IsOwner())
                                 {
                                     diagnostics?.Skip("drop_ownership_changed");
                                     break;
@@ -521,7 +521,7 @@ namespace Hearthkeeper
                                 // insert reached the chest's shared data and that this client
                                 // still owns both objects. Any other result is treated as
                                 // unconfirmed.
-                                if (!ContainerRegistry.IsEligibleForOwnedGroundStorage(chest) || !dropsZ.IsOwner() || !TryReadPublishedChest(chest, inv, out byte[] after) || ByteArraysEqual(before, after))
+                                if (!ContainerRegistry.IsEligibleForOwnedGroundStorage(chest) || !dropNetView.IsOwner() || !TryReadPublishedChest(chest, inv, out byte[] after) || ByteArraysEqual(before, after))
                                 {
                                     // The destination no longer unambiguously and currently
                                     // owns an accessible, externally published inventory.
@@ -545,7 +545,7 @@ namespace Hearthkeeper
                                     // in step. The later index-- then lands on the entry just
                                     // before it, which has not moved.
                                     GroundItems.RemoveAt(index);
-                                    dropsZ.Destroy();
+                                    dropNetView.Destroy();
                                     break;
                                 }
                                 drop.SetStack(remaining);
@@ -582,9 +582,9 @@ namespace Hearthkeeper
             published = null;
             try
             {
-                var zdo = ContainerRegistry.GetView(container);
-                if (zdo == null || !zdo.IsValid() || !zdo.IsOwner() || inventory == null) return false;
-                ZDO chestZdo = zdo.GetZDO();
+                var view = ContainerRegistry.GetView(container);
+                if (view == null || !view.IsValid() || !view.IsOwner() || inventory == null) return false;
+                ZDO chestZdo = view.GetZDO();
                 if (chestZdo == null || !chestZdo.IsValid()) return false;
                 published = chestZdo.GetByteArray(ZDOVars.s_items, null);
                 if (published == null) return false;

@@ -119,15 +119,15 @@ namespace Hearthkeeper {
             // record.
             foreach (string raw in data.Split('\n')) {
                 try {
-                    string[] item = raw.Split('|');
-                    if (item.Length != 9 && item.Length != 10)
+                    string[] parts = raw.Split('|');
+                    if (parts.Length != 9 && parts.Length != 10)
                         continue;
                     // Restock overrides Locked, so a record with both flags loads as Restock only.
-                    bool restock = item[4] == "1";
+                    bool restock = parts[4] == "1";
                     var slot = new Slot {
-                        InventoryKey = Decode(item[0]), X = int.Parse(item[1]), Y = int.Parse(item[2]),
-                        Locked = !restock && item[3] == "1", Restock = restock,
-                        Prefab = Decode(item[5]), SharedName = Decode(item[6]), Quality = int.Parse(item[7]), World = int.Parse(item[8]), ItemId = item.Length == 10 ? item[9] : null
+                        InventoryKey = Decode(parts[0]), X = int.Parse(parts[1]), Y = int.Parse(parts[2]),
+                        Locked = !restock && parts[3] == "1", Restock = restock,
+                        Prefab = Decode(parts[5]), SharedName = Decode(parts[6]), Quality = int.Parse(parts[7]), World = int.Parse(parts[8]), ItemId = parts.Length == 10 ? parts[9] : null
                     };
                     Slots.Add(slot);
                 } catch { HearthkeeperPlugin.Log?.LogWarning("Skipped an unreadable Hearthkeeper item mark."); }
