@@ -943,7 +943,7 @@ namespace Hearthkeeper
             {
                 var method = instance.GetType().GetMethod(
                     methodName,
-                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+                    InstanceFlags,
                     null,
                     Type.EmptyTypes,
                     null);
@@ -1378,10 +1378,10 @@ namespace Hearthkeeper
             Type type = instance.GetType();
             // Fields are checked before properties. If a type has both with this name, the field
             // wins. Only instance members are searched, so a static member reads as null.
-            FieldInfo field = type.GetField(memberName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            FieldInfo field = type.GetField(memberName, InstanceFlags);
             if (field != null) return field.GetValue(instance);
 
-            PropertyInfo property = type.GetProperty(memberName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            PropertyInfo property = type.GetProperty(memberName, InstanceFlags);
             if (property != null && property.CanRead) return property.GetValue(instance, null);
 
             return null;
