@@ -533,9 +533,9 @@ namespace Hearthkeeper
                     // Owners is read by reflection, as any enumerable, instead of through the
                     // typed property. Each owner string is counted once even when several
                     // overloads share the method name.
-                    var owner = ReadMember(patches, "Owners") as IEnumerable;
-                    if (owner == null) continue;
-                    foreach (object item in owner)
+                    var patchOwners = ReadMember(patches, "Owners") as IEnumerable;
+                    if (patchOwners == null) continue;
+                    foreach (object item in patchOwners)
                     {
                         string value = item != null ? item.ToString() : String.Empty;
                         if (!String.IsNullOrEmpty(value)) owners.Add(value);
@@ -963,7 +963,7 @@ namespace Hearthkeeper
                 // the Begin* probe in this class. Scanning then starts at whoever asked for the
                 // audit or probe.
                 StackFrame[] frames = new StackTrace(2, false).GetFrames();
-                string firstPrefixed = null;
+                string fallback = null;
                 if (frames != null)
                 {
                     for (int i = 0; i < frames.Length; i++)
@@ -987,16 +987,16 @@ namespace Hearthkeeper
                         // As a fallback, keep the innermost method from this namespace that is not
                         // one of the generic transfer or diagnostic helpers. Without the
                         // exclusions, every label would name the helper itself.
-                        if (firstPrefixed == null && declaring != null && declaring.Namespace == typeof(Squirrel).Namespace &&
+                        if (fallback == null && declaring != null && declaring.Namespace == typeof(Squirrel).Namespace &&
                             !string.Equals(type, "Squirrel", StringComparison.Ordinal) &&
                             !string.Equals(type, "InventoryTransfers", StringComparison.Ordinal) &&
                             !string.Equals(type, "ContainerRegistry", StringComparison.Ordinal))
                         {
-                            firstPrefixed = type + "." + name;
+                            fallback = type + "." + name;
                         }
                     }
                 }
-                return firstPrefixed ?? "Unknown";
+                return fallback ?? "Unknown";
             }
             catch { return "Unknown"; }
         }
@@ -1279,13 +1279,13 @@ namespace Hearthkeeper
         {
             if (gradient == null) return;
             const float one = 1f;
-            const float three = 0.75f;
+            const float threeQuarters = 0.75f;
             const float half = 0.5f;
             const float quarter = 0.25f;
             const float zero = 0f;
             // Each gradient is sampled at five evenly spaced points, 0, 0.25, 0.5, 0.75 and 1, not
             // at its actual colour keys.
-            float[] samples = { zero, quarter, half, three, one };
+            float[] samples = { zero, quarter, half, threeQuarters, one };
             for (int i = 0; i < samples.Length; i++)
             {
                 float t = samples[i];
@@ -1334,8 +1334,7 @@ namespace Hearthkeeper
         {
             if (environment == null) return;
 
-            BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            FieldInfo[] fields = environment.GetType().GetFields(flags);
+            FieldInfo[] fields = environment.GetType().GetFields(InstanceFlags);
             var colourFields = new List<FieldInfo>();
 
             for (int i = 0; i < fields.Length; i++)
