@@ -167,11 +167,11 @@ internal static class ChestLabelService {
         obj.transform.localScale=Vector3.one;
         // Cancel the parent's world scale on each axis so the requested
         // width and height are in world metres.
-        float localWidth=obj.transform.TransformVector(Vector3.right).magnitude;
-        float localHeight=obj.transform.TransformVector(Vector3.up).magnitude;
-        float localDepth=obj.transform.TransformVector(Vector3.forward).magnitude;
+        float lossyX=obj.transform.TransformVector(Vector3.right).magnitude;
+        float lossyY=obj.transform.TransformVector(Vector3.up).magnitude;
+        float lossyZ=obj.transform.TransformVector(Vector3.forward).magnitude;
         // The 0.0001 floor keeps a zero-scaled parent from causing a divide by zero.
-        obj.transform.localScale=new Vector3(1f/Mathf.Max(0.0001f,localWidth),1f/Mathf.Max(0.0001f,localHeight),1f/Mathf.Max(0.0001f,localDepth));
+        obj.transform.localScale=new Vector3(1f/Mathf.Max(0.0001f,lossyX),1f/Mathf.Max(0.0001f,lossyY),1f/Mathf.Max(0.0001f,lossyZ));
         text.color=Color.white;
         text.renderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;text.renderer.receiveShadows=false;
         return text;

@@ -99,9 +99,9 @@ internal static class PlayerInventoryPatches
             var existing = target?.GetItemAt(pos.x, pos.y);
             // Mirrors when the native drop swaps instead of merging: different item, different
             // quality on a quality item, or a non-stackable occupant.
-            bool native = existing != null && !ReferenceEquals(existing, item) && (existing.m_shared.m_name != item.m_shared.m_name
+            bool swap = existing != null && !ReferenceEquals(existing, item) && (existing.m_shared.m_name != item.m_shared.m_name
                 || (item.m_shared.m_maxQuality > 1 && existing.m_quality != item.m_quality) || existing.m_shared.m_maxStackSize == 1);
-            if (native && !DedicatedSlotRules.Fits(sourceHome.x, sourceHome.y, existing))
+            if (swap && !DedicatedSlotRules.Fits(sourceHome.x, sourceHome.y, existing))
             {
                 __result = false;
                 Player.m_localPlayer?.Message(MessageHud.MessageType.Center, "That item cannot be swapped into the " + DedicatedSlotRules.DisplayName(sourceHome.x, sourceHome.y) + " slot.");

@@ -37,9 +37,9 @@ internal static class PlayerRestockService
         // Captured before TryStart so the skip message is logged only when a queued scan first
         // appears.
         bool hadPendingAfterUi = Schedule.PendingAfterUi;
-        bool inventoryControlClosed = InventoryGui.IsVisible() || ContainerNameService.IsRenaming();
+        bool blocked = InventoryGui.IsVisible() || ContainerNameService.IsRenaming();
         bool playerUnavailable = player.IsDead() || player.IsTeleporting() || player.InCutscene();
-        if (!Schedule.TryStart(Time.time, HearthkeeperPlugin.RestockInterval.Value, inventoryControlClosed,
+        if (!Schedule.TryStart(Time.time, HearthkeeperPlugin.RestockInterval.Value, blocked,
                                playerUnavailable, out bool runAfterUi)) {
             if (!hadPendingAfterUi && Schedule.PendingAfterUi && PlayerSlotProtection.RestockSlots().Count > 0)
                 Squirrel.LogRestockSkip("timer", "UI open; scan queued for close");

@@ -180,14 +180,14 @@ internal static class PlayerSlotProtection
                 var parts = raw.Split('|');
                 if (parts.Length is not 9 and not 10) continue;
                 // Field 4 is the Restock flag; a line with both flags set loads as Restock only.
-                var locked = parts[4] == "1";
+                var restock = parts[4] == "1";
                 Slots.Add(new Slot
                 {
                     InventoryKey = Decode(parts[0]),
                     X = int.Parse(parts[1]),
                     Y = int.Parse(parts[2]),
-                    Locked = !locked && parts[3] == "1",
-                    Restock = locked,
+                    Locked = !restock && parts[3] == "1",
+                    Restock = restock,
                     Prefab = Decode(parts[5]),
                     SharedName = Decode(parts[6]),
                     Quality = int.Parse(parts[7]),
